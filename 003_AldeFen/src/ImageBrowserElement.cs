@@ -265,7 +265,7 @@ namespace AldeFen
                     srcImage.ImageBuffer = null;
     
                     if (calcBrowsePhoto.BitsPerSample == 16)
-                        calcBrowsePhoto.ReduceBitDepth();
+                        calcBrowsePhoto.ReduceBitDepth(false, 8);
                 }
             }
 

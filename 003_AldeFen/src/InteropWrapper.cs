@@ -134,6 +134,19 @@ namespace AldeFen
 			return rgbBuf;
 		}
 
+		public static byte[] GetHdrImage(string fileName, int w, int h, int fileSize)
+		{
+			// A Radiance file is read whole into RGBE, four bytes per pixel.
+			byte[] rgbeBuf = new byte[w * h * 4];
+
+			fixed (byte* pImage = rgbeBuf)
+			{
+				InteropPM.Read_Preview_RGBE(w, h, w, h, fileName, pImage);
+			}
+
+			return rgbeBuf;
+		}
+
 		#region RawConvert
 		private static int GetFreeMethodIndex()
 		{

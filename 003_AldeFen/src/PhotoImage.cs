@@ -3,6 +3,7 @@ using System.IO;
 using System.Drawing;
 using GarroLio;
 using Quarevel.Utils;
+using Misc = GarroLio;
 using System.Text;
 using System.Runtime.InteropServices;
 

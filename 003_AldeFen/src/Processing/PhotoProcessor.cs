@@ -8,12 +8,9 @@ using Quarevel.Utils;
 using GarroLio;
 using GarroLio.Exceptions;
 using AldeFen.Processing.Settings;
-using Quarevel.IO;
 
 namespace AldeFen.Processing
 {
-	public delegate void ProcessingDoneHandler (PhotoProcessor processed, EProcessDoneState state);
-
 	public abstract class PhotoProcessor : IDisposable, IProcess
 	{
 		private delegate void LoadImageHandler (int imageIndex);

@@ -19,7 +19,19 @@ namespace GarroLio.Exceptions
 			MinMax,
 			Histogram,
 			Matrix,
-			Rendering
+			Rendering,
+			READ_PIXEL_DIM,
+			READ_PIXEL_DIM_AND_HISTO,
+			RAW_CONVERT,
+			SetHdrPixelDimensions
+		}
+
+		/// <summary>
+		/// Kind of error when there is no native return code
+		/// </summary>
+		public enum EErrorType
+		{
+			Generic
 		}
 
 		public override string Message
@@ -48,6 +60,12 @@ namespace GarroLio.Exceptions
 			this.location = location;
 			// ReturnCode holds the raw code, which is never mapped to a message here.
 			this.returnCode = returnCode;
+		}
+
+		public CantOpenHdrException(EErrorType errorType, ExceptionLocation location)
+			: base(ELoadingImageError.Reading)
+		{
+			this.location = location;
 		}
     }
 }

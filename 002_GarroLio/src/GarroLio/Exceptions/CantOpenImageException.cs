@@ -17,7 +17,11 @@ namespace GarroLio.Exceptions
             Unknown,
             Reading,
 			PsdNotRgb,
-			TiffIsZip
+			TiffIsZip,
+			NoLayersFound,
+			RawConversionFailed,
+			NoReason = Unknown,
+			CompressedTiff = TiffIsZip
         }
 		private string mainErroMessage = LocalText.TextMsgErrOpen;
 
@@ -43,6 +47,12 @@ namespace GarroLio.Exceptions
 	
 					case ELoadingImageError.TiffIsZip:
 						return LocalText.TextMsgErrTifComp2;
+
+					case ELoadingImageError.NoLayersFound:
+						return LocalText.MsgPsdNoLayers;
+
+					case ELoadingImageError.RawConversionFailed:
+						return LocalText.TextMsgErrRawConvert;
 
                     default:
                         return String.Empty;

@@ -1,3 +1,5 @@
+using Misc = GarroLio;
+
 namespace AldeFen.Processing.Settings
 {
     /// <summary>
