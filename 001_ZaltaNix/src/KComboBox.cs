@@ -52,11 +52,11 @@ namespace ZaltaNix
 
             imgCheck = ControlImages.GetImage("CheckBox", true, 5);
 
+            // The style comes first: a drop-down list has no text box, which under Mono refuses a transparent colour.
+            this.DropDownStyle = ComboBoxStyle.DropDownList;
             SetStyle(ControlStyles.SupportsTransparentBackColor, true);
             this.BackColor = Color.Transparent;
             this.Font = new Font("Tahoma", 9, GraphicsUnit.Point);
-
-            this.DropDownStyle = ComboBoxStyle.DropDownList;
         }
 
         void SliceImages()

@@ -1267,6 +1267,8 @@ namespace AldeFen
 					theFileType = EImageFormatType.EXR;
 				else if (ListHasElement(extension, QuarevelConstants.RawExtensions))
 					theFileType = EImageFormatType.Raw;
+				else if (ListHasElement(extension, QuarevelConstants.BmpExtensions))
+					theFileType = EImageFormatType.BMP;
 			}
 
 			return theFileType;

@@ -11,15 +11,16 @@ namespace GarroLio
 
     /// <summary>
     /// Blending (fusion) methods. They share one method-number space with EToneMappingMethod, so
-    /// they lie above its range; each spelling group is one value.
+    /// they lie above its range (10 and 11, the two with settings, are the numbers PhotoImage accepts
+    /// from embedded settings); each spelling group is one value.
     /// </summary>
     public enum EBlendingType
     {
         Average = 5,
         HdrStack = 6,
-        HdrStackAdjust = 7,
-        HdrStackIntensive = 8,
         HdrStack2Images = 9,
+        HdrStackAdjust = 10,
+        HdrStackIntensive = 11,
         FUSION_ADJUST = HdrStackAdjust,
         FUSION_INTENSIVE = HdrStackIntensive,
         FUSION_TWO_IMGS = HdrStack2Images,

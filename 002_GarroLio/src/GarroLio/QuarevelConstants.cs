@@ -46,6 +46,7 @@ namespace GarroLio
         public static readonly string[] PsdExtensions = new string[] { "psd", "psb" };
         public static readonly string[] HdrExtensions = new string[] {"hdr"};
         public static readonly string[] ExrExtensions = new string[] { "exr" };
+        public static readonly string[] BmpExtensions = new string[] { "bmp" };
         /// <summary>
         /// This is the superset of raw extensions. The file dialog filter adds any entry here that
         /// no per-maker list has, such as "mos".

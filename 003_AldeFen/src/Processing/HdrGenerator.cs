@@ -1,3 +1,4 @@
+using System;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 
@@ -297,6 +298,146 @@ namespace AldeFen.Processing
 			{
 				return ReduceNoise == ENoiseReductionType.On ? 100 : 0;
 			}
+		}
+
+		/// <summary>
+		/// Merges the aligned exposures of the images buffer into one 32-bit RGBE image (row-planar: per row
+		/// the R, G, B mantissas and the exponents, w bytes each). Each pixel's radiance is the weighted average
+		/// over the inputs of the linearised value divided by the input's exposure (EXIF, relative to the median
+		/// one); the weight favours well-exposed values. Then the optional CA and noise passes on the result.
+		/// </summary>
+		protected override void ProcessPhoto ()
+		{
+			bpsOut = 32;
+
+			ProgressMeter.SetProgress ("Generating HDR image...", progress, NumSteps);
+			SetDelta ();
+			SetCurve ();
+
+			PhotoImage resultPhoto				= new PhotoImage (w, h, 3, bpsOut, EImageFormatType.HDR, EPhotoImageType.LDR);
+			resultPhoto.ImageBuffer				= MergeExposures ();
+
+			if (ReduceChromaticAberrations)
+			{
+				ProgressMeter.SetProgress (LocalText.TextTxtReduceCA, progress, NumSteps);
+				resultPhoto.ReduceCA ();
+				progress += ReduceCASteps;
+			}
+			if (DenoiseMergedImageSteps > 0)
+			{
+				ProgressMeter.SetProgress (LocalText.TextTxtReduceNoise, progress, NumSteps);
+				resultPhoto.ReduceNoise1 (NoiseReductionStrength);
+				progress += DenoiseMergedImageSteps;
+			}
+
+			resultPhoto.SetHdrPixelDimensions ();
+			resultPhoto.SetHdrHistogram ();
+
+			resultPhoto.DPI						= dpi;
+			resultPhoto.Orientation				= orientation;
+			resultPhoto.ExifBuffer				= exifBuffer;
+			resultPhoto.GpsBuffer				= gpsBuffer;
+			resultPhoto.IccProfile				= profileBuffer;
+			resultPhoto.ProfileLen				= profileLen;
+			resultPhoto.XmpData					= xmpDataBuffer;
+			resultPhoto.LensInfo				= lensInfo;
+			resultPhoto.IptcBuffer				= iptcBuffer;
+			resultPhoto.IptcLen					= ipctLen;
+			resultPhoto.KeywordAdded			= 0;
+			resultPhoto.FileName				= FileUtils.GetFilePath (fileName, true) + FileUtils.AddSuffixTofile (GetSetOutputFileName (), FileSuffix);
+			OutputPhoto							= resultPhoto;
+		}
+
+		private unsafe byte[] MergeExposures ()
+		{
+			int n = NbImages, bytes = bpsIn / 8, len = 1 << bpsIn, darkest = 0;
+			long imageSize = (long) w * h * spp;
+			// The stack rows are packed; photos loaded before (interactive, not flat) keep their BGR order.
+			bool bgr = InputPhoto.HasBuffer && !InputPhoto.IsBufferFlat && spp >= 3;
+
+			// Exposure of each input relative to the median one (larger EV = more light gathered)
+			float[] sorted = (float[]) deltaT.Clone ();
+			Array.Sort (sorted);
+			float[] scale = new float [n];
+			for (int i = 0; i < n; i++)
+			{
+				scale [i] = (float) Math.Pow (2.0, sorted [n / 2] - deltaT [i]);
+				if (deltaT [i] < deltaT [darkest]) darkest = i;
+			}
+
+			// Linear value of each code from the response gamma SetCurve found (2.2 without one); weight: a
+			// gaussian centred on mid-grey, clipped highlights left out.
+			float gamma = (CurveType == ECurveType.Calculate && curve [0] > 0f) ? curve [0] : 2.2f;
+			float[] lin = new float [len];
+			float[] weight = new float [len];
+			for (int k = 0; k < len; k++)
+			{
+				float u = k / (float) (len - 1);
+				lin [k] = (float) Math.Pow (u, gamma);
+				weight [k] = u > 0.98f ? 0f : (float) Math.Exp (-16.0 * (u - 0.5) * (u - 0.5));
+			}
+
+			byte[] rgbe = new byte [(long) w * h * 4];
+			byte* stack = (byte*) imagesBuffer.Address;
+			float[] rad = new float [3];
+			int[] code = new int [3];
+			fixed (byte* pOut = rgbe)
+			{
+				for (int y = 0; y < h; y++)
+				{
+					if (y % 64 == 0)
+						ProgressMeter.SetProgress ("Generating HDR image...", progress + GenerateHDRSteps * y / h, NumSteps);
+
+					for (int x = 0; x < w; x++)
+					{
+						float sw = 0f;
+						rad [0] = rad [1] = rad [2] = 0f;
+						// A pixel clipped in every input takes the darkest one alone.
+						for (int pass = 0; pass < 2 && sw == 0f; pass++)
+						{
+							for (int i = 0; i < n; i++)
+							{
+								if (pass == 1 && i != darkest) continue;
+
+								long o = i * imageSize + ((long) y * w + x) * spp;
+								float wt = 1f;
+								for (int c = 0; c < 3; c++)
+								{
+									long s = o + (spp < 3 ? 0 : (bgr ? 2 - c : c));
+									code [c] = bytes == 2 ? *(ushort*) (stack + 2 * s) : stack [s];
+									if (pass == 0) wt = Math.Min (wt, weight [code [c]]);
+								}
+								if (wt <= 0f) continue;
+
+								for (int c = 0; c < 3; c++)
+									rad [c] += wt * lin [code [c]] * scale [i];
+								sw += wt;
+							}
+						}
+						EncodeRgbe (rad [0] / sw, rad [1] / sw, rad [2] / sw, pOut + 4L * w * y + x, w);
+					}
+				}
+			}
+			progress += GenerateHDRSteps;
+			return rgbe;
+		}
+
+		/// <summary>Writes one RGBE pixel at p of a row-planar buffer w wide (G, B and E w, 2w and 3w further).</summary>
+		internal static unsafe void EncodeRgbe (float r, float g, float b, byte* p, int w)
+		{
+			float v = Math.Max (r, Math.Max (g, b));
+			if (v < 1e-32f)
+			{
+				p [0] = p [w] = p [2 * w] = p [3 * w] = 0;
+				return;
+			}
+			int e = (int) Math.Floor (Math.Log (v, 2.0)) + 1;
+			float s = (float) Math.Pow (2.0, 8 - e);
+			if (v * s >= 256f) { e++; s *= 0.5f; }
+			p [0] = (byte) Math.Min (255f, r * s);
+			p [w] = (byte) Math.Min (255f, g * s);
+			p [2 * w] = (byte) Math.Min (255f, b * s);
+			p [3 * w] = (byte) Math.Max (1, Math.Min (255, e + 128));
 		}
 		#endregion METHODS
 	}

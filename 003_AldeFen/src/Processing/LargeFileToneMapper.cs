@@ -23,6 +23,7 @@ namespace AldeFen.Processing
 		{
 			Name				= "LargeToneMapper";
 			largeFileName		= fileName;
+			InputPhoto			= new PhotoImage (fileName, false);
 			destFile			= destFileName;
 			this.destFormat		= destFormat;
 			Method				= method;

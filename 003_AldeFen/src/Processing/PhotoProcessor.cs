@@ -723,7 +723,7 @@ namespace AldeFen.Processing
 			return ev;
 		}
 
-		int MedianPhotoIndex
+		public int MedianPhotoIndex
 		{
 			get
 			{

@@ -129,6 +129,12 @@ namespace ZaltaNix.Win32.Dialogs
 		private bool GetOpenFileName()
 		{
 
+            // Without comdlg32 (Mono) a managed stand-in shows the dialog; its selections reach SelectionChanged.
+            if (!CommonFileDialog.IsNativeAvailable)
+            {
+                return CommonFileDialog.Show(ref _ofn, _userControl, false, delegate(string path) { if (onSelectionChanged != null) onSelectionChanged(path); });
+            }
+
             if (!isW98)
             {
                 return NativeMethods.GetOpenFileName(ref _ofn);

@@ -108,6 +108,12 @@ namespace ZaltaNix.Win32.Dialogs
         private bool GetSaveFileName()
         {
 
+            // Without comdlg32 (Mono) a managed stand-in shows the dialog with the same user control.
+            if (!CommonFileDialog.IsNativeAvailable)
+            {
+                return CommonFileDialog.Show(ref _ofn, _userControl, true, null);
+            }
+
             if (!isW98)
             {
                 return NativeMethods.GetSaveFileName(ref _ofn);
