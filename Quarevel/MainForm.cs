@@ -105,7 +105,7 @@ namespace Quarevel
             }
             catch (QuarevelException ex)
             {
-                ShowError(ex);
+                ShowError(ex, String.Join(", ", files));
             }
         }
 
@@ -134,11 +134,10 @@ namespace Quarevel
             get { return imageView.Photo; }
         }
 
-        private void ShowError(Exception ex)
+        private void ShowError(Exception ex, string fileName)
         {
-            string message = ex.Message;
-            if (ex.InnerException != null && !String.IsNullOrEmpty(ex.InnerException.Message))
-                message += "\n" + ex.InnerException.Message;
+            QuarevelException qex = ex as QuarevelException;
+            string message = qex != null ? qex.GetFullErrorMessage(fileName) : ex.Message;
             MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         #endregion
@@ -159,7 +158,7 @@ namespace Quarevel
                     if (state == EProcessDoneState.Successful)
                         done();
                     else if (state == EProcessDoneState.Failed)
-                        ShowError(processor.LastException);
+                        ShowError(processor.LastException, processor.GetFirstFileName());
                 });
             });
         }
@@ -202,8 +201,8 @@ namespace Quarevel
                 : photo.BitsPerSample == 16 ? QuarevelConstants.FileFilterSave16bit : QuarevelConstants.FileFilterSave8bit;
             SavePanelControl panel = new SavePanelControl(!photo.IsHdr);
             SaveFileDialogCustom dialog = new SaveFileDialogCustom(photo.IsHdr ? "hdr" : "jpg",
-                FileUtils.GetFileWithoutExt(photo.FileName ?? "untitled"), filter.Replace('|', '\0') + "\0", panel);
-            dialog.Filter = filter.Replace('|', '\0') + "\0";
+                Path.GetFileNameWithoutExtension((photo.FileName ?? "untitled").Replace('\\', '/')), filter.Replace('|', '\0') + "\0", panel);
+            dialog.InitialPath = RegistryAccess.LastOpenDirectory;
             dialog.FilterIndex = 1;
             if (dialog.Show(this))
             {
@@ -216,7 +215,7 @@ namespace Quarevel
                 }
                 catch (QuarevelException ex)
                 {
-                    ShowError(ex);
+                    ShowError(ex, fileName);
                 }
             }
         }

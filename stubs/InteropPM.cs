@@ -536,7 +536,8 @@ namespace AldeFen
 			try
 			{
 				using (Bitmap bmp = Io.ToBitmap(pImage, w, h, (long)rowStride * (bps / 8), spp, bps / 8))
-					bmp.Save(fileName, ImageFormat.Bmp);
+				using (FileStream f = File.Create(fileName))
+					bmp.Save(f, ImageFormat.Bmp);
 				return 1;
 			}
 			catch (ExternalException)
@@ -1106,6 +1107,7 @@ namespace AldeFen
 				List<string> lines = new List<string>();
 				w = h = 0;
 				start = 0;
+				if (!File.Exists(file)) return null;
 				using (FileStream f = File.OpenRead(file))
 				{
 					StringBuilder line = new StringBuilder();
@@ -1737,7 +1739,8 @@ namespace AldeFen
 			/// <summary>Decodes an image file through System.Drawing into 8-bit 3-sample rows (rowBytes 0: packed), BGR or RGB.</summary>
 			internal static void ReadBitmap(string file, int rowBytes, bool bgr, byte* dst)
 			{
-				using (Bitmap bmp = new Bitmap(file))
+				// Through a managed stream, so that the run-time's path mapping applies.
+				using (Bitmap bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(file))))
 					CopyBitmap(bmp, rowBytes, bgr, dst);
 			}
 

@@ -93,6 +93,11 @@ namespace ZaltaNix
             if (dest != paintedRect || posX != currentX || posY != currentY || factor != currentFactor)
             {
                 forceRefresh = true;
+                // The view moved: the parts outside this paint's clip are stale too.
+                if (e.ClipRectangle != ClientRectangle)
+                {
+                    Invalidate();
+                }
             }
             currentX = posX;
             currentY = posY;

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -39,7 +40,7 @@ namespace AldeFen
 			byte[] buf = new byte[GetImageBufferSize(isBatch)];
 			int rowOut = isBatch ? Width * 3 : RowStride;
 
-			using (Bitmap bmp = new Bitmap(FileName))
+			using (Bitmap bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(FileName))))
 			{
 				BitmapData data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 				for (int y = 0; y < Height; y++)
