@@ -5,10 +5,13 @@ using System.Windows.Forms;
 
 using AldeFen;
 using AldeFen.Processing;
+using AldeFen.Processing.Settings;
 using GarroLio;
 using GarroLio.Exceptions;
 using Quarevel.Utils;
 using ZaltaNix;
+using ZaltaNix.Blending;
+using ZaltaNix.ToneMapping;
 using ZaltaNix.Win32.Dialogs;
 
 namespace Quarevel
@@ -25,10 +28,30 @@ namespace Quarevel
         private Panel settingsColumn;
         private ProgressControl progressControl;
 
+        private KComboBox cbxFusionType;
+        private PresetControl presetControl;
+        private Control methodPanel;
+        private DetailsEnhancerControl detailsEnhancerControl;
+        private AdjustSlidersControl adjustSlidersControl;
+        private IntensiveSlidersControl intensiveSlidersControl;
+        private TwoImagesControl twoImagesControl;
+        private bool applyingSettings;
+
         private PhotoImage[] bracketedSet;
         private PhotoImage hdrImage;
         private PhotoImage resultImage;
+        private PhotoImage previewHdr;
+        private PhotoImage[] previewSet;
+        private float previewRatio;
         private PhotoProcessor runningProcessor;
+        private int method;
+
+        /// <summary>
+        /// The fusion types in the order of the Fusion choice.
+        /// </summary>
+        private static readonly EBlendingType[] FusionTypes = new EBlendingType[] {
+            EBlendingType.HdrStackAdjust, EBlendingType.HdrStackIntensive, EBlendingType.HdrStack,
+            EBlendingType.Average, EBlendingType.HdrStack2Images };
 
         public MainForm()
         {
@@ -55,6 +78,18 @@ namespace Quarevel
             buttonBar.AutoSize = true;
             AddButton("Open", delegate { OpenFiles(OpenPhotoDialog.OpenFiles(OpenPhotoDialog.EFileDialogType.OpenMenu)); });
             AddButton("Generate HDR", delegate { GenerateHdr(); });
+            AddButton("Details Enhancer", delegate { ShowMethod((int)EToneMappingMethod.DetailsEnhancer); });
+            AddButton("Tone Compressor", delegate { ShowMethod((int)EToneMappingMethod.ToneCompressor); });
+            AddButton("Fusion", delegate { ShowMethod((int)FusionTypes[Math.Max(0, cbxFusionType.SelectedIndex)]); });
+            cbxFusionType = new KComboBox();
+            cbxFusionType.Name = "cbxFusionType";
+            cbxFusionType.Width = 110;
+            cbxFusionType.Items.AddRange(new object[] { "Adjust", "Intensive", "Auto", "Average", "Two images" });
+            cbxFusionType.SelectedIndex = 0;
+            buttonBar.Controls.Add(cbxFusionType);
+            AddButton("Process", delegate { Process(); });
+            AddButton("Undo", delegate { if (presetControl != null) presetControl.Undo(); });
+            AddButton("Redo", delegate { if (presetControl != null) presetControl.Redo(); });
             AddButton("Save as", delegate { SaveAs(); });
 
             Controls.Add(imageView);
@@ -87,6 +122,8 @@ namespace Quarevel
                     photos[i] = new PhotoImage(files[i], false);
 
                 resultImage = null;
+                previewHdr = null;
+                previewSet = null;
                 if (photos.Length == 1 && photos[0].IsHdr)
                 {
                     bracketedSet = null;
@@ -185,8 +222,278 @@ namespace Quarevel
             {
                 hdrImage = generator.OutputPhoto;
                 resultImage = null;
+                previewHdr = null;
                 ShowPhoto(hdrImage);
             });
+        }
+        #endregion
+
+        #region Methods, previews and full size
+        private bool IsFusion
+        {
+            get { return method >= (int)EBlendingType.Average; }
+        }
+
+        /// <summary>
+        /// Shows the preset menu and the panel of a tone mapping method or fusion type, then its preview.
+        /// </summary>
+        public void ShowMethod(int newMethod)
+        {
+            method = newMethod;
+            if (presetControl != null)
+                settingsColumn.Controls.Remove(presetControl);
+            if (methodPanel != null)
+                settingsColumn.Controls.Remove(methodPanel);
+
+            XmpSettings settings = null;
+            methodPanel = null;
+            switch (method)
+            {
+                case (int)EToneMappingMethod.DetailsEnhancer:
+                    if (detailsEnhancerControl == null)
+                    {
+                        detailsEnhancerControl = new DetailsEnhancerControl(true);
+                        detailsEnhancerControl.SettingsChanged += PanelSettingsChanged;
+                    }
+                    methodPanel = detailsEnhancerControl;
+                    settings = detailsEnhancerControl.CurrentSettings;
+                    break;
+                case (int)EBlendingType.HdrStackAdjust:
+                    if (adjustSlidersControl == null)
+                    {
+                        adjustSlidersControl = new AdjustSlidersControl();
+                        adjustSlidersControl.SettingsChanged += PanelSettingsChanged;
+                    }
+                    methodPanel = adjustSlidersControl;
+                    break;
+                case (int)EBlendingType.HdrStackIntensive:
+                    if (intensiveSlidersControl == null)
+                    {
+                        intensiveSlidersControl = new IntensiveSlidersControl();
+                        intensiveSlidersControl.SettingsChanged += PanelSettingsChanged;
+                    }
+                    methodPanel = intensiveSlidersControl;
+                    break;
+                case (int)EBlendingType.HdrStack2Images:
+                    if (bracketedSet != null && bracketedSet.Length >= 2)
+                    {
+                        twoImagesControl = new TwoImagesControl(bracketedSet);
+                        twoImagesControl.SelectionChanged += delegate { PanelSettingsChanged(true); };
+                        methodPanel = twoImagesControl;
+                    }
+                    break;
+            }
+            if (settings == null)
+                settings = IsFusion ? new BlendingSettings((EBlendingType)method, XmpSettings.ESettingsType.Sticky) : XmpSettings.GetXmpSettings(method);
+
+            presetControl = new PresetControl(method, settings);
+            presetControl.Name = "presetControl";
+            presetControl.Dock = DockStyle.Top;
+            presetControl.SettingsChanged += PresetSettingsChanged;
+            if (methodPanel != null)
+            {
+                methodPanel.Dock = DockStyle.Top;
+                settingsColumn.Controls.Add(methodPanel);
+            }
+            settingsColumn.Controls.Add(presetControl);
+            ApplyToPanel(settings);
+            RunPreview();
+        }
+
+        /// <summary>
+        /// The settings of the current method: the preset control's current entry.
+        /// </summary>
+        public XmpSettings CurrentSettings
+        {
+            get { return presetControl == null ? null : presetControl.CurrentSetting; }
+        }
+
+        public PresetControl Presets
+        {
+            get { return presetControl; }
+        }
+
+        public Control MethodPanel
+        {
+            get { return methodPanel; }
+        }
+
+        /// <summary>
+        /// A panel's values changed: they become a new entry of the settings history and the preview reruns.
+        /// </summary>
+        private void PanelSettingsChanged(bool manual)
+        {
+            if (applyingSettings || presetControl == null)
+                return;
+            XmpSettings settings = method == (int)EToneMappingMethod.DetailsEnhancer
+                ? (XmpSettings)detailsEnhancerControl.CurrentSettings : CurrentSettings;
+            settings = settings.GetCopy();
+            BlendingSettings blending = settings as BlendingSettings;
+            if (methodPanel == adjustSlidersControl && adjustSlidersControl != null)
+            {
+                blending.AdjustBlendingPoint = adjustSlidersControl.BlendingPoint;
+                blending.AdjustColorSaturation = adjustSlidersControl.ColorSaturation;
+                blending.AdjustAccentuation = adjustSlidersControl.Accentuation;
+                blending.AdjustShadows = adjustSlidersControl.Shadows;
+                blending.AdjustWhiteClip = adjustSlidersControl.WhiteClip;
+                blending.AdjustBlackClip = adjustSlidersControl.BlackClip;
+                blending.AdjustMidtone = adjustSlidersControl.Midtone;
+                blending.Is360 = adjustSlidersControl.Is360;
+            }
+            else if (methodPanel == intensiveSlidersControl && intensiveSlidersControl != null)
+            {
+                blending.IntensiveStrength = intensiveSlidersControl.Strength;
+                blending.IntensiveColorSaturation = intensiveSlidersControl.ColorSaturation;
+                blending.IntensiveRadius = intensiveSlidersControl.Radius;
+            }
+            else if (methodPanel == twoImagesControl && twoImagesControl != null)
+            {
+                blending.TwoImagesIndexImage1 = twoImagesControl.GetIndexImage1();
+                blending.TwoImagesIndexImage2 = twoImagesControl.GetIndexImage2();
+            }
+            presetControl.AddSettingsToList(settings);
+            RunPreview();
+        }
+
+        /// <summary>
+        /// A preset, a settings file, undo or redo chose other settings: the panel shows them and the preview reruns.
+        /// </summary>
+        private void PresetSettingsChanged(bool manual)
+        {
+            ApplyToPanel(CurrentSettings);
+            RunPreview();
+        }
+
+        private void ApplyToPanel(XmpSettings settings)
+        {
+            applyingSettings = true;
+            try
+            {
+                if (methodPanel == detailsEnhancerControl && detailsEnhancerControl != null)
+                    detailsEnhancerControl.CurrentSettings = (ToneMappingSettings)settings.GetCopy();
+                else if (methodPanel == adjustSlidersControl && adjustSlidersControl != null)
+                    adjustSlidersControl.SetSliderValuesFromSettings((BlendingSettings)settings);
+                else if (methodPanel == intensiveSlidersControl && intensiveSlidersControl != null)
+                    intensiveSlidersControl.SetSliderValuesFromSettings((BlendingSettings)settings);
+            }
+            finally
+            {
+                applyingSettings = false;
+            }
+        }
+
+        /// <summary>
+        /// Runs the current method on reduced copies and shows the preview.
+        /// </summary>
+        public void RunPreview()
+        {
+            if (presetControl == null)
+                return;
+            try
+            {
+                if (IsFusion)
+                {
+                    if (bracketedSet == null)
+                        return;
+                    if (previewSet == null)
+                    {
+                        previewSet = new PhotoImage[bracketedSet.Length];
+                        for (int i = 0; i < previewSet.Length; i++)
+                        {
+                            previewSet[i] = new PhotoImage(bracketedSet[i].FileName);
+                            previewRatio = ReduceForPreview(previewSet[i]);
+                        }
+                    }
+                    Blender blender = CreateBlender(previewSet);
+                    blender.IsPreview = true;
+                    blender.PreviewToSourceRatio = previewRatio;
+                    blender.ExecuteProcess();
+                    ShowPhoto(blender.OutputPhoto);
+                }
+                else
+                {
+                    if (hdrImage == null)
+                        return;
+                    if (previewHdr == null)
+                    {
+                        previewHdr = new PhotoImage(hdrImage);
+                        previewHdr.ImageBuffer = hdrImage.GetImageBufferCopy();
+                        previewRatio = ReduceForPreview(previewHdr);
+                        previewHdr.SetHdrPixelDimensions();
+                    }
+                    ToneMapper toneMapper = CreateToneMapper(previewHdr);
+                    toneMapper.IsPreview = true;
+                    toneMapper.PreviewToSourceRatio = previewRatio;
+                    toneMapper.ExecuteProcess();
+                    ShowPhoto(toneMapper.OutputPhoto);
+                    if (methodPanel == detailsEnhancerControl && toneMapper.Histogram != null)
+                        detailsEnhancerControl.Histogram.Values = toneMapper.Histogram;
+                }
+            }
+            catch (QuarevelException ex)
+            {
+                ShowError(ex, null);
+            }
+        }
+
+        private static float ReduceForPreview(PhotoImage photo)
+        {
+            Size size = QuarevelLib.GetProportionalSize(photo.Size, PreviewSide);
+            if (size.Width >= photo.Width)
+                return 1f;
+            float ratio = (float)size.Width / photo.Width;
+            photo.Resize(size, false);
+            return ratio;
+        }
+
+        public ToneMapper CreateToneMapper(PhotoImage input)
+        {
+            ToneMapper toneMapper = new ToneMapper((EToneMappingMethod)method, input.DocumentType);
+            toneMapper.InputPhoto = input;
+            toneMapper.ApplySettings(CurrentSettings);
+            return toneMapper;
+        }
+
+        public Blender CreateBlender(PhotoImage[] inputs)
+        {
+            Blender blender = new Blender((EBlendingType)method);
+            blender.InputPhotos = inputs;
+            blender.ApplySettings(CurrentSettings);
+            return blender;
+        }
+
+        /// <summary>
+        /// Runs the current method on the full-size image; a large HDR file goes through LargeFileToneMapper.
+        /// </summary>
+        private void Process()
+        {
+            if (presetControl == null)
+                return;
+            if (IsFusion)
+            {
+                if (bracketedSet == null)
+                    return;
+                Blender blender = CreateBlender(bracketedSet);
+                Run(blender, delegate { ShowResult(blender.OutputPhoto); });
+            }
+            else if (hdrImage != null && hdrImage.IsLargeFile && hdrImage.FileName != null && File.Exists(hdrImage.FileName))
+            {
+                string destination = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(hdrImage.FileName) + "_tonemapped.tif");
+                LargeFileToneMapper toneMapper = new LargeFileToneMapper((EToneMappingMethod)method, hdrImage.FileName, destination, EImageFormatType.TIFF);
+                toneMapper.ApplySettings(CurrentSettings);
+                Run(toneMapper, delegate { ShowResult(new PhotoImage(destination)); });
+            }
+            else if (hdrImage != null)
+            {
+                ToneMapper toneMapper = CreateToneMapper(hdrImage);
+                Run(toneMapper, delegate { ShowResult(toneMapper.OutputPhoto); });
+            }
+        }
+
+        private void ShowResult(PhotoImage result)
+        {
+            resultImage = result;
+            ShowPhoto(result);
         }
         #endregion
 
