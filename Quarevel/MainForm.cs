@@ -19,7 +19,7 @@ namespace Quarevel
     /// <summary>
     /// The main window: a skinned KForm holding the image view, the command buttons and the settings column.
     /// </summary>
-    public class MainForm : KForm
+    public partial class MainForm : KForm
     {
         private const int PreviewSide = 800;
 
@@ -91,11 +91,22 @@ namespace Quarevel
             AddButton("Undo", delegate { if (presetControl != null) presetControl.Undo(); });
             AddButton("Redo", delegate { if (presetControl != null) presetControl.Redo(); });
             AddButton("Save as", delegate { SaveAs(); });
+            AddToolButtons();
 
             Controls.Add(imageView);
             Controls.Add(settingsColumn);
             Controls.Add(buttonBar);
         }
+
+        /// <summary>
+        /// The buttons of the other tools (MainForm.Tools.cs).
+        /// </summary>
+        partial void AddToolButtons();
+
+        /// <summary>
+        /// Shows the thumbnails of the open bracketed set (MainForm.Tools.cs).
+        /// </summary>
+        partial void ShowThumbnails();
 
         private void AddButton(string text, EventHandler click)
         {
@@ -135,6 +146,7 @@ namespace Quarevel
                 {
                     bracketedSet = photos;
                     hdrImage = null;
+                    ShowThumbnails();
                     HdrGenerator set = new HdrGenerator();
                     set.InputPhotos = photos;
                     ShowPhoto(new PhotoImage(files[set.MedianPhotoIndex]));
@@ -515,16 +527,29 @@ namespace Quarevel
             {
                 string fileName = dialog.FileNames[0];
                 int filterIndex = dialog.FilterIndex;
+                string program = RegistryAccess.ExportEnabled ? panel.ExportProgram : null;
                 dialog.Dispose();
                 try
                 {
-                    SavePhoto(photo, fileName, filterIndex);
+                    if (SavePhoto(photo, fileName, filterIndex) && program != null)
+                        OpenWith(program, fileName);
                 }
                 catch (QuarevelException ex)
                 {
                     ShowError(ex, fileName);
                 }
             }
+        }
+
+        /// <summary>
+        /// Opens a saved file with the program chosen in the save dialog, or with the system's viewer.
+        /// </summary>
+        public static void OpenWith(string program, string fileName)
+        {
+            if (program == ExportControl.DefaultViewerKey)
+                MiscUtils.OpenUrlInBrowser(fileName);
+            else
+                System.Diagnostics.Process.Start(program, "\"" + fileName + "\"");
         }
 
         /// <summary>

@@ -175,7 +175,7 @@ namespace AldeFen
                                 {
                                     // ToArray snapshots the set before Clear empties the shared
                                     // list for the next group.
-                                    allBrackets.Add(curSet.ToArray());
+                                    allBrackets.Add(curSet.ToArray(typeof(PhotoImage)));
                                     MiscUtils.TraceMsg("-- Adding set of length " + curSet.Count);
                                 }
                                 else
@@ -201,7 +201,7 @@ namespace AldeFen
             // loop.
             if (IsBracketedSet(curSet))
             {
-                allBrackets.Add(curSet.ToArray());
+                allBrackets.Add(curSet.ToArray(typeof(PhotoImage)));
                 MiscUtils.TraceMsg("-- Adding set of length " + curSet.Count);
             }
 

@@ -396,7 +396,7 @@ namespace ZaltaNix.Win32.Dialogs
 
                 // multiple selection case:
                 string[] names = new string[filenames.Count - 1];
-                string path = (string)filenames[0] + "\\";
+                string path = (string)filenames[0] + System.IO.Path.DirectorySeparatorChar;
                 for ( int i = 0 ; i < filenames.Count - 1 ; i++ )
                 {
                     names[i] = path + (string)filenames[i + 1];

@@ -95,14 +95,14 @@ namespace Quarevel.Utils
                 string folder = GetFilePath(filePath);
                 // A path with no backslash gives the input itself; the last folder found is then
                 // the input.
-                if (folder.EndsWith("\\"))
+                if (folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     // get rid of the trailing / in order to get the folder name
                     folder = folder.Substring(0, folder.Length - 1);
                 }
 
                 // loking for the first occurency before the last one
-                int lastIndex = folder.LastIndexOf("\\");
+                int lastIndex = folder.LastIndexOf(Path.DirectorySeparatorChar);
                 // With no backslash left, e.g. "C:", the whole string is returned.
                 if (lastIndex >= 0)
                 {

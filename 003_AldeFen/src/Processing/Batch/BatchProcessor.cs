@@ -1610,7 +1610,9 @@ namespace AldeFen.Processing.Batch
                     procQuarevelCL.WaitForExit();
                     // The exit code is handled before the reader finishes, so the error message
                     // can appear before the last progress lines that were still buffered.
-                    TreatReturnCode(procQuarevelCL.ExitCode);
+                    // Outside Windows an exit status is one byte: a negative code of the tool comes back as 256 + code.
+                    int exitCode = procQuarevelCL.ExitCode;
+                    TreatReturnCode(exitCode > 0 && !cancelled && Environment.OSVersion.Platform == PlatformID.Unix ? exitCode - 256 : exitCode);
 
                     // This waits for the reader to reach end of stream, so outputDirs is final
                     // before the next set starts.
