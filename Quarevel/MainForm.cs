@@ -91,6 +91,7 @@ namespace Quarevel
             AddButton("Undo", delegate { if (presetControl != null) presetControl.Undo(); });
             AddButton("Redo", delegate { if (presetControl != null) presetControl.Redo(); });
             AddButton("Save as", delegate { SaveAs(); });
+            AddButton("Batch", delegate { new BatchForm(detailsEnhancerControl == null ? null : detailsEnhancerControl.CurrentSettings, method == (int)EToneMappingMethod.ToneCompressor ? CurrentSettings as ToneMappingSettings : null).Show(this); });
             AddToolButtons();
 
             Controls.Add(imageView);
