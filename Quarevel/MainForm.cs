@@ -40,6 +40,7 @@ namespace Quarevel
         private PhotoImage[] bracketedSet;
         private PhotoImage hdrImage;
         private PhotoImage resultImage;
+        private XmpSettings resultSettings;
         private PhotoImage previewHdr;
         private PhotoImage[] previewSet;
         private float previewRatio;
@@ -297,7 +298,8 @@ namespace Quarevel
                     break;
             }
             if (settings == null)
-                settings = IsFusion ? new BlendingSettings((EBlendingType)method, XmpSettings.ESettingsType.Sticky) : XmpSettings.GetXmpSettings(method);
+                settings = IsFusion ? (XmpSettings)new BlendingSettings((EBlendingType)method, XmpSettings.ESettingsType.Sticky)
+                    : new ToneMappingSettings((EToneMappingMethod)method, XmpSettings.ESettingsType.Sticky);
 
             presetControl = new PresetControl(method, settings);
             presetControl.Name = "presetControl";
@@ -439,7 +441,7 @@ namespace Quarevel
                     toneMapper.PreviewToSourceRatio = previewRatio;
                     toneMapper.ExecuteProcess();
                     ShowPhoto(toneMapper.OutputPhoto);
-                    if (methodPanel == detailsEnhancerControl && toneMapper.Histogram != null)
+                    if (methodPanel != null && methodPanel == detailsEnhancerControl && toneMapper.Histogram != null)
                         detailsEnhancerControl.Histogram.Values = toneMapper.Histogram;
                 }
             }
@@ -503,9 +505,14 @@ namespace Quarevel
             }
         }
 
+        /// <summary>
+        /// Shows a full-size result; its settings become the method's previous (sticky) ones and go with the saved image.
+        /// </summary>
         private void ShowResult(PhotoImage result)
         {
             resultImage = result;
+            resultSettings = CurrentSettings.GetCopy();
+            resultSettings.SaveSticky();
             ShowPhoto(result);
         }
         #endregion
@@ -532,6 +539,8 @@ namespace Quarevel
                 dialog.Dispose();
                 try
                 {
+                    if (RegistryAccess.SaveSettingsWithImage && photo == resultImage && resultSettings != null)
+                        QuarevelLib.InsertXmpData(resultSettings.MethodNumber, resultSettings.GetParams(), photo);
                     if (SavePhoto(photo, fileName, filterIndex) && program != null)
                         OpenWith(program, fileName);
                 }
