@@ -548,6 +548,11 @@ namespace Quarevel
                 {
                     ShowError(ex, fileName);
                 }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // No program could open the saved file; the reason shows instead.
+                    ShowError(ex, fileName);
+                }
             }
         }
 

@@ -1932,7 +1932,16 @@ namespace AldeFen
 			int rowStride = isBatch ? w * spp : RowStride;
 			long offset = (GlobalIndex * GetImageBufferSize(isBatch)) / 2;
 
-			InteropPM.from16to8(w, h, spp, rowStride * 2, globalBuffer, offset);
+			// A photo holding its own buffer (no global buffer) is reduced in that buffer: the high byte of each sample.
+			if (globalBuffer == null)
+			{
+				byte[] reduced = new byte[bufImage.Length / 2];
+				for (int i = 0; i < reduced.Length; i++)
+					reduced[i] = bufImage[2 * i + 1];
+				bufImage = reduced;
+			}
+			else
+				InteropPM.from16to8(w, h, spp, rowStride * 2, globalBuffer, offset);
 
 			bps = newBps;
 		}
