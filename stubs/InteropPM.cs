@@ -180,11 +180,11 @@ namespace AldeFen
 			return 32;
 		}
 
-		/// <summary>RAW info from "dcraw -i -v": output size (turned as the camera was held), exposure, aperture, ISO, focal length,
-		/// model and time; returns 16.</summary>
+		/// <summary>RAW info from "dcraw -i -v": output size as the sensor holds it, the flip code ([18], from the TIFF orientation of
+		/// TIFF-based raws: the caller turns the pixels), exposure, aperture, ISO, focal length, model and time; returns 16.</summary>
 		public static int GetRawInfo(string fileName, float* prgbw, int* theInfo)
 		{
-			string text = Encoding.ASCII.GetString(Io.Dcraw("-i -v " + Io.Quote(fileName)) ?? new byte[0]);
+			string text = Encoding.ASCII.GetString(Io.Dcraw("-i -v -t 0 " + Io.Quote(fileName)) ?? new byte[0]);
 			Match size = Regex.Match(text, @"Output size:\s*(\d+) x (\d+)");
 			if (!size.Success) return -1;
 			int w = int.Parse(size.Groups[1].Value), h = int.Parse(size.Groups[2].Value);
@@ -203,6 +203,12 @@ namespace AldeFen
 			theInfo[8] = (int)(Io.Number(text, @"Aperture:\s*f/([\d.]+)") * 100000);
 			theInfo[9] = (int)Io.Number(text, @"ISO speed:\s*([\d.]+)");
 			theInfo[10] = 45;
+			byte[] head = Io.Head(fileName, 1 << 16);
+			int[] exif = new int[60];
+			if (head.Length > 8 && (head[0] == 'I' || head[0] == 'M') && head[1] == head[0])
+				fixed (int* pExif = exif)
+					Io.ParseExif(head, 0, pExif, 0, 0);
+			theInfo[18] = exif[20] == 6 ? 6 : exif[20] == 8 ? 5 : exif[20] == 3 ? 3 : 0;
 			theInfo[11] = (int)(Io.Number(text, @"Focal length:\s*([\d.]+)") * 100000);
 			m = Regex.Match(text, @"Camera:\s*(.*)");
 			if (m.Success) Io.PutAscii(m.Groups[1].Value.Trim(), theInfo + 23, 63);
@@ -328,7 +334,7 @@ namespace AldeFen
 		public static void ReadRawFile(string fileName, int conversionType, int outColorSpace, int temperature, int* pos, IntPtr scan0)
 		{
 			int w, h, bytes, start;
-			byte[] d = Io.Ppm(Io.Dcraw("-c -h -w " + Io.Quote(fileName)), out w, out h, out bytes, out start);
+			byte[] d = Io.Ppm(Io.Dcraw("-c -h -w -t 0 " + Io.Quote(fileName)), out w, out h, out bytes, out start);
 			if (d == null || bytes != 1) return;
 			fixed (byte* p = d)
 				Io.Box(p + start, w, h, w * 3, 3, 1, (byte*)scan0, pos[2], pos[3], ((pos[2] * 3 + 3) / 4) * 4, 3, 1, true);
@@ -1887,7 +1893,7 @@ namespace AldeFen
 			internal static int Raw(string file, int conversionType, int outColorSpace, int* info, int rowSamples, bool bgr, byte* dst)
 			{
 				int w, h, bytes, start;
-				string args = "-c -4 -w -o " + (outColorSpace == 1 ? 2 : outColorSpace == 2 ? 4 : 1) + (conversionType == 2 ? " -q 0 " : " ");
+				string args = "-c -4 -w -t 0 -o " + (outColorSpace == 1 ? 2 : outColorSpace == 2 ? 4 : 1) + (conversionType == 2 ? " -q 0 " : " ");
 				byte[] d = Ppm(Dcraw(args + Quote(file)), out w, out h, out bytes, out start);
 				if (d == null || bytes != 2) return -1;
 				info[0] = w;

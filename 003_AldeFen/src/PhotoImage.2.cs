@@ -75,7 +75,7 @@ namespace AldeFen
 			fixed (int* pos = position)
 			fixed (byte* pBuf = buf)
 			{
-				InteropPM.ReadRawFile(FileName, 2, 0, temperature, pos, pBuf);
+				InteropPM.ReadRawFile(FileName, 2, 0, temperature, pos, (IntPtr)pBuf);
 			}
 			return buf;
 		}

@@ -128,6 +128,12 @@ namespace Quarevel.Tests
             Assert.Equal(new Size(RawW, RawH), raw.Size);
             Assert.Equal(16, raw.BitsPerSample);
             Assert.True(TestImages.Pixel(raw, RawW / 2, 2)[1] > 4 * TestImages.Pixel(raw, RawW / 2, RawH - 3)[1]);
+
+            // Held upright (orientation 6): the code turns the pixels by the flip code, the sensor's top to the right.
+            PhotoImage turned = new PhotoImage(Dng("turned.dng", 6), false);
+            turned.LoadBuffer();
+            Assert.Equal(new Size(RawH, RawW), turned.Size);
+            Assert.True(TestImages.Pixel(turned, RawH - 3, RawW / 2)[1] > 4 * TestImages.Pixel(turned, 2, RawW / 2)[1]);
         }
 
         [Fact]
