@@ -291,7 +291,7 @@ namespace Quarevel
                 case (int)EBlendingType.HdrStack2Images:
                     if (bracketedSet != null && bracketedSet.Length >= 2)
                     {
-                        twoImagesControl = new TwoImagesControl(bracketedSet);
+                        twoImagesControl = new TwoImagesControl(PreviewSet);
                         twoImagesControl.SelectionChanged += delegate { PanelSettingsChanged(true); };
                         methodPanel = twoImagesControl;
                     }
@@ -410,16 +410,7 @@ namespace Quarevel
                 {
                     if (bracketedSet == null)
                         return;
-                    if (previewSet == null)
-                    {
-                        previewSet = new PhotoImage[bracketedSet.Length];
-                        for (int i = 0; i < previewSet.Length; i++)
-                        {
-                            previewSet[i] = new PhotoImage(bracketedSet[i].FileName);
-                            previewRatio = ReduceForPreview(previewSet[i]);
-                        }
-                    }
-                    Blender blender = CreateBlender(previewSet);
+                    Blender blender = CreateBlender(PreviewSet);
                     blender.IsPreview = true;
                     blender.PreviewToSourceRatio = previewRatio;
                     blender.ExecuteProcess();
@@ -448,6 +439,26 @@ namespace Quarevel
             catch (QuarevelException ex)
             {
                 ShowError(ex, null);
+            }
+        }
+
+        /// <summary>
+        /// Reduced copies of the set's photos, loaded: the fusion previews and the two-images lists use them.
+        /// </summary>
+        private PhotoImage[] PreviewSet
+        {
+            get
+            {
+                if (previewSet == null)
+                {
+                    previewSet = new PhotoImage[bracketedSet.Length];
+                    for (int i = 0; i < previewSet.Length; i++)
+                    {
+                        previewSet[i] = new PhotoImage(bracketedSet[i].FileName);
+                        previewRatio = ReduceForPreview(previewSet[i]);
+                    }
+                }
+                return previewSet;
             }
         }
 
