@@ -390,6 +390,11 @@ namespace Quarevel
                     adjustSlidersControl.SetSliderValuesFromSettings((BlendingSettings)settings);
                 else if (methodPanel == intensiveSlidersControl && intensiveSlidersControl != null)
                     intensiveSlidersControl.SetSliderValuesFromSettings((BlendingSettings)settings);
+                else if (methodPanel == twoImagesControl && twoImagesControl != null)
+                {
+                    twoImagesControl.IndexImage2 = ((BlendingSettings)settings).TwoImagesIndexImage2;
+                    twoImagesControl.IndexImage1 = ((BlendingSettings)settings).TwoImagesIndexImage1;
+                }
             }
             finally
             {

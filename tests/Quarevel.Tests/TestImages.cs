@@ -115,6 +115,43 @@ namespace Quarevel.Tests
             return file;
         }
 
+        /// <summary>The three-band scene as a flat Radiance file: grey radiance Bands[i] in band i.</summary>
+        public string HdrScene(string name, int w, int h)
+        {
+            string file = PathOf(name);
+            using (FileStream f = File.Create(file))
+            {
+                byte[] header = Encoding.ASCII.GetBytes("#?RADIANCE\nFORMAT=32-bit_rle_rgbe\n\n-Y " + h + " +X " + w + "\n");
+                f.Write(header, 0, header.Length);
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        double v = Bands[x * 3 / w];
+                        int e = (int)Math.Floor(Math.Log(v, 2)) + 1;
+                        byte m = (byte)(v * Math.Pow(2, 8 - e));
+                        f.Write(new byte[] { m, m, m, (byte)(e + 128) }, 0, 4);
+                    }
+            }
+            return file;
+        }
+
+        /// <summary>Mean green level (8-bit units) of the middle third of each band of a picture of the scene.</summary>
+        public static double[] BandMeans(PhotoImage photo)
+        {
+            int w = photo.Width;
+            return Enumerable.Range(0, 3).Select(i => Enumerable.Range(0, photo.Height)
+                .SelectMany(y => Enumerable.Range(i * w / 3 + w / 9, w / 9).Select(x => Pixel(photo, x, y)[1])).Average()).ToArray();
+        }
+
+        /// <summary>Share of pixels whose green differs from the one below by more than 12 levels: 0 on a picture of the
+        /// scene (its columns are even), high where a pattern is drawn over it.</summary>
+        public static double Roughness(PhotoImage photo)
+        {
+            int w = photo.Width, h = photo.Height;
+            return Enumerable.Range(0, w * (h - 1)).Count(i => Math.Abs(Pixel(photo, i % w, i / w + 1)[1] - Pixel(photo, i % w, i / w)[1]) > 12)
+                / (double)(w * (h - 1));
+        }
+
         /// <summary>Pixel (x, y) as R, G, B in 8-bit units: BGR rows of RowStride samples (8 or 16 bits), or row-planar RGBE times 64.</summary>
         public static double[] Pixel(PhotoImage photo, int x, int y)
         {

@@ -1,0 +1,136 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using AldeFen;
+using AldeFen.Processing;
+using GarroLio;
+using Xunit;
+using ZaltaNix;
+
+namespace Quarevel.Tests
+{
+    /// <summary>Issue 6: exposure fusion of a bracketed set as the main window does, and the unregistered mark.</summary>
+    [Collection("MainWindow")]
+    public class FusionTests : IDisposable
+    {
+        private const int W = 48, H = 32;
+        private readonly TestImages data = new TestImages();
+        private readonly MainForm form = new MainForm();
+
+        public void Dispose()
+        {
+            form.Dispose();
+            data.Dispose();
+        }
+
+        /// <summary>The scene at these exposures (stops), opened as a set.</summary>
+        private string[] Open(params int[] stops)
+        {
+            string[] files = stops.Select(s => data.Exposure(s + ".jpg", W, H, s)).ToArray();
+            form.OpenFiles(files);
+            return files;
+        }
+
+        /// <summary>The preview of a type with its default settings (not the last used ones).</summary>
+        private PhotoImage Preview(EBlendingType type)
+        {
+            form.ShowMethod((int)type);
+            form.CurrentSettings.SetDefault();
+            form.RunPreview();
+            return form.ShownPhoto;
+        }
+
+        private static double Mean(PhotoImage photo)
+        {
+            return TestImages.BandMeans(photo).Average();
+        }
+
+        [Theory]
+        [InlineData(EBlendingType.HdrStackAdjust)]
+        [InlineData(EBlendingType.HdrStackIntensive)]
+        [InlineData(EBlendingType.HdrStack)]
+        [InlineData(EBlendingType.Average)]
+        [InlineData(EBlendingType.HdrStack2Images)]
+        public void BlendsThePhotosIntoAPictureBetweenTheDarkestAndBrightest(EBlendingType type)
+        {
+            string[] files = Open(-2, 0, 2);
+            double[] inputs = files.Select(f => Mean(new PhotoImage(f))).ToArray();
+
+            PhotoImage preview = Preview(type);
+
+            Assert.Equal(8, preview.BitsPerSample);
+            // Not the photo shown on opening the set.
+            Assert.NotEqual(new PhotoImage(files[1]).ImageBuffer, preview.ImageBuffer);
+            Assert.InRange(Mean(preview), inputs.Min() + 5, inputs.Max() - 5);
+        }
+
+        [Theory]
+        [InlineData("sldMidtone", 1)]
+        [InlineData("sldShadows", 1)]
+        [InlineData("sldBlackClip", -1)]
+        public void AdjustSliderMovesThePreviewAsItsLabelSays(string name, int direction)
+        {
+            Open(-2, 0, 2);
+            form.Show();
+            Preview(EBlendingType.HdrStackAdjust);
+            KSlider slider = (KSlider)form.MethodPanel.Controls.Find(name, true).Single();
+
+            slider.SetValue(slider.MinValue);
+            double low = Mean(form.ShownPhoto);
+            slider.SetValue(slider.MaxValue);
+            double high = Mean(form.ShownPhoto);
+
+            Assert.True(direction * (high - low) > 3, low + " -> " + high);
+        }
+
+        /// <summary>The Two images preview of a set, with its third photo chosen as the second one when asked.</summary>
+        private byte[] TwoImages(int[] stops, bool chooseThird)
+        {
+            string[] files = Open(stops);
+            Preview(EBlendingType.HdrStack2Images);
+            ImageListBox[] lists = Descendants(form.MethodPanel).OfType<ImageListBox>().ToArray();
+            // The lists show the first and second photos chosen; the second list leaves out the first photo.
+            Assert.Equal(files.Take(2), lists.Select(l => l.SelectedImage.FileName));
+            if (chooseThird)
+                lists[1].SelectedImageIndex = 1;
+            return form.ShownPhoto.ImageBuffer;
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        [Fact]
+        public void TwoImagesBlendsExactlyTheChosenPhotos()
+        {
+            byte[] firstAndThird = TwoImages(new[] { -2, 0, 2 }, true);
+
+            // Another second photo leaves the blend of the first and third as it is; the default choice differs.
+            Assert.Equal(firstAndThird, TwoImages(new[] { -2, 1, 2 }, true));
+            Assert.NotEqual(firstAndThird, TwoImages(new[] { -2, 0, 2 }, false));
+        }
+
+        [Theory]
+        [InlineData(EBlendingType.HdrStackAdjust, true)]
+        [InlineData(EBlendingType.HdrStackIntensive, true)]
+        [InlineData(EBlendingType.HdrStack, true)]
+        [InlineData(EBlendingType.Average, false)]
+        [InlineData(EBlendingType.HdrStack2Images, false)]
+        public void FullSizeResultIsMarkedForTheStackTypesOnly(EBlendingType type, bool marked)
+        {
+            string[] files = Open(-2, 0, 2);
+            double preview = TestImages.Roughness(Preview(type));
+            Blender blender = form.CreateBlender(files.Select(f => new PhotoImage(f, false)).ToArray());
+            blender.ExecuteProcess();
+            PhotoImage result = blender.OutputPhoto;
+
+            Assert.Equal(16, result.BitsPerSample);
+            Assert.InRange(preview, 0, 0.01);
+            if (marked)
+                Assert.InRange(TestImages.Roughness(result), 0.05, 1);
+            else
+                Assert.InRange(TestImages.Roughness(result), 0, 0.01);
+        }
+    }
+}
