@@ -161,7 +161,7 @@ namespace Quarevel
         }
 
         /// <summary>
-        /// Shows a photo in the image view: HDR images through the code's gamma display, 16-bit ones by their high bytes.
+        /// Shows a photo in the image view: HDR images through the code's gamma display, 16-bit ones reduced to 8 bits.
         /// </summary>
         public void ShowPhoto(PhotoImage photo)
         {
@@ -170,12 +170,9 @@ namespace Quarevel
                 display = ImageBrowserElement.ApplyGammaToHdr(photo);
             else if (photo.BitsPerSample == 16)
             {
-                byte[] buffer16 = photo.ImageBuffer;
-                byte[] buffer8 = new byte[buffer16.Length / 2];
-                for (int i = 0; i < buffer8.Length; i++)
-                    buffer8[i] = buffer16[2 * i + 1];
-                display = new PhotoImage(photo.Width, photo.Height, photo.SamplesPerPixel, 8);
-                display.ImageBuffer = buffer8;
+                display = new PhotoImage(photo.Width, photo.Height, photo.SamplesPerPixel, 16);
+                display.ImageBuffer = photo.ImageBuffer;
+                display.ReduceBitDepth(false, 8);
             }
             imageView.SetPhotoImage(display);
         }

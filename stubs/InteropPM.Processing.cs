@@ -170,8 +170,6 @@ namespace AldeFen
 			byte* dst = (byte*)pImageOut.Address;
 			fixed (byte* src = imageBuff)
 			{
-				float* lut = stackalloc float[256];
-				for (int e = 0; e < 256; e++) lut[e] = Proc.ExpValue(e);
 				for (int y = 0; y < h; y++)
 					for (int x = 0; x < w; x++)
 					{
@@ -180,11 +178,11 @@ namespace AldeFen
 							for (int i = -1; i <= 1; i++)
 							{
 								int yy = Math.Max(0, Math.Min(h - 1, y + j)), xx = Math.Max(0, Math.Min(w - 1, x + i)), k = (2 - Math.Abs(i)) * (2 - Math.Abs(j));
-								Proc.FromRgbe(src, w, xx, yy, lut, out cr, out cg, out cb);
+								Io.GetHdr(src, w, xx, yy, out cr, out cg, out cb);
 								r += k * cr; g += k * cg; b += k * cb;
 							}
-						Proc.FromRgbe(src, w, x, y, lut, out cr, out cg, out cb);
-						Proc.ToRgbe(cr + s * (r / 16f - cr), cg + s * (g / 16f - cg), cb + s * (b / 16f - cb), dst, w, x, y);
+						Io.GetHdr(src, w, x, y, out cr, out cg, out cb);
+						Io.SetHdr(dst, w, x, y, cr + s * (r / 16f - cr), cg + s * (g / 16f - cg), cb + s * (b / 16f - cb));
 					}
 			}
 			return 1;
@@ -240,7 +238,7 @@ namespace AldeFen
 
 		public static void GetExpLut(float* pExplut)
 		{
-			for (int e = 0; e < 256; e++) pExplut[e] = Proc.ExpValue(e);
+			for (int e = 0; e < 256; e++) pExplut[e] = Io.expLut[e];
 		}
 
 		/// <summary>[0] number of levels, then width and height of each level (halved down to 16 pixels), [19] base radius.</summary>
@@ -277,7 +275,7 @@ namespace AldeFen
 				for (int y = 0; y < h; y += step)
 					for (int x = 0; x < w; x += step, n++)
 					{
-						Proc.FromRgbe(_pInHdrImage, w, x, y, _pExpLut, out r, out g, out b);
+						Io.GetHdr(_pInHdrImage, w, x, y, out r, out g, out b);
 						float l = 0.2126f * r + 0.7152f * g + 0.0722f * b;
 						sum += l; lmin = Math.Min(lmin, l); lmax = Math.Max(lmax, l);
 					}
@@ -292,7 +290,7 @@ namespace AldeFen
 			}
 			Func<int, int, float[], float> curve = (x, y, rgb) =>
 			{
-				Proc.FromRgbe(_pInHdrImage, w, x, y, _pExpLut, out rgb[0], out rgb[1], out rgb[2]);
+				Io.GetHdr(_pInHdrImage, w, x, y, out rgb[0], out rgb[1], out rgb[2]);
 				rgb[0] *= kr; rgb[2] *= kb;
 				float l = 0.2126f * rgb[0] + 0.7152f * rgb[1] + 0.0722f * rgb[2];
 				float s = (float)Math.Pow(Math.Max(f * (a * lav + (1 - a) * l), 1e-12f), m);
@@ -351,7 +349,7 @@ namespace AldeFen
 					for (int y = gy * cell; y < Math.Min(h, (gy + 1) * cell); y += st)
 						for (int x = gx * cell; x < Math.Min(w, (gx + 1) * cell); x += st, n++)
 						{
-							Proc.Decode(_docType, w, _spp, _pImageBuf, _pExpLut, _pCamCurve, x, y, out r, out g, out b);
+							Proc.Decode(_docType, w, _spp, _pImageBuf, _pCamCurve, x, y, out r, out g, out b);
 							s += Math.Max(floor, (float)Math.Log(0.2126f * r + 0.7152f * g + 0.0722f * b + 1e-12f, 2.0));
 						}
 					grid[gy * gw + gx] = s / n;
@@ -362,7 +360,7 @@ namespace AldeFen
 			float[] rgb = new float[3];
 			Func<int, int, float> tone = (x, y) =>
 			{
-				Proc.Decode(_docType, w, _spp, _pImageBuf, _pExpLut, _pCamCurve, x, y, out rgb[0], out rgb[1], out rgb[2]);
+				Proc.Decode(_docType, w, _spp, _pImageBuf, _pCamCurve, x, y, out rgb[0], out rgb[1], out rgb[2]);
 				rgb[0] *= temp; rgb[2] /= temp;
 				float l = 0.2126f * rgb[0] + 0.7152f * rgb[1] + 0.0722f * rgb[2] + 1e-12f;
 				float lg = Math.Max(floor, (float)Math.Log(l, 2.0));
@@ -549,11 +547,11 @@ namespace AldeFen
 				for (int x = 0; x < width; x++)
 				{
 					long i = (long)y * width + x;
-					Proc.FromRgbe(pSource, width, x, y, null, out src[3 * i], out src[3 * i + 1], out src[3 * i + 2]);
+					Io.GetHdr(pSource, width, x, y, out src[3 * i], out src[3 * i + 1], out src[3 * i + 2]);
 				}
 			IntPtr target = (IntPtr)pTarget;
 			Proc.Remap(interpMethod, width, height, 3, src, (u, v, px) =>
-				Proc.ToRgbe(Math.Max(0f, px[0]), Math.Max(0f, px[1]), Math.Max(0f, px[2]), (byte*)target, 2 * width, u, v));
+				Io.SetHdr((byte*)target, 2 * width, u, v, px[0], px[1], px[2]));
 			return 1;
 		}
 
@@ -630,36 +628,6 @@ namespace AldeFen
 				if (v01 < 0f) v01 = 0f; else if (v01 > 1f) v01 = 1f;
 				if (bytes == 2) *(ushort*)(p + 2 * i) = (ushort)(v01 * 65535f + 0.5f);
 				else p[i] = (byte)(v01 * 255f + 0.5f);
-			}
-
-			internal static float ExpValue(int e)
-			{
-				return e == 0 ? 0f : (float)Math.Pow(2.0, e - 136);
-			}
-
-			/// <summary>The R byte of pixel (x, y) of a row-planar RGBE image w wide; G, B and E follow w, 2w and 3w further.</summary>
-			internal static byte* Px(byte* img, int w, long x, long y)
-			{
-				return img + 4L * w * y + x;
-			}
-
-			internal static void FromRgbe(byte* img, int w, long x, long y, float* lut, out float r, out float g, out float b)
-			{
-				byte* p = Px(img, w, x, y);
-				float s = lut != null ? lut[p[3 * w]] : ExpValue(p[3 * w]);
-				r = p[0] * s; g = p[w] * s; b = p[2 * w] * s;
-			}
-
-			internal static void ToRgbe(float r, float g, float b, byte* img, int w, long x, long y)
-			{
-				byte* p = Px(img, w, x, y);
-				float v = Math.Max(r, Math.Max(g, b));
-				if (v < 1e-32f) { p[0] = p[w] = p[2 * w] = p[3 * w] = 0; return; }
-				int e = (int)Math.Floor(Math.Log(v, 2.0)) + 1;
-				float s = (float)Math.Pow(2.0, 8 - e);
-				if (v * s >= 256f) { e++; s *= 0.5f; }
-				p[0] = (byte)Math.Min(255f, r * s); p[w] = (byte)Math.Min(255f, g * s); p[2 * w] = (byte)Math.Min(255f, b * s);
-				p[3 * w] = (byte)Math.Max(1, Math.Min(255, e + 128));
 			}
 
 			internal static float Luma(float c0, float c1, float c2, bool bgr)
@@ -882,11 +850,11 @@ namespace AldeFen
 			}
 
 			/// <summary>Linear RGB of a pixel: RGBE for 32-bit documents, else BGR samples of CalcRowStride rows through the camera curve.</summary>
-			internal static void Decode(int docType, int w, int spp, byte* img, float* lut, float* camCurve, int x, int y, out float r, out float g, out float b)
+			internal static void Decode(int docType, int w, int spp, byte* img, float* camCurve, int x, int y, out float r, out float g, out float b)
 			{
 				if (docType == (int)EHdrDocumentType.HDR_32F)
 				{
-					FromRgbe(img, w, x, y, lut, out r, out g, out b);
+					Io.GetHdr(img, w, x, y, out r, out g, out b);
 					return;
 				}
 				int bytes = docType == (int)EHdrDocumentType.HDR_16F ? 2 : 1, max = bytes == 2 ? 65535 : 255;

@@ -1015,7 +1015,7 @@ namespace AldeFen
 		private static class Io
 		{
 			internal const string XmpHeader = "http://ns.adobe.com/xap/1.0/\0";
-			private static readonly float[] expLut = MakeExpLut();
+			internal static readonly float[] expLut = MakeExpLut();
 			private static float[] halfLut;
 			private static bool tiffQuiet;
 
