@@ -84,10 +84,14 @@ namespace Quarevel
         }
 
         /// <summary>
-        /// One thumbnail a photo of the open set, in a strip under the image; clicking one shows its photo.
+        /// One thumbnail a photo of the open set, in a strip under the image; clicking one shows its photo. No set, no strip.
         /// </summary>
         partial void ShowThumbnails()
         {
+            if (thumbnailStrip != null)
+                thumbnailStrip.Visible = bracketedSet != null;
+            if (bracketedSet == null)
+                return;
             if (thumbnailStrip == null)
             {
                 thumbnailStrip = new ScaleAwarePanel();

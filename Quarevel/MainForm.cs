@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 
 using AldeFen;
@@ -61,8 +63,8 @@ namespace Quarevel
             StartPosition = FormStartPosition.CenterScreen;
 
             imageView = new ScrollableDisplayableImageControl();
+            imageView.Name = "imageView";
             imageView.Dock = DockStyle.Fill;
-            imageView.AllowDragging = true;
 
             settingsColumn = new Panel();
             settingsColumn.Dock = DockStyle.Right;
@@ -140,6 +142,7 @@ namespace Quarevel
                 if (photos.Length == 1 && photos[0].IsHdr)
                 {
                     bracketedSet = null;
+                    ShowThumbnails();
                     hdrImage = photos[0];
                     hdrImage.LoadBuffer();
                     ShowPhoto(hdrImage);
@@ -175,6 +178,7 @@ namespace Quarevel
                 display.ReduceBitDepth(false, 8);
             }
             imageView.SetPhotoImage(display);
+            imageView.AllowDragging = true;
         }
 
         public PhotoImage ShownPhoto
@@ -508,8 +512,15 @@ namespace Quarevel
             {
                 string destination = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(hdrImage.FileName) + "_tonemapped.tif");
                 LargeFileToneMapper toneMapper = new LargeFileToneMapper((EToneMappingMethod)method, hdrImage.FileName, destination, EImageFormatType.TIFF);
+                toneMapper.InputPhoto = hdrImage;
                 toneMapper.ApplySettings(CurrentSettings);
-                Run(toneMapper, delegate { ShowResult(new PhotoImage(destination)); });
+                RegistryAccess.TemporaryFiles = new List<string>(RegistryAccess.TemporaryFiles ?? new string[0]) { destination }.ToArray();
+                Run(toneMapper, delegate
+                {
+                    PhotoImage result = new PhotoImage(destination);
+                    result.ToneMappingSettings = toneMapper.CurrentSettings.GetParams();
+                    ShowResult(result);
+                });
             }
             else if (hdrImage != null)
             {
@@ -595,9 +606,13 @@ namespace Quarevel
                 case ".tiff": format = photo.IsHdr ? EImageFormatType.TIFF32 : EImageFormatType.TIFF; break;
                 default: format = EImageFormatType.JPEG; break;
             }
-            if (photo.BitsPerSample == 16 && (format != EImageFormatType.TIFF || filterIndex == 2))
-                photo.From16To8();
             photo.FileName = fileName;
+            if (photo.BitsPerSample == 16 && (format != EImageFormatType.TIFF || filterIndex == 2))
+            {
+                // A shallow copy is saved in 8 bits, so the photo keeps its own depth for later saves.
+                photo = (PhotoImage)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(photo, null);
+                photo.From16To8();
+            }
             return photo.Save(format);
         }
         #endregion

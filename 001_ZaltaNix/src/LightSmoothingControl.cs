@@ -38,7 +38,7 @@ namespace ZaltaNix
 			sldSmoothing.TextHeight = 12;
 			sldSmoothing.Text = "Light Smoothing";
 			sldSmoothing.Location = new Point(0, 0);
-			sldSmoothing.Size = new Size(268, 30);
+			sldSmoothing.Size = new Size(200, 30);
 
 			chkPreset = new KCheckBox();
 			chkPreset.Text = "Preset";

@@ -203,6 +203,7 @@ namespace AldeFen
         public unsafe void LoadThumbnail()
         {
             PhotoImage calcBrowsePhoto = null, returnBrowserPhoto = null;
+            bool turnRaw = false;
 
             Size newSize = GetProportionalSize(srcImage.Size, thumbCalcSize);
 
@@ -248,15 +249,17 @@ namespace AldeFen
                 // extract thumbnail from EXIF data
 
                 calcBrowsePhoto = srcImage.GetThumbnailImage();
+                turnRaw = calcBrowsePhoto != null;
 
                 if (calcBrowsePhoto == null)
                 {
                     // not found -- calc thumbnail from bits of src image
 
-                    calcBrowsePhoto = new PhotoImage(srcImage);
-
+                    // Loading turns a RAW buffer upright and swaps the size, so the copy takes the size after it.
                     if (!srcImage.HasBuffer)
                         srcImage.LoadBuffer();
+
+                    calcBrowsePhoto = new PhotoImage(srcImage);
     
                     calcBrowsePhoto.ImageBuffer = srcImage.ImageBuffer;
 
@@ -276,9 +279,9 @@ namespace AldeFen
                     calcBrowsePhoto.Resize(GetProportionalSize(calcBrowsePhoto.Size, 
                         thumbCalcSize ));
 
-            // Flip values 5 and 6 rotate RAW thumbnails by 270 and 90 degrees. The width and
+            // Flip values 5 and 6 rotate RAW EXIF thumbnails by 270 and 90 degrees. The width and
             // height are swapped only when rotation returns a buffer.
-            if (srcImage.IsRaw && (srcImage.Flip == 5 || srcImage.Flip == 6))
+            if (turnRaw && srcImage.IsRaw && (srcImage.Flip == 5 || srcImage.Flip == 6))
             {
                 int degs = 90;
 

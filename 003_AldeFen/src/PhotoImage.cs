@@ -651,6 +651,9 @@ namespace AldeFen
 				case EImageFormatType.TIFF32:
 					ImportFromTif32();
 					break;
+				case EImageFormatType.Unknown:
+					ImportFromUnknown();
+					break;
 			}
 		}
 

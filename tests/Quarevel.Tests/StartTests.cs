@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GarroLio;
 using Quarevel;
@@ -20,6 +22,21 @@ namespace Quarevel.Tests
                 form.Close();
                 Application.DoEvents();
                 Assert.True(form.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void ClickingAndDraggingTheEmptyViewDoesNothing()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Control view = form.Controls.Find("imageView", true).Single();
+                foreach (string handler in new[] { "OnMouseDown", "OnMouseMove", "OnMouseUp" })
+                    typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 40, 30, 0) });
+
+                Assert.Null(form.ShownPhoto);
             }
         }
 

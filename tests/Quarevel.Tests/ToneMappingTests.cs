@@ -106,6 +106,18 @@ namespace Quarevel.Tests
             }
         }
 
+        [Fact]
+        public void SavingAsJpegFirstLeavesTheSixteenBitTiffSixteenBits()
+        {
+            Preview(EToneMappingMethod.ToneCompressor);
+            PhotoImage result = FullSize();
+
+            Assert.True(MainForm.SavePhoto(result, data.PathOf("first.jpg"), 3));
+            Assert.True(MainForm.SavePhoto(result, data.PathOf("then.tif"), 1));
+
+            Assert.Equal(16, new PhotoImage(data.PathOf("then.tif"), false).BitsPerSample);
+        }
+
         [Theory]
         [InlineData(EToneMappingMethod.DetailsEnhancer, true)]
         [InlineData(EToneMappingMethod.ToneCompressor, false)]

@@ -346,6 +346,7 @@ namespace AldeFen.Processing
 			resultPhoto.KeywordAdded			= 0;
 			resultPhoto.FileName				= FileUtils.GetFilePath (fileName, true) + FileUtils.AddSuffixTofile (GetSetOutputFileName (), FileSuffix);
 			OutputPhoto							= resultPhoto;
+			ProgressMeter.SetProgress ("Generating HDR image...", NumSteps, NumSteps);
 		}
 
 		private unsafe byte[] MergeExposures ()

@@ -23,7 +23,6 @@ namespace AldeFen.Processing
 		{
 			Name				= "LargeToneMapper";
 			largeFileName		= fileName;
-			InputPhoto			= new PhotoImage (fileName, false);
 			destFile			= destFileName;
 			this.destFormat		= destFormat;
 			Method				= method;
