@@ -32,7 +32,7 @@ namespace Quarevel
             AddButton("Remove watermark", delegate { RemoveWatermark(OpenPhotoDialog.OpenFiles(OpenPhotoDialog.EFileDialogType.OpenMenu)); });
             AddButton("Help", delegate
             {
-                // Where no program opens the page (Mono on Linux), the reason shows instead.
+                // Where no program opens the page (no xdg-open on Linux), the reason shows instead.
                 try
                 {
                     MiscUtils.ShowHelp(EHelpLink.Topics);

@@ -3,9 +3,13 @@
 // project's own classes (HdrGenerator, Blender, ToneMapper with the given .xmp settings), saves them in the asked folder
 // and format, prints on standard output the stage codes BatchProcessor.TreatCode reads (5000 once a result is written)
 // and exits 0, or with a negative code BatchProcessor.TreatReturnCode knows. Results pass through the same licence
-// check as in the program (PostProcess). JPEG quality is the program's own preference, as PhotoImage.SaveAsJpeg reads it.
+// check as in the program (PostProcess). JPEGs end at the quality -j asks: PhotoImage.SaveAsJpeg writes them at the
+// program's own preference, then their picture is encoded again at -j, their metadata segments kept.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 
 using AldeFen;
 using AldeFen.Processing;
@@ -199,7 +203,39 @@ namespace QuarevelCL
                 : format == EImageFormatType.EXR ? ".exr" : ".hdr";
             photo.FileName = Value("-d") + outputName + suffix + extension;
             if (photo.Save(format))
+            {
                 written = true;
+                if (format == EImageFormatType.JPEG && values.ContainsKey("-j"))
+                    EncodeAgain(photo.FileName, Int32.Parse(values["-j"]));
+            }
+        }
+
+        /// <summary>The JPEG's picture encoded again at the quality; its start and APPn segments (JFIF, EXIF, ICC, IPTC, settings) stay.</summary>
+        private static void EncodeAgain(string file, int quality)
+        {
+            byte[] saved = File.ReadAllBytes(file);
+            MemoryStream again = new MemoryStream();
+            using (Bitmap bmp = new Bitmap(new MemoryStream(saved)))
+            {
+                EncoderParameters prm = new EncoderParameters(1);
+                prm.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+                bmp.Save(again, Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid), prm);
+            }
+            byte[] picture = again.ToArray();
+            using (FileStream f = File.Create(file))
+            {
+                f.Write(saved, 0, Head(saved));
+                f.Write(picture, Head(picture), picture.Length - Head(picture));
+            }
+        }
+
+        /// <summary>Length of the start marker and the APPn segments after it.</summary>
+        private static int Head(byte[] jpeg)
+        {
+            int p = 2;
+            while (jpeg[p] == 0xFF && jpeg[p + 1] >= 0xE0 && jpeg[p + 1] <= 0xEF)
+                p += 2 + (jpeg[p + 2] << 8 | jpeg[p + 3]);
+            return p;
         }
     }
 }

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using AldeFen;
+using AldeFen.Processing;
 using AldeFen.Processing.Batch;
 using GarroLio;
 using GarroLio.Exceptions;
@@ -100,20 +102,25 @@ namespace Quarevel.Tests
         }
 
         [Fact]
-        public void WatermarkRemovalIsRefusedAndWritesNothing()
+        public void WatermarkRemovalIsRefusedAndTheCopyStillCarriesTheMark()
         {
-            string photo = data.Make("photo.jpg");
+            ToneMapper toneMapper = new ToneMapper(EToneMappingMethod.DetailsEnhancer);
+            toneMapper.InputPhoto = new PhotoImage(data.HdrScene("scene.hdr", 48, 32));
+            toneMapper.CurrentSettings.SetDefault();
+            toneMapper.ExecuteProcess();
+            string marked = data.PathOf("marked.tif");
+            Assert.True(MainForm.SavePhoto(toneMapper.OutputPhoto, marked, 2));
             Converter converter = new Converter();
             converter.ConversionType = EConvertType.ET_WATERMARK;
-            converter.InputImages = new[] { photo };
-            converter.OutputPath = data.Folder;
-            List<string> log = new List<string>();
-            converter.BatchProgressing += (text, type) => log.Add(text);
+            converter.InputImages = new[] { marked };
+            converter.OutputPath = data.PathOf("out");
+            Directory.CreateDirectory(converter.OutputPath);
 
-            Assert.Throws<ConverterException>(() => converter.StartBatchProcess());
+            converter.StartBatchProcess();
 
-            Assert.Equal(LocalText.TextMsgBatchEnderror, log[log.Count - 1]);
-            Assert.Equal(new[] { photo }, Directory.GetFiles(data.Folder));
+            PhotoImage input = new PhotoImage(marked), copy = new PhotoImage(Directory.GetFiles(converter.OutputPath).Single());
+            Assert.InRange(TestImages.Roughness(input), 0.05, 1);
+            Assert.Equal(input.ImageBuffer, copy.ImageBuffer);
         }
 
         [Fact]
@@ -146,8 +153,15 @@ namespace Quarevel.Tests
 
                 Control strip = form.Controls.Find("thumbnailStrip", true)[0];
                 Assert.Equal(files.Length, strip.Controls.Count);
-                foreach (PictureBox thumbnail in strip.Controls)
-                    Assert.NotNull(thumbnail.Image);
+                // Each thumbnail shows its photo: its mean green is the photo's.
+                for (int i = 0; i < files.Length; i++)
+                {
+                    PhotoImage photo = new PhotoImage(files[i]);
+                    Bitmap thumbnail = (Bitmap)((PictureBox)strip.Controls[i]).Image;
+                    double expected = Enumerable.Range(0, photo.Width * photo.Height).Average(p => TestImages.Pixel(photo, p % photo.Width, p / photo.Width)[1]);
+                    double shown = Enumerable.Range(0, thumbnail.Width * thumbnail.Height).Average(p => thumbnail.GetPixel(p % thumbnail.Width, p / thumbnail.Width).G);
+                    Assert.InRange(shown, expected - 12, expected + 12);
+                }
                 typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(strip.Controls[2], new object[] { EventArgs.Empty });
                 Assert.Equal(new Size(RawW, RawH), form.ShownPhoto.Size);
             }

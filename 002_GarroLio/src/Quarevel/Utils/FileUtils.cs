@@ -93,7 +93,7 @@ namespace Quarevel.Utils
             {
 
                 string folder = GetFilePath(filePath);
-                // A path with no backslash gives the input itself; the last folder found is then
+                // A path with no separator gives the input itself; the last folder found is then
                 // the input.
                 if (folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
@@ -103,7 +103,7 @@ namespace Quarevel.Utils
 
                 // loking for the first occurency before the last one
                 int lastIndex = folder.LastIndexOf(Path.DirectorySeparatorChar);
-                // With no backslash left, e.g. "C:", the whole string is returned.
+                // With no separator left, e.g. "C:", the whole string is returned.
                 if (lastIndex >= 0)
                 {
                     // we found it

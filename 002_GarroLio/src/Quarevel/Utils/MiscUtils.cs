@@ -262,7 +262,11 @@ namespace Quarevel.Utils
         /// </summary>
         public static void OpenUrlInBrowser(string url)
         {
-            Process.Start(url);
+            // Mono on Linux starts no document itself: the desktop's opener gets the path.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", "\"" + url + "\"");
+            else
+                Process.Start(url);
         }
 
         public static void ShowHelp(GarroLio.EHelpLink lnk)

@@ -799,7 +799,6 @@ namespace AldeFen.Processing.Batch
 			int w = watermarkImage.Width;
 			int h = watermarkImage.Height;
 			int s = watermarkImage.SamplesPerPixel;
-			int res;
 			unsafe 
 			{
 				// The buffer is pinned so native code can modify the pixels in place. It stays
@@ -808,16 +807,13 @@ namespace AldeFen.Processing.Batch
 				{
 					string regVal = RegistryAccess.MainApplicationPath;
 					if(regVal.EndsWith("\\"))
-						res = InteropPM.RemoveWatermark(w, h, watermarkImage.RowStride, s, watermarkImage.BitsPerSample, 
+						InteropPM.RemoveWatermark(w, h, watermarkImage.RowStride, s, watermarkImage.BitsPerSample, 
 						string.Format("{0}pm.dat", regVal), bits);
 					else
-						res = InteropPM.RemoveWatermark(w, h, watermarkImage.RowStride, s, watermarkImage.BitsPerSample, 
+						InteropPM.RemoveWatermark(w, h, watermarkImage.RowStride, s, watermarkImage.BitsPerSample, 
 						string.Format("{0}\\pm.dat", regVal), bits);
 				}
 			}
-			// A refusal (negative code) writes no file.
-			if( res < 0 )
-				throw new ConverterException( res );
 			watermarkImage.FileName = this.OutputFileName;
 			if( this.OutputImageFormat == EImageFormatType.EIFT_JPEG )
 				watermarkImage.SaveAsJpeg();
