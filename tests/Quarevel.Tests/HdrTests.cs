@@ -58,6 +58,16 @@ namespace Quarevel.Tests
             Assert.Contains(LocalText.TextMsgErrDim, ex.Message);
         }
 
+        [Fact]
+        public void TypedBufferAndNegativeMixedExposureAreRight()
+        {
+            // Issue 18: a buffer of 1000 ints is 4000 bytes long, and "-1 2/3" EV is -1.667.
+            PBuffer buffer = MemoryManager.AllocMem(typeof(int), 1000);
+            Assert.Equal(4000, buffer.FullLength);
+            MemoryManager.FreeMem(buffer);
+            Assert.Equal(-5f / 3, Quarevel.Utils.MiscUtils.DetermineValueEV("-1 2/3"), 3);
+        }
+
         [Theory]
         // Filter indexes of QuarevelConstants.FileFilterSaveHdr.
         [InlineData("result.hdr", 1)]

@@ -112,7 +112,10 @@ namespace GarroLio
             // toAlloc counts elements, so the buffer length is in bytes: 1000 ints become 4000.
             long allocate = toAlloc * Marshal.SizeOf(type);
             PBuffer a = new PBuffer(type, allocate, shareable, GetNextBlockName());
-            allocateds.Add(a);
+            lock (allocateds)
+            {
+                allocateds.Add(a);
+            }
 
             MiscUtils.TraceMsg("*** ALLOCATED block of {0:#,0} {1}({2})", toAlloc, a.ElementType.ToString(), a.FullLength);
             MiscUtils.TraceMsg("End Allocate: {0}", DateTime.Now);
@@ -129,12 +132,15 @@ namespace GarroLio
 
         public PBuffer FindPBuffer(IntPtr ptr)
         {
-            for (int i = 0; i < allocateds.Count; i++)
+            lock (allocateds)
             {
-                PBuffer b = (PBuffer)allocateds[i];
-                if (b.Address == ptr)
+                for (int i = 0; i < allocateds.Count; i++)
                 {
-                    return b;
+                    PBuffer b = (PBuffer)allocateds[i];
+                    if (b.Address == ptr)
+                    {
+                        return b;
+                    }
                 }
             }
             return null;
@@ -147,27 +153,31 @@ namespace GarroLio
         {
             bool found = false;
             PBuffer b = null;
-            for (int i = 0; i < allocateds.Count; i++)
+            lock (allocateds)
             {
-                PBuffer b2 = (PBuffer)allocateds[i];
-                if (b2.AddressIfMapped == ptr2Free)
+                for (int i = 0; i < allocateds.Count; i++)
                 {
-                    allocateds.RemoveAt(i);
-                    b = b2;
-                    found = true;
-                    MiscUtils.TraceMsg("*** FRED block of {0:#,0} at {1}", b2.Length, b2.Address);
-                    break;
+                    PBuffer b2 = (PBuffer)allocateds[i];
+                    if (b2.AddressIfMapped == ptr2Free)
+                    {
+                        allocateds.RemoveAt(i);
+                        b = b2;
+                        found = true;
+                        MiscUtils.TraceMsg("*** FRED block of {0:#,0} at {1}", b2.Length, b2.Address);
+                        break;
+                    }
                 }
             }
             if (!found)
             {
                 throw new Exceptions.MemoryManagerException("Attempt to free pointer not assoicated with PBuffer");
             }
+            PBuffer.EBufferType bufferType = b.BufferType;
             b.Dispose();
 
             // Server-owned blocks must also be deleted on the server, after the local view is
-            // closed.
-            if (b.BufferType != PBuffer.EBufferType.ClientSide)
+            // closed; the type is read first since Dispose marks the buffer Disposed.
+            if (bufferType != PBuffer.EBufferType.ClientSide)
                 ProcessingServerHandler.Instance.DeleteServerMemory(b.MappingName);
         }
         public void Free(PBuffer buffer2Free)
@@ -177,13 +187,16 @@ namespace GarroLio
                 return;
 
             bool found = false;
-            for (int i = 0; i < allocateds.Count; i++)
+            lock (allocateds)
             {
-                if (Object.ReferenceEquals(buffer2Free, allocateds[i]))
+                for (int i = 0; i < allocateds.Count; i++)
                 {
-                    allocateds.RemoveAt(i);
-                    found = true;
-                    break;
+                    if (Object.ReferenceEquals(buffer2Free, allocateds[i]))
+                    {
+                        allocateds.RemoveAt(i);
+                        found = true;
+                        break;
+                    }
                 }
             }
             if (!found)
@@ -191,8 +204,9 @@ namespace GarroLio
                 throw new Exceptions.MemoryManagerException("Attempt to free unknown PBuffer");
             }
 
+            PBuffer.EBufferType bufferType = buffer2Free.BufferType;
             buffer2Free.Dispose();
-            if (buffer2Free.BufferType != PBuffer.EBufferType.ClientSide)
+            if (bufferType != PBuffer.EBufferType.ClientSide)
                 ProcessingServerHandler.Instance.DeleteServerMemory(buffer2Free.MappingName);
 
 

@@ -59,12 +59,11 @@ namespace GarroLio
         }
 
         /// <summary>
-        /// Length is set in bytes by MemoryManager.Allocate, so this multiplies by ElementSize a
-        /// second time for those buffers; for byte buffers the two agree.
+        /// Length is already in bytes, as MemoryManager stores it, so it is the full length.
         /// </summary>
         public long FullLength
         {
-            get { return Length * ElementSize; }
+            get { return Length; }
         }
         
         private EBufferType bufferType;

@@ -65,9 +65,6 @@ namespace Quarevel.Utils
 					ret = string.Format("{0}{1}", 
                         filePath, 
                         ((addTrailingSlash && filePath[filePath.Length - 1] != dirSep ) ? dirSep.ToString() : string.Empty));
-					// The formatted value above is overwritten, so with no separator the input is
-					// always returned unchanged.
-					ret = filePath;
 				}
 			}
 			

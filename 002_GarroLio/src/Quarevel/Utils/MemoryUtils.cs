@@ -300,16 +300,16 @@ namespace Quarevel.Utils
             internal ushort wReserved;
         }
         /// <summary>
-        /// Pointer-sized fields are declared uint, so this layout only matches the native structure
-        /// in a 32-bit process; only dwPageSize is read here.
+        /// Pointer-sized fields are declared UIntPtr, so the layout matches the native structure
+        /// in a 32-bit and a 64-bit process; only dwPageSize is read here.
         /// </summary>
         public struct SYSTEM_INFO
         {
             internal PROCESSOR_INFO_UNION p;
             public uint dwPageSize;
-            public uint lpMinimumApplicationAddress;
-            public uint lpMaximumApplicationAddress;
-            public uint dwActiveProcessorMask;
+            public UIntPtr lpMinimumApplicationAddress;
+            public UIntPtr lpMaximumApplicationAddress;
+            public UIntPtr dwActiveProcessorMask;
             public uint dwNumberOfProcessors;
             public uint dwProcessorType;
             public uint dwAllocationGranularity;
@@ -321,12 +321,12 @@ namespace Quarevel.Utils
         {
             public uint dwLength;
             public uint dwMemoryLoad;
-            public uint dwTotalPhys;
-            public uint dwAvailPhys;
-            public uint dwTotalPageFile;
-            public uint dwAvailPageFile;
-            public uint dwTotalVirtual;
-            public uint dwAvailVirtual;
+            public UIntPtr dwTotalPhys;
+            public UIntPtr dwAvailPhys;
+            public UIntPtr dwTotalPageFile;
+            public UIntPtr dwAvailPageFile;
+            public UIntPtr dwTotalVirtual;
+            public UIntPtr dwAvailVirtual;
         }
 
         [DllImport("kernel32.dll", SetLastError=true, CharSet = CharSet.Auto)]
@@ -334,7 +334,8 @@ namespace Quarevel.Utils
         #endregion
 
         /// <summary>
-        /// MEMORYSTATUS uses 32-bit counters, so values above 4GB cannot be represented.
+        /// MEMORYSTATUS uses pointer-sized counters, so in a 32-bit process values above 4GB cannot
+        /// be represented.
         /// </summary>
         public static MEMORYSTATUS GetMemoryStatus()
         {

@@ -239,17 +239,19 @@ namespace Quarevel.Utils
             string[] parts = txtEV.Split(" ".ToCharArray());
             string fraction = parts[0];
             int wholePart = 0;
+            int sign = 1;
             if (parts.Length > 1)
             {
                 fraction = parts[1];
-                // For "-1 2/3" the fraction is still added, giving -1 + 0.667 = -0.333, not
-                // -1.667.
+                // For "-1 2/3" the fraction takes the whole part's sign: -1 - 0.667 = -1.667.
                 wholePart = int.Parse(parts[0]);
+                if (parts[0].StartsWith("-"))
+                    sign = -1;
             }
 
             string[] fractionParts = fraction.Split("/".ToCharArray());
             // A zero denominator does not throw here. It gives infinity, or NaN for 0/0.
-            return wholePart + float.Parse(fractionParts[0]) / float.Parse(fractionParts[1]);
+            return wholePart + sign * float.Parse(fractionParts[0]) / float.Parse(fractionParts[1]);
         }
 
         #endregion Exposure values
