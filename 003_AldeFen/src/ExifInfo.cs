@@ -110,7 +110,7 @@ namespace AldeFen
                 {
                     // ParseExact turns any malformed stamp into MissingDateTime, which the set
                     // finder treats as no timestamp and skips the frame.
-                    return DateTime.ParseExact(s, "yyyy:MM:dd HH:mm:ss", DateTimeFormatInfo.CurrentInfo, DateTimeStyles.AllowWhiteSpaces);
+                    return DateTime.ParseExact(s, "yyyy:MM:dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AllowWhiteSpaces);
                 }
                 catch (FormatException)
                 {

@@ -19,7 +19,13 @@ namespace AldeFen
 			// The histogram always has 513 bins, and the native side writes all of them.
 			int[] histoHDR = new int[513];
 			int retCode = 0;
-			retCode = InteropPM.GetHdrHistogram(w, h, pBuffer, pixDim, histoHDR);
+			fixed (float* pPixDim = pixDim)
+			{
+				fixed (int* pHistoHDR = histoHDR)
+				{
+					retCode = InteropPM.GetHdrHistogram(w, h, (byte*)pBuffer.Address + offset, pPixDim, pHistoHDR);
+				}
+			}
 			if (retCode < 0)
 				throw new CantOpenHdrException(retCode, CantOpenHdrException.ExceptionLocation.READ_PIXEL_DIM_AND_HISTO);
 			else
@@ -1120,6 +1126,8 @@ namespace AldeFen
 					retCode = InteropPM.CopyMem(memptr, bpr * h, pBuffOut);
 				else
 				{
+					// The scratch buffer is freed before the failure is raised.
+					MemoryManager.FreeMem(memptr);
 					if (retCode == -4)
 						throw new OutOfMemoryHdrGenerationReduceCA();
 					else throw new ProcessException(retCode);
@@ -1148,8 +1156,16 @@ namespace AldeFen
 			// bytes.
 			int memLength = w * h * 17;
 			IntPtr workPtr = MemoryManager.AllocMem(memLength).Address;
-			int retCode = CorrectCA(w, h, bpr, bps, (byte*)workPtr.ToPointer(), imageBuff, 0);
-			MemoryManager.FreeMem(workPtr);
+			int retCode;
+			try
+			{
+				retCode = CorrectCA(w, h, bpr, bps, (byte*)workPtr.ToPointer(), imageBuff, 0);
+			}
+			finally
+			{
+				// The work area is freed on every path, including a failure raised by CorrectCA.
+				MemoryManager.FreeMem(workPtr);
+			}
 			return retCode;
 		}
 

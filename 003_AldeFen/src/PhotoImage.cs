@@ -694,7 +694,7 @@ namespace AldeFen
 		{
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetBoundedImageBufferSize(isBatch);
+				long offset = GlobalIndex * (long)GetBoundedImageBufferSize(isBatch);
 				InteropWrapper.ReadJpegFile(isBatch, photoFileName, w, h, RowStride, spp, globalBuffer, offset);
 			}
 			else
@@ -708,7 +708,7 @@ namespace AldeFen
 
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetBoundedImageBufferSize(isBatch);
+				long offset = GlobalIndex * (long)GetBoundedImageBufferSize(isBatch);
 
 				if (Load16As8)
 					offset /= 2;
@@ -729,7 +729,7 @@ namespace AldeFen
 		{
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetBoundedImageBufferSize(isBatch);
+				long offset = GlobalIndex * (long)GetBoundedImageBufferSize(isBatch);
 				if (Load16As8)
 					offset /= 2;
 
@@ -808,7 +808,7 @@ namespace AldeFen
 			{
 				long offset;
 
-				offset = GlobalIndex * GetBoundedImageBufferSize();
+				offset = GlobalIndex * (long)GetBoundedImageBufferSize();
 				if (Load16As8)
 					offset /= 2;
 
@@ -839,7 +839,14 @@ namespace AldeFen
 			MiscUtils.TraceMsg("Raw conversion took: {0}", (DateTime.Now - now).TotalMilliseconds);
 
 			if (Load16As8)
+			{
+				// Without a global index the reduction works on the photo's own buffer, which is the new one.
+				if (GlobalIndex < 0)
+					bufImage = theBuffer;
 				ReduceBitDepth(true, 8);
+				if (GlobalIndex < 0)
+					theBuffer = bufImage;
+			}
 
 			if (GlobalIndex < 0)
 				QuarevelLib.FillRowStride(Width, Height, SamplesPerPixel, this.bps, Width * SamplesPerPixel, RowStride, theBuffer);
@@ -952,7 +959,7 @@ namespace AldeFen
 			
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetBoundedImageBufferSize();
+				long offset = GlobalIndex * (long)GetBoundedImageBufferSize();
 				int bps = BitsPerSample;
 
 				int bsize = Width * Height * SamplesPerPixel * (bps >> 3);
@@ -1197,7 +1204,7 @@ namespace AldeFen
 		{
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetImageBufferSize(true);
+				long offset = GlobalIndex * (long)GetImageBufferSize(true);
 				histogram = InteropWrapper.GetHdrHistogram(Width, Height, globalBuffer, offset, PixelDimensions);
 			}
 			else
@@ -1218,7 +1225,7 @@ namespace AldeFen
 
 			if (GlobalIndex >= 0)
 			{
-				long offset = GlobalIndex * GetImageBufferSize(true);
+				long offset = GlobalIndex * (long)GetImageBufferSize(true);
 				pixelDimensions = InteropWrapper.GetHdrPixelDimensions(w, Height, globalBuffer, offset);
 			}
 			else
@@ -1419,10 +1426,18 @@ namespace AldeFen
 		{
 			System.Drawing.Imaging.PixelFormat bitmapPixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
 
+			// One byte a grey sample: an 8-bit indexed bitmap whose palette is the grey ramp.
 			if (SamplesPerPixel == 1)
-				bitmapPixelFormat = System.Drawing.Imaging.PixelFormat.Format16bppGrayScale;
+				bitmapPixelFormat = System.Drawing.Imaging.PixelFormat.Format8bppIndexed;
 
 			Bitmap bmp = new Bitmap(Width, Height, bitmapPixelFormat);
+			if (SamplesPerPixel == 1)
+			{
+				System.Drawing.Imaging.ColorPalette palette = bmp.Palette;
+				for (int i = 0; i < 256; i++)
+					palette.Entries[i] = Color.FromArgb(i, i, i);
+				bmp.Palette = palette;
+			}
 			
 			Rectangle theDrawingRect = new Rectangle(0,0,Width,Height);
 
@@ -1745,9 +1760,11 @@ namespace AldeFen
 
 						if (transform > 0)
 						{
+							// The display copy is transformed; the photo's own pixels stay as they are.
+							rBuff = new byte[ImageBuffer.Length];
 							unsafe
 							{
-								fixed (byte* pBuff = ImageBuffer, pRBuff = ImageBuffer)
+								fixed (byte* pBuff = ImageBuffer, pRBuff = rBuff)
 								{
 									int offset = 0;
 
@@ -1933,10 +1950,10 @@ namespace AldeFen
 				throw new Exception("Invalid usage for ReduceBitDepth");
 
 			int rowStride = isBatch ? w * spp : RowStride;
-			long offset = (GlobalIndex * GetImageBufferSize(isBatch)) / 2;
+			long offset = (GlobalIndex * (long)GetImageBufferSize(isBatch)) / 2;
 
-			// A photo holding its own buffer (no global buffer) is reduced in that buffer: the high byte of each sample.
-			if (globalBuffer == null)
+			// A photo holding its own buffer (no global index) is reduced in that buffer: the high byte of each sample.
+			if (GlobalIndex < 0)
 			{
 				byte[] reduced = new byte[bufImage.Length / 2];
 				for (int i = 0; i < reduced.Length; i++)

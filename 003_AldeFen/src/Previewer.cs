@@ -22,7 +22,7 @@ namespace AldeFen
 		{
 			private PreviewLoadedHandler callBack;
 			private PhotoImage photo;
-			private int w, h;
+			internal int w, h;
 
 			public PhotoImage Photo
 			{
@@ -59,6 +59,7 @@ namespace AldeFen
 		{
 			photoQueue = new Queue();
 			mainThread = new Thread(new ThreadStart(ImageListener));
+			mainThread.IsBackground = true;
 			mainThread.Start();
 		}
 
@@ -78,7 +79,7 @@ namespace AldeFen
 		public void AddPhoto(string photoFileName, PreviewLoadedHandler callBack, int w, int h)
 		{
 			PhotoImage photo = new PhotoImage(photoFileName, false);
-			AddPhoto(photo, callBack);
+			AddPhoto(photo, callBack, w, h);
 		}
 
 		public void AddPhoto(string photoFileName, PreviewLoadedHandler callBack)
@@ -96,7 +97,7 @@ namespace AldeFen
 				PhotoImage photo = job.Photo;
 				if (photo != null)
 				{
-					preview = photo.GetPreview(120, 120);
+					preview = photo.GetPreview(job.w, job.h);
 				}
 			}
 			catch (Exception e)
@@ -120,6 +121,8 @@ namespace AldeFen
 					workerThread.Join();
 					workerThread = null;
 				}
+				else
+					Thread.Sleep(10);
 			}
 		}
 

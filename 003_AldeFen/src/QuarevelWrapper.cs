@@ -76,11 +76,12 @@ namespace AldeFen {
 			int inLength	= inRowSize * h;
 			int outLength	= outRowSize * h;
 			int needSpace	= outRowSize - inRowSize;
-			if (inRowSize == outRowSize) {
-				return;
-			}
 			byte* _ptrOut	= stridedBuff;
 			fixed (byte* _ptrIn = flatBuffIn) {
+				// Rows already aligned need no work in place; a separate output still gets the copy.
+				if (inRowSize == outRowSize && _ptrIn == _ptrOut) {
+					return;
+				}
 				int k = outLength - 1;
 				int iStrideIn = inLength - 1;
 				for (int j = 0; j < h; j ++) {
@@ -118,10 +119,10 @@ namespace AldeFen {
 
 		#region Calculating mean and median
 		public static void CalcMeanAndMedian(int[] hi, int w, int h, int bps, ref int mean, ref int median) {
-			mean = 0;
+			long sum = 0;
 			int npix = w*h;
 			for (int i = 0; i < hi.Length; i++) {
-				mean += hi[i] * i;
+				sum += (long)hi[i] * i;
 			}
 			int minVal = 0;
 			while (median < 256) {
@@ -132,7 +133,7 @@ namespace AldeFen {
 				}
 			}
 
-			mean /= npix;
+			mean = (int)(sum / npix);
 			int bpsMul = bps == 16 ? 256 : 1;
 			mean *= bpsMul;
 			median *= bpsMul;

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using AldeFen;
 using AldeFen.Processing;
 using AldeFen.Processing.Batch;
+using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Utils;
 using Xunit;
@@ -109,6 +110,27 @@ namespace Quarevel.Tests
                 Assert.False(File.Exists(Path.Combine(output, "a0.hdr")));
                 Assert.True(File.Exists(Path.Combine(output, "b0.hdr")));
                 Assert.StartsWith(LocalText.TextMsgBatchEnd.Replace("{0}", ""), messages[messages.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void ConverterWhoseToneMappingFailsDoesNotEndAsCompleted()
+        {
+            using (TestImages images = new TestImages())
+            {
+                Converter converter = new Converter();
+                converter.InputImages = new[] { images.HdrScene("scene.hdr", 48, 32) };
+                converter.OutputPath = Path.Combine(images.PathOf("missing"), "out");   // no such folder: the result cannot be saved
+                converter.OutputImageFormat = EImageFormatType.EIFT_JPEG;
+                converter.DetailsEnhance = true;
+                converter.DetailsEnhancerSettings = new ToneMappingSettings(EToneMappingMethod.DetailsEnhancer, XmpSettings.ESettingsType.Default);
+                bool? cancelled = null;
+                ManualResetEvent done = new ManualResetEvent(false);
+                converter.BatchFinished += delegate (bool c) { cancelled = c; done.Set(); };
+                converter.StartBatch();
+
+                Assert.True(done.WaitOne(TimeSpan.FromMinutes(1)));
+                Assert.True(cancelled);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using AldeFen;
 using AldeFen.Processing;
 using GarroLio;
@@ -56,6 +57,32 @@ namespace Quarevel.Tests
         {
             QuarevelException ex = Assert.Throws<QuarevelException>(() => Generate(Bracket(W + 8)));
             Assert.Contains(LocalText.TextMsgErrDim, ex.Message);
+        }
+
+        [Fact]
+        public void HistogramOfAnImageInTheSharedBufferIsOfItsOwnSlot()
+        {
+            PhotoImage own = new PhotoImage(data.HdrScene("scene.hdr", W, H), false);
+            own.LoadBuffer();
+            int slot = own.GetImageBufferSize(true);
+            IntPtr block = Marshal.AllocHGlobal(2 * slot);
+            try
+            {
+                // Slot 0 black, slot 1 the scene.
+                Marshal.Copy(new byte[2 * slot], 0, block, 2 * slot);
+                Marshal.Copy(own.ImageBuffer, 0, block + slot, own.ImageBuffer.Length);
+                PhotoImage shared = new PhotoImage(own.FileName, false);
+                shared.GlobalImageBuffer = new PBuffer(block, 2 * slot);
+                shared.GlobalIndex = 1;
+                shared.SetHdrPixelDimensions();
+                shared.SetHdrHistogram();
+
+                Assert.Equal(own.Histogram, shared.Histogram);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(block);
+            }
         }
 
         [Theory]

@@ -50,6 +50,17 @@ namespace Quarevel.Tests
         }
 
         [Fact]
+        public void ToneCompressorTakesItsFourteenParameters()
+        {
+            ToneMappingSettings tc = new ToneMappingSettings(EToneMappingMethod.ToneCompressor);
+            float[] p = new float[14];
+            p[0] = 3; p[1] = 4; p[2] = 5; p[13] = 6;
+            tc.SetParams(p);
+
+            Assert.Equal(new[] { 3f, 4f, 5f, 6f }, new[] { tc.Brightness, tc.Compression, tc.Contrast, tc.ColorSaturation });
+        }
+
+        [Fact]
         public void BuiltinPresetsDifferFromTheDefault()
         {
             foreach (ToneMappingSettings.EDetailsEnhancerBuiltinPreset p in Enum.GetValues(typeof(ToneMappingSettings.EDetailsEnhancerBuiltinPreset)))

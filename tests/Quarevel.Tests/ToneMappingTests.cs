@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using AldeFen;
 using AldeFen.Processing;
+using AldeFen.Utils;
 using GarroLio;
 using Xunit;
 using ZaltaNix;
@@ -50,6 +51,20 @@ namespace Quarevel.Tests
         {
             double[] band = TestImages.BandMeans(photo);
             Assert.True(band[0] + 10 < band[1] && band[1] + 10 < band[2], string.Join(", ", band));
+        }
+
+        [Fact]
+        public void ThreaderRunsCleanAfterAFailedRun()
+        {
+            using (ProcessThreader threader = new ProcessThreader(1))
+            {
+                byte[] rgbe = Enumerable.Repeat((byte)128, 8 * 4).ToArray();
+                // No input pixels: the worker fails.
+                Assert.ThrowsAny<Exception>(() => threader.ToneMapSimple(0, 4, 2, 3, 12, 0.5f, 0f, 0f, 1f, 1f, 0, 0, 8, null,
+                    PreCalculated.Instance.GetExpLut(), new byte[0], new int[256], new byte[24]));
+                threader.ToneMapSimple(0, 4, 2, 3, 12, 0.5f, 0f, 0f, 1f, 1f, 0, 0, 8, null,
+                    PreCalculated.Instance.GetExpLut(), rgbe, new int[256], new byte[24]);
+            }
         }
 
         [Theory]

@@ -144,6 +144,17 @@ namespace Quarevel.Tests
         }
 
         [Fact]
+        public void RawLoadedAsEightBitsIsReducedInItsOwnBuffer()
+        {
+            PhotoImage raw = new PhotoImage(Dng("photo.dng", 1), false);
+            raw.Load16As8 = true;
+            raw.LoadBuffer();
+
+            Assert.Equal(8, raw.BitsPerSample);
+            Assert.True(TestImages.Pixel(raw, RawW / 2, 2)[1] > 4 * TestImages.Pixel(raw, RawW / 2, RawH - 3)[1]);
+        }
+
+        [Fact]
         public void EachPhotoOfTheSetGetsAThumbnailThatShowsIt()
         {
             string[] files = { data.Exposure("a.jpg", 60, 40, 0), data.Make("photo16.tif"), Dng("b.dng", 1) };

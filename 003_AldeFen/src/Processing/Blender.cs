@@ -93,11 +93,11 @@ namespace AldeFen.Processing
 			// ratio 0.25 gives 2.5, which stays 2; at ratio 0.27 it gives 2.7, which becomes 3.
 			if (IsPreview && !isLoupe)
 			{
-				radius = (int)(radius * previewToSourceRatio);
 				float rad = radius * previewToSourceRatio;
+				radius = (int)rad;
 				if ((rad - radius) > .5) radius++;
-				neighbours = (int)(neighbours * previewToSourceRatio);
 				rad = neighbours * previewToSourceRatio;
+				neighbours = (int)rad;
 				if ((rad - neighbours) > .5) neighbours ++;
 				// One neighbour is always added after scaling, and the result is clamped to at
 				// least 2 neighbours and a radius of at least 1, so a very small preview still

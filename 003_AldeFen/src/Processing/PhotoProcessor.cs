@@ -893,11 +893,11 @@ namespace AldeFen.Processing
 					MiscUtils.TraceMsg ("({10})w={0}\r\nh={1}\r\nbps={2}\r\nspp={3}\r\nsize={4}\r\nstride={5}\r\ndpi={6}\r\nimf={7}\r\nipctl={8}\r\npl={9}", w, h, bpsIn, spp, size, stride, dpi, imageFormat, ipctLen, profileLen, Name);
 					MiscUtils.TraceMsg ("({3})exfl={0}\r\ngpsl={1}\r\nrpl={2}", ((this.exifBuffer != null) ? this.exifBuffer.Length : -1), ((this.gpsBuffer != null) ? this.gpsBuffer.Length : -1), ((this.profileBuffer != null) ? this.profileBuffer.Length : -1), Name);
 
-					int bbLen = size * NbImages;
+					long bbLen = (long) size * NbImages;
 
 					if (this.Downsize16To8)
 					{
-						bbLen = size / 2 * (NbImages + 1);
+						bbLen = (long) size / 2 * (NbImages + 1);
 						foreach (PhotoImage photo in InputPhotos)
 							photo.Load16As8 = true;
 					}

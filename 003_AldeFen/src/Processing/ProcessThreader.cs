@@ -250,6 +250,8 @@ namespace AldeFen.Processing
                 if (storedException != null)
                 {
                     MiscUtils.TraceMsg("Thread #{0} for TM simple got following exception:\n{1}", k, this.processExceptions[k]);
+                    // The slot is emptied once reported, so the next run of this threader starts clean.
+                    this.processExceptions[k] = null;
                     errorStrB.Append(string.Format("Got Tone Mapping exception on thread {0}:\n{1}",k, storedException));
                  }
             }

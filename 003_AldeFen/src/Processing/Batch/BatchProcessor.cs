@@ -1563,8 +1563,16 @@ namespace AldeFen.Processing.Batch
             cancelled = true;
             // Killing the process ends the current set. WaitForExit then returns, and the loop
             // stops because cancelled is set.
-            if (procQuarevelCL != null && !procQuarevelCL.HasExited)
-                procQuarevelCL.Kill();
+            Process proc = procQuarevelCL;
+            try
+            {
+                if (proc != null && !proc.HasExited)
+                    proc.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+                // Not started yet, or already ended and disposed: there is nothing to kill.
+            }
         }
 
         /// <summary>
@@ -1579,7 +1587,6 @@ namespace AldeFen.Processing.Batch
             System.Console.WriteLine("Output path: " + GetCurrentOutputPath());
             
             // prepare outputPaths Table
-            cancelled = false;
 
             // Building the arguments may write a fallback XMP file into the output path. The
             // output folder must therefore exist before this call.

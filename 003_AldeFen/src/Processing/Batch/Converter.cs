@@ -611,12 +611,13 @@ namespace AldeFen.Processing.Batch
                         {
                             outImage.ImageFormat = EImageFormatType.EIFT_UNCOMPRESSED_TIFF;
                         }
-                        outImage.Save();
+                        // A result that could not be written counts as a failure.
+                        bool saved = outImage.Save();
                         // The input must stay alive because the same loaded image feeds the second
                         // method when both are enabled.
                         tm.DisposeInput = false;
                         tm.DisposeOutput = true;
-                        ok = true;
+                        ok = saved;
                     }
                 }
                 catch (Exception e)
@@ -767,6 +768,8 @@ namespace AldeFen.Processing.Batch
             {
                 doneText = LocalText.TextMsgBatchEnderror;
                 NotifyProgress(doneText, ELoggingType.ELOGT_NORMAL);
+                // A failed batch does not end as a completed one: BatchFinished reports it as stopped.
+                this.cancelled = true;
                 throw;
             }
             if( doneText != string.Empty)
@@ -777,7 +780,7 @@ namespace AldeFen.Processing.Batch
 			// Run convertion proccess on another thread (never want to wait)
 			SpawnDelegate sd = new SpawnDelegate( StartBatchProcess );
 			// The batch runs on a thread-pool thread, so all events are raised off the UI thread.
-			// EndInvoke is never called, so any exception from the batch is never observed.
+			// EndInvoke is never called: a failure reaches listeners as the error text and a stopped BatchFinished.
 			sd.BeginInvoke(BatchDone, null);
 		}
 		protected void BatchDone( IAsyncResult res )

@@ -316,6 +316,8 @@ namespace AldeFen.Processing.Settings
                 // keys already present are read, and each is parsed by the type of its current
                 // value.
                 this.SetDefault();
+                // SetDefault's SetParams turns events back on; they stay off for the keys read below.
+                this.allowFireSettingsChanged = false;
                 XmlDocument xmldoc = new XmlDocument();
                 // With no resolver, external references in the file are not fetched.
                 xmldoc.XmlResolver = null;

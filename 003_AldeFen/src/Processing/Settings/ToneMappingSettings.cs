@@ -509,7 +509,8 @@ namespace AldeFen.Processing.Settings
 				this.WhitePoint = tmParams[3];
 				this.BlackPoint = tmParams[4];
 				this.Temperature = tmParams[12];
-				bool manualWeight = (tmParams[16]==0);
+				// Slot 16 is read only where the array has it: Tone Compressor arrays may stop at 14.
+				bool manualWeight = (tmParams.Length > 16 && tmParams[16]==0);
 			
 				switch (this.Method)
 				{
