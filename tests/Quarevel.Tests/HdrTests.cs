@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using AldeFen;
 using AldeFen.Processing;
 using GarroLio;
@@ -59,13 +60,43 @@ namespace Quarevel.Tests
         }
 
         [Fact]
-        public void TypedBufferAndNegativeMixedExposureAreRight()
+        public void BufferOfIntsIsAsLongAsItsBytes()
         {
-            // Issue 18: a buffer of 1000 ints is 4000 bytes long, and "-1 2/3" EV is -1.667.
             PBuffer buffer = MemoryManager.AllocMem(typeof(int), 1000);
             Assert.Equal(4000, buffer.FullLength);
             MemoryManager.FreeMem(buffer);
+        }
+
+        [Fact]
+        public void NegativeMixedExposureValueTakesItsSignForTheFraction()
+        {
             Assert.Equal(-5f / 3, Quarevel.Utils.MiscUtils.DetermineValueEV("-1 2/3"), 3);
+        }
+
+        [Fact]
+        public void HistogramOfAnImageInTheSharedBufferIsOfItsOwnSlot()
+        {
+            PhotoImage own = new PhotoImage(data.HdrScene("scene.hdr", W, H), false);
+            own.LoadBuffer();
+            int slot = own.GetImageBufferSize(true);
+            IntPtr block = Marshal.AllocHGlobal(2 * slot);
+            try
+            {
+                // Slot 0 black, slot 1 the scene.
+                Marshal.Copy(new byte[2 * slot], 0, block, 2 * slot);
+                Marshal.Copy(own.ImageBuffer, 0, block + slot, own.ImageBuffer.Length);
+                PhotoImage shared = new PhotoImage(own.FileName, false);
+                shared.GlobalImageBuffer = new PBuffer(block, 2 * slot);
+                shared.GlobalIndex = 1;
+                shared.SetHdrPixelDimensions();
+                shared.SetHdrHistogram();
+
+                Assert.Equal(own.Histogram, shared.Histogram);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(block);
+            }
         }
 
         [Theory]
