@@ -443,7 +443,7 @@ namespace ZaltaNix {
             newPath.Transform(transMatrix);          
 
             transMatrix = new Matrix();
-            transMatrix.Scale(factor, 1/factor);
+            transMatrix.Scale(1/factor, 1/factor);
             newPath.Transform(transMatrix);          
 
             return newPath;
@@ -534,9 +534,10 @@ namespace ZaltaNix {
             // TransformedBuffer rebuild from the new image on first use.
             tBuffer = null;
 
-            // In DIB modes the managed bitmap is dropped and unmanaged buffers are built only when
-            // there is an image. In Standard mode any unmanaged buffers are freed and a
+            // The previous managed bitmap is disposed. In DIB modes unmanaged buffers are built only
+            // when there is an image. In Standard mode any unmanaged buffers are freed and a
             // screen-sized 24bpp bitmap is allocated.
+            if (image != null) { image.Dispose(); }
             if (DrawingMode != EDrawingMode.Standard)
             {
                 image = null;
@@ -620,7 +621,7 @@ namespace ZaltaNix {
         }
         public void ZoomTo(float factor)
         {
-			this.ZoomFactor = this.factor / factor;
+			this.ZoomFactor = factor;
         }
 
 		private delegate void SetImagePositionHandler(int x, int y, bool force);
@@ -637,7 +638,8 @@ namespace ZaltaNix {
 			}
 
 			// The position is compared before it is assigned, so the event fires only on a real
-			// move. It fires after SetZoom has repainted.
+			// move. A move repaints even when SetZoom skips an unchanged zoom, and the event fires
+			// after that repaint.
 			bool positionChanged = ( (this.x != x) || (this.y != y) );
 
 			this.x = x;
@@ -646,6 +648,7 @@ namespace ZaltaNix {
 
 			if (positionChanged)
 			{
+				this.Refresh();
 				this.FireImagePositionChangedEvent();
 			}
 		}

@@ -148,8 +148,8 @@ namespace ZaltaNix
 		public ImageListBox(PhotoImage[] images, int idx)
 			: this()
 		{
-			// idx is not used; the list box is filled only through Images.
-			this.images = images;
+			// idx is not used; the list box is filled through Images.
+			this.Images = images;
 		}
 
 		public ImageListBox(PhotoImage[] images)

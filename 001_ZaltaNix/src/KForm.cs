@@ -111,12 +111,12 @@ namespace ZaltaNix
 
         private void SetZOrder()
         {
-            // Bringing mainPanel in front of the top panel and then the side panels in front of it
-            // sets the z-order for the Fill dock to lay out inside the border panels.
+            // Docking lays out from the back, so bringing the side panels in front of the top panel
+            // and then mainPanel in front of them lets the Fill dock lay out inside the border panels.
             titlePanel.BringToFront();
-            mainPanel.BringToFront();
             pnLeft.BringToFront();
             pnRight.BringToFront();
+            mainPanel.BringToFront();
         }
 
         private Point mouseStart = Point.Empty;

@@ -24,10 +24,15 @@ namespace ZaltaNix
 
 		
 		
-        protected override bool IsInputChar(char charCode)
+        protected override bool IsInputKey(Keys keyData)
         {
             // Enter is accepted as input so it reaches OnKeyDown instead of triggering the form's
             // default button.
+            return keyData == Keys.Return || base.IsInputKey(keyData);
+        }
+
+        protected override bool IsInputChar(char charCode)
+        {
             if (charCode == '\n' || charCode == '\r')
             {
                 return true;

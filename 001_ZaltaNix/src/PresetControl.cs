@@ -96,7 +96,7 @@ namespace ZaltaNix
                 this.lblPreset.Visible = false;
                 // The label is hidden, so the combo box moves up and the control shrinks by the
                 // label height.
-                cbxPreset.Location = new Point(cbxPreset.Left, cbxPreset.Height - lblPreset.Height);
+                cbxPreset.Location = new Point(cbxPreset.Left, cbxPreset.Top - lblPreset.Height);
                 this.Size = new Size(this.Width, this.Height - lblPreset.Height);
                 saveXmpDialog.InitialDirectory = RegistryAccess.XmpSettingsPath;
                 openXmpDialog.InitialDirectory = RegistryAccess.LastOpenDirectory;

@@ -29,6 +29,11 @@ namespace ZaltaNix {
 		bool allowCancel = true;
 
 		/// <summary>
+		/// The bar starts visible; records the last ShowBar set, so height moves only when it flips.
+		/// </summary>
+		bool showBar = true;
+
+		/// <summary>
 		/// Object from AldeFen used to notify us of progress information.
 		/// </summary>
 		ProgressNotifier notifier;
@@ -109,7 +114,9 @@ namespace ZaltaNix {
 			get { return jauge.Visible; }
 			set {
 				jauge.Visible = value;
-				this.Height = this.Height + jauge.Height * (value ? +1 : -1);
+				if(value != showBar)
+					this.Height = this.Height + jauge.Height * (value ? +1 : -1);
+				showBar = value;
 			}
 		}
 

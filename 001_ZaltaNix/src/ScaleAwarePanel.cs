@@ -53,9 +53,9 @@ namespace ZaltaNix {
 				wRatio = (float)width / this.Width;
 				hRatio = (float)height / this.Height;
 
-				// Both ratios must differ from 1. A move alone, or a 200×100 to 300×100 resize
-				// (ratios 1.5 and 1), raises nothing.
-				if(Math.Abs(1.0-wRatio)>0.0001 && Math.Abs(1.0-hRatio)>0.0001) {
+				// Either ratio must differ from 1. A move alone raises nothing; a 200×100 to 300×100
+				// resize (ratios 1.5 and 1) raises it.
+				if(Math.Abs(1.0-wRatio)>0.0001 || Math.Abs(1.0-hRatio)>0.0001) {
 					// Notify other controls
 					OnControlScaled(new ControlScaledEventArgs(wRatio, hRatio));
 				}

@@ -28,6 +28,9 @@ namespace ZaltaNix
     protected override void OnHandleCreated(EventArgs e)
     {
       base.OnHandleCreated(e);
+      // Built once; a recreated handle keeps the children already built.
+      if (btnClose != null)
+        return;
       BuildButtons();
       BuildLabel();
       // SetHooks must come after BuildLabel, since it subscribes to glassPanel.
@@ -97,7 +100,7 @@ namespace ZaltaNix
       lblText.BackColor = Color.Transparent;
       lblText.Font = new Font("Tahoma", 11, FontStyle.Bold, GraphicsUnit.Pixel);
       // The label stops where the system buttons begin, so its text cannot run under them.
-      lblText.Size = new Size(sysStart, lblText.PreferredHeight);
+      lblText.Size = new Size(sysStart - 10, lblText.PreferredHeight);
       lblText.Location = new Point(10, (this.Height - (int)lblText.Font.Size - 1) / 2);
       lblText.ForeColor = parent.Focused ? Color.FromArgb(240, 240, 240) : Color.FromArgb(170, 170, 170 );
 

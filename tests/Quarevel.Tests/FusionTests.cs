@@ -111,6 +111,17 @@ namespace Quarevel.Tests
             Assert.NotEqual(firstAndThird, TwoImages(new[] { -2, 0, 2 }, false));
         }
 
+        [Fact]
+        public void TwoImagesListsStartOnTwoDifferentPhotos()
+        {
+            PhotoImage[] photos = new[] { -2, 0, 2 }.Select(s => new PhotoImage(data.Exposure(s + ".jpg", W, H, s))).ToArray();
+            ImageListBox[] lists = Descendants(new ZaltaNix.Blending.TwoImagesControl(photos)).OfType<ImageListBox>().ToArray();
+
+            Assert.Equal(new[] { photos[0], photos[1] }, lists.Select(l => l.SelectedImage));
+            // A list built with the photos offers them.
+            Assert.Equal(photos[2], new ImageListBox(photos) { SelectedImage = photos[2] }.SelectedImage);
+        }
+
         [Theory]
         [InlineData(EBlendingType.HdrStackAdjust, true)]
         [InlineData(EBlendingType.HdrStackIntensive, true)]

@@ -41,6 +41,31 @@ namespace Quarevel.Tests
         }
 
         [Fact]
+        public void ControlsKeepTheirLayoutWhenSetAgainOrRebuilt()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Control titleBar = form.Controls.OfType<ZaltaNix.TitleBar>().Single();
+                int children = titleBar.Controls.Count;
+                typeof(Control).GetMethod("RecreateHandle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(titleBar, null);
+                Assert.Equal(children, titleBar.Controls.Count);
+            }
+
+            ZaltaNix.ProgressControl progress = new ZaltaNix.ProgressControl();
+            int height = progress.Height;
+            progress.ShowBar = true;
+            Assert.Equal(height, progress.Height);
+
+            // Widened only: the strip of thumbnails tells it was scaled.
+            ZaltaNix.ScaleAwarePanel strip = new ZaltaNix.ScaleAwarePanel();
+            float scaled = 0;
+            strip.ControlScaled += (sender, e) => scaled = e.ScaleX;
+            strip.Width *= 2;
+            Assert.Equal(2f, scaled);
+        }
+
+        [Fact]
         public void TemporaryFilesAreRememberedAndCleaned()
         {
             string temp = System.IO.Path.GetTempFileName();

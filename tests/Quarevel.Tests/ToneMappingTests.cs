@@ -118,6 +118,20 @@ namespace Quarevel.Tests
             Assert.Equal(16, new PhotoImage(data.PathOf("then.tif"), false).BitsPerSample);
         }
 
+        [Fact]
+        public void BaseTonePanelLoadsAndHidesItsHistogram()
+        {
+            using (System.Windows.Forms.Form host = new System.Windows.Forms.Form())
+            {
+                ZaltaNix.ToneMapping.ToneMappingControl panel = new ZaltaNix.ToneMapping.ToneMappingControl();
+                host.Controls.Add(panel);
+                host.Show();
+                panel.ShowHistogram = false;
+
+                Assert.False(panel.HistogramPanel.Visible);
+            }
+        }
+
         [Theory]
         [InlineData(EToneMappingMethod.DetailsEnhancer, true)]
         [InlineData(EToneMappingMethod.ToneCompressor, false)]

@@ -205,6 +205,7 @@ namespace ZaltaNix.Blending
             : this()
         {
             this.images = images;
+            secondSelected = 1;
             ctrlFirst = new ImageListBox();
             ctrlFirst.Location = new Point(0, 0);
             ctrlFirst.Size = new Size(200, 96);

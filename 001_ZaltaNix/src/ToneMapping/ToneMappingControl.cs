@@ -166,6 +166,10 @@ namespace ZaltaNix.ToneMapping {
         #endregion
         #region Constructor
         public ToneMappingControl() {
+            // Subclasses build their own histogram panel and hand it over in panelHistogram.
+            if (this.GetType() == typeof(ToneMappingControl)) {
+                this.InitializeComponent();
+            }
         }
         #endregion
         #region Protected events (OnXXX)
