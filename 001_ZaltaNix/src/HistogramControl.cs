@@ -262,6 +262,7 @@ namespace ZaltaNix
 					(float)bitmap.Width,
 					(float)h, 
 					GraphicsUnit.Pixel);
+				bitmap.Dispose();
 
 				if (imageValues != null)
 				{

@@ -102,8 +102,8 @@ namespace ZaltaNix
         }
 
         /// <summary>
-        /// Setting this always makes the button pushed and raises ButtonPushed, whatever value is
-        /// given; false is ignored.
+        /// Setting true makes the button pushed, clears the others and raises ButtonPushed; false
+        /// only clears this button's pushed state.
         /// </summary>
         public bool IsSelectePushButton
         {
@@ -113,6 +113,12 @@ namespace ZaltaNix
             }
             set
             {
+                if (value == false)
+                {
+                    selectePushButton = false;
+                    Refresh();
+                    return;
+                }
                 // if it is any other push button, clear the push state
                 if (this.Parent != null)
                 {
@@ -425,6 +431,7 @@ namespace ZaltaNix
             // is also used by other highly optimized/tested controsl
             Bitmap loImageButton = ControlImages.BuildJoinedControl(imagesCurrent, this.Size, false);
             g.DrawImage(loImageButton, 0, 0);
+            loImageButton.Dispose();
 
            
             // draw the text - offset the top if it is slightly mouse down

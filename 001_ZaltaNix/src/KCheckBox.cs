@@ -45,7 +45,7 @@ namespace ZaltaNix
             if (CheckAlign == ContentAlignment.MiddleLeft)
                 dest = Rectangle.FromLTRB(0, (dest.Height - h) / 2, h, (dest.Height + h) / 2);
             else
-                dest = Rectangle.FromLTRB(dest.Right - h - 1, (dest.Height - h) / 2, dest.Right, (dest.Height + h) / 2);
+                dest = Rectangle.FromLTRB(dest.Right - h - 1, (dest.Height - h) / 2, dest.Right - 1, (dest.Height + h) / 2);
             g.DrawImage(bm, dest, imageRect, GraphicsUnit.Pixel);
         }
     }

@@ -104,9 +104,8 @@ namespace ZaltaNix
                     return;
                 }
 
-                // The off-screen bitmap covers the whole drop-down plus the edit box, and item
-                // rows are shifted down by the edit box height so they line up with the joined
-                // skin image.
+                // The joined skin covers the whole drop-down plus the edit box, so each row's strip
+                // is read one edit box height further down in it.
                 int height = MaxDropDownItems * ItemHeight + DisplayRectangle.Height;
                 int width = DropDownWidth;
                 Bitmap bmp = new Bitmap(width, height);
@@ -115,8 +114,7 @@ namespace ZaltaNix
                     graph.FillRectangle(Brushes.White, e.Bounds);
                     Rectangle itemRect = new Rectangle(0, 0, width, height);
 
-                    // Source and destination share this rectangle, so only the matching strip of
-                    // the full-height skin is copied for this row.
+                    // Only the matching strip of the full-height skin is copied, onto the row itself.
                     r = new Rectangle(r.X, r.Y + DisplayRectangle.Height, r.Width, r.Height);
                     object obj = Items[e.Index];
                     string text = obj.ToString();
@@ -126,8 +124,10 @@ namespace ZaltaNix
                     // Only the focused, selected, non-separator row uses the sunken skin; every
                     // other row uses the active skin.
                     Bitmap[] imagesToUse = (isSelected && isFocused == true && !isSeparatorItem) ? imagesSunken : imagesActive;
-                    Bitmap btnToDraw = ControlImages.BuildJoinedControl(imagesToUse, itemRect.Size, false);
-                    graph.DrawImage(btnToDraw, r, r, GraphicsUnit.Pixel);
+                    using (Bitmap btnToDraw = ControlImages.BuildJoinedControl(imagesToUse, itemRect.Size, false))
+                    {
+                        graph.DrawImage(btnToDraw, e.Bounds, r, GraphicsUnit.Pixel);
+                    }
 
                     MiscUtils.TraceMsg("Building element #{1} state='{2}' txt='{3}' in {0}", e.Bounds.ToString(), e.Index, e.State, text);
 
@@ -176,7 +176,10 @@ namespace ZaltaNix
 
                     if (isSeparatorItem == false)
                     {
-                        graph.DrawString(text, e.Font, new SolidBrush(fontColor), bounds, format);
+                        using (Brush fontBrush = new SolidBrush(fontColor))
+                        {
+                            graph.DrawString(text, e.Font, fontBrush, bounds, format);
+                        }
                     }
                     if (format != null) format.Dispose();
                     if (br != null) br.Dispose();
@@ -198,18 +201,10 @@ namespace ZaltaNix
             Graphics g = e.Graphics;
 
             Console.WriteLine("ClipRect={0}", e.ClipRectangle);
-            // Only repaints whose clip starts at the top edge redraw the control; any other clip
-            // region is skipped entirely.
-            if (e.ClipRectangle.Y != 0)
-            {
-                return;
-            }
-            else
-            {
-                // The parent's colour fills the area around the rounded skin, which gives the
-                // transparent look.
-                g.Clear(this.Parent.BackColor);
-            }
+            // Every repaint redraws the whole face, since the background is not painted. The
+            // parent's colour fills the area around the rounded skin, which gives the
+            // transparent look.
+            g.Clear(this.Parent.BackColor);
 
             // Later checks override earlier ones: disabled beats sunken, and sunken beats focused.
             Bitmap[] imagesToUse = images;
@@ -239,6 +234,7 @@ namespace ZaltaNix
             gr.Dispose();
 
             g.DrawImage(btnToDraw, 0, 0);
+            btnToDraw.Dispose();
 
             StringFormat format = new StringFormat();
             format.Alignment = StringAlignment.Near;
@@ -247,6 +243,7 @@ namespace ZaltaNix
             // The text width leaves 20 pixels on the right so it does not run under the glyph.
             Rectangle bounds = new Rectangle(5, (int)(Height - size.Height) / 2, DisplayRectangle.Width - 20, DisplayRectangle.Height);
             g.DrawString(Text, Font, (this.Enabled == true) ? ControlImages.DefaultFontBrush : Brushes.Gray, bounds, format);
+            format.Dispose();
         }
 
         /// <summary>

@@ -103,8 +103,11 @@ namespace ZaltaNix
         // A negative index, as for an empty list, draws only the background.
         if (e.Index >= 0)
         {
-          g.DrawString(this.Items[e.Index].ToString(), e.Font, new SolidBrush (e.ForeColor),
-                       new Rectangle(e.Bounds.X + shift, e.Bounds.Y, e.Bounds.Width - shift, e.Bounds.Height));
+          using (SolidBrush textBrush = new SolidBrush (e.ForeColor))
+          {
+            g.DrawString(this.Items[e.Index].ToString(), e.Font, textBrush,
+                         new Rectangle(e.Bounds.X + shift, e.Bounds.Y, e.Bounds.Width - shift, e.Bounds.Height));
+          }
         }
       }
     }

@@ -52,7 +52,7 @@ namespace ZaltaNix
       {
         // For any alignment other than middle left the mark goes to the right edge, with one pixel
         // left clear.
-        dst = Rectangle.FromLTRB(dst.Right - iconSize - 1, (dst.Height - iconSize ) / 2, dst.Right, (dst.Height + iconSize)/ 2);
+        dst = Rectangle.FromLTRB(dst.Right - iconSize - 1, (dst.Height - iconSize ) / 2, dst.Right - 1, (dst.Height + iconSize)/ 2);
       }
       
       g.DrawImage(img, dst, src, GraphicsUnit.Pixel);

@@ -327,6 +327,7 @@ namespace ZaltaNix
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
+            this.rectRight.X = Size.Width - imageRight.Width;
             this.trailWidth = Size.Width - CursorWidth;
         }
 
@@ -350,8 +351,8 @@ namespace ZaltaNix
         public SliderInvertFunction UnLabelFunction;
 
         /// <summary>
-        /// Called on every paint. It recomputes the pixel scale and creates a new edit box each
-        /// time, so a value that depends on size or range is never stale.
+        /// Called on every paint. It recomputes the pixel scale, so a value that depends on size
+        /// or range is never stale; the edit box is created by the first call only.
         /// </summary>
         public void InitSlider()
         {
@@ -361,6 +362,7 @@ namespace ZaltaNix
             this.cursorPixInc = (float)this.trailWidth / (float)this.valueRange;
             this.CalcCursorRectangle();
 
+            if (this.txtVal != null) return;
             this.txtVal = new KTextSliderControl(this);
             this.txtVal.Font = textFont;
             this.txtVal.Location = new Point(this.Width - 50, TextHeight); 
@@ -1203,6 +1205,7 @@ namespace ZaltaNix
 
 			r1.Height = 8;
 			// The trail bitmap is rebuilt from the 8x8 slices at the current width on every paint.
+			if (imageTrail != null) imageTrail.Dispose();
 			imageTrail = ControlImages.BuildJoinedControl(trailImages, r1.Size, true);
 
             g.DrawImage(imageTrail, r1);
@@ -1217,6 +1220,7 @@ namespace ZaltaNix
             g.DrawImage(ImageCursor, rectCursor);
 
             g.Dispose();
+            sliderBrush.Dispose();
             
             return img;
         }
@@ -1239,6 +1243,7 @@ namespace ZaltaNix
             yTranslate += textHeight;
             Bitmap sliderImage = GetSliderImage();
             g.DrawImage(sliderImage, 0, yTranslate);
+            sliderImage.Dispose();
 
             base.OnPaint(pe);
         }

@@ -44,19 +44,17 @@ namespace ZaltaNix
                     Size s = Graphics.FromHwnd(this.Handle).MeasureString(s1, ft, int.MaxValue, frm).ToSize();
                     txtRect[i] = new Rectangle(new Point(x, y), s);
                     if(maxW < s.Width) maxW = s.Width;
-                    if(maxH < s.Height) maxH = s.Height;
-                    // maxH accumulates label heights on top of the running maximum. For two labels
-                    // of height 40, maxH is 40+40, then 40+40 again, giving 80 before spacing is
-                    // added.
+                    // maxH sums the label heights: two labels of height 40 give 80 before spacing
+                    // is added.
                     maxH += s.Height;
                     // Each button takes its text height plus spaceV above and below, so the next
                     // label starts 16 pixels below the end of this one.
                     y += s.Height + spaceV * 2;
                 }
                 maxW += margin*2;
-                // Adds spaceH per button. For two labels of height 40 this gives a height of 80 +
-                // 16 = 96.
-                maxH += spaceH * btnList.Count;
+                // Adds spaceV above and below each button. For two labels of height 40 this gives a
+                // height of 80 + 32 = 112.
+                maxH += spaceV * 2 * btnList.Count;
                 this.Size = new System.Drawing.Size(maxW, maxH);
                 ZaltaNix.Utils.ThreadSafeAccess.InvokeRefresh(this);   
             }
@@ -156,7 +154,10 @@ namespace ZaltaNix
                     }
 
                     Graphics gb = Graphics.FromImage(b);
-                    gb.FillRectangle(new SolidBrush(this.BackColor), this.ClientRectangle);
+                    using (SolidBrush backBrush = new SolidBrush(this.BackColor))
+                    {
+                        gb.FillRectangle(backBrush, this.ClientRectangle);
+                    }
 
                     x = 0;
                     y = 0;
@@ -166,10 +167,12 @@ namespace ZaltaNix
                         Size hh = txtRect[i].Size;
                         string idImage = (selectedIndex == i ? "ButtonsWorkflow" : "ButtonsWorkflow");
                         // Frame 1 of the button image marks the selected button and frame 2 the
-                        // others; only the frame differs.
+                        // others; only the frame differs. Each button starts spaceV above its label.
                         int nIndex = (selectedIndex == i ? 1 : 2);
-                        Bitmap btn = ControlImages.BuildJoinedControl(ControlImages.SliceImage(ControlImages.GetImage(idImage, true, nIndex)), new Size(this.Width - margin, hh.Height + spaceV * 2), false);
-                        gb.DrawImage(btn, new Point(txtRect[i].X + 4, txtRect[i].Y));
+                        using (Bitmap btn = ControlImages.BuildJoinedControl(ControlImages.SliceImage(ControlImages.GetImage(idImage, true, nIndex)), new Size(this.Width - margin, hh.Height + spaceV * 2), false))
+                        {
+                            gb.DrawImage(btn, new Point(txtRect[i].X + 4, txtRect[i].Y - spaceV));
+                        }
                         gb.DrawString(s, ft, Brushes.Black, new PointF(x + margin, y + margin), frm);
 
                         y += hh.Height + spaceV * 2;
@@ -181,6 +184,8 @@ namespace ZaltaNix
                         b.RotateFlip(RotateFlipType.Rotate270FlipNone);
                     }
                     e.Graphics.DrawImage(b, Point.Empty);
+                    gb.Dispose();
+                    b.Dispose();
                     prevList = new List<string>(btnList);
                 }
             }

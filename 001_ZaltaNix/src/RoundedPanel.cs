@@ -27,6 +27,9 @@ namespace ZaltaNix
             set
             {
                 ctrlType = value;
+                // The skin is sliced again for the new type on the next paint.
+                images = null;
+                imagesDisabled = null;
             }
         }
 
@@ -82,6 +85,7 @@ namespace ZaltaNix
                     return;
                 }
                 pevent.Graphics.DrawImage(bb, 0, 0);
+                bb.Dispose();
             }
         }
     }

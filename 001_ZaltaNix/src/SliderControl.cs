@@ -164,8 +164,8 @@ namespace ZaltaNix
 		#region Constructor
 
 		/// <summary>
-		/// Sizes the control from the tallest of the three images. The trail width depends on the
-		/// width at this point, 200 pixels.
+		/// Sizes the control from the tallest of the three images, 200 pixels wide; OnResize keeps
+		/// the right arrow and the trail width in step with later sizes.
 		/// </summary>
 		public SliderControl() : base()
 		{
@@ -207,11 +207,17 @@ namespace ZaltaNix
 			//
 			rectLeft = new Rectangle(new Point(0,0), imageLeft.Size);
 			rectRight = new Rectangle(new Point(this.Size.Width - imageRight.Width, 0), imageRight.Size);
-			// For example, 200 - 18 = 182 pixels of cursor travel. A later resize does not
-			// recompute this or rectRight.
+			// For example, 200 - 18 = 182 pixels of cursor travel.
 			trailWidth = this.Size.Width - CursorWidth;
 		}
 		#endregion
+
+		protected override void OnResize(EventArgs e)
+		{
+			base.OnResize(e);
+			rectRight = new Rectangle(new Point(this.Size.Width - imageRight.Width, 0), imageRight.Size);
+			trailWidth = this.Size.Width - CursorWidth;
+		}
 		#region Properties
 
 		#endregion
@@ -224,8 +230,8 @@ namespace ZaltaNix
 		public void InitSlider()
 		{
 			//
-			// Precalculate these to avoid duplication and to speed up
-			// calculations when the slider cursor is moved
+			// Precalculate the step count and the pixels per step, then
+			// place the cursor (at its fraction of the trail width)
 			//
 			valueRange = (int)((maxValue - minValue) / smallValue);
 			// For example, with min 0, max 1 and small 0.01: valueRange = 100 and cursorPixInc =
@@ -239,10 +245,9 @@ namespace ZaltaNix
 		/// </summary>
 		private void CalcCursorRectangle()
 		{
-			// cursorPixInc * valueRange is about trailWidth, so this is roughly (curValue -
-			// minValue) * trailWidth - 1. For example, 0.4 * 182 = 72.8, which truncates to 72,
-			// giving 71.
-			cursorPosition = (int)((curValue - minValue) * cursorPixInc * valueRange) - 1;
+			// The value's fraction of the range times the trail width, less 1. For example, 0.4 *
+			// 182 = 72.8, which truncates to 72, giving 71.
+			cursorPosition = (int)((curValue - minValue) / (maxValue - minValue) * trailWidth) - 1;
 			rectCursor = new Rectangle(new Point(cursorPosition, this.Size.Height - imageCursor.Height), imageCursor.Size);
 		}
 		#endregion
@@ -489,8 +494,9 @@ namespace ZaltaNix
                 {
                     mouseLocation = trailWidth;
                 }
-                // For example, mouseLocation 91 with trailWidth 182 gives 0.5.
-                this.curValue = mouseLocation / (float)trailWidth;
+                // For example, mouseLocation 91 with trailWidth 182 gives half the range above
+                // minValue.
+                this.curValue = minValue + mouseLocation / (float)trailWidth * (maxValue - minValue);
         
 				Invalidate();
                 // Only the changing event fires while dragging. The click handling in OnMouseUp
@@ -586,7 +592,7 @@ namespace ZaltaNix
 
 			// This is the fraction used to shade the trail and cursor. For example, min 0, max 1
 			// and value 0.4 give 0.4.
-			float percent = (float)(this.curValue - this.minValue) / this.maxValue;
+			float percent = (float)(this.curValue - this.minValue) / (this.maxValue - this.minValue);
 			
 			//
 			// paint the trail
@@ -604,6 +610,7 @@ namespace ZaltaNix
 				Color.FromArgb(start, start, start), LinearGradientMode.Horizontal);
 			gfx.FillRectangle(Brushes.White, rectShadow);
 			gfx.FillRectangle(gBrush, rectTrail);
+			gBrush.Dispose();
 			//
 			// Paint the slider controls
 			//
@@ -631,11 +638,13 @@ namespace ZaltaNix
 					newCursor.SetPixel(x,y, newColor);
 				}
 			}
-			gfx.DrawImage(imageCursor, rectCursor);
+			gfx.DrawImage(newCursor, rectCursor);
+			newCursor.Dispose();
 			
 			// Everything is drawn to an offscreen bitmap first, then copied in one call.
 			pe.Graphics.DrawImage(bmp, 0, 0);
 			gfx.Dispose();
+			bmp.Dispose();
 			base.OnPaint (pe);
 		}
 

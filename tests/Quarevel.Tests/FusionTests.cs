@@ -1,5 +1,7 @@
 using System;
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using AldeFen;
 using AldeFen.Processing;
@@ -109,6 +111,75 @@ namespace Quarevel.Tests
             // Another second photo leaves the blend of the first and third as it is; the default choice differs.
             Assert.Equal(firstAndThird, TwoImages(new[] { -2, 1, 2 }, true));
             Assert.NotEqual(firstAndThird, TwoImages(new[] { -2, 0, 2 }, false));
+        }
+
+        private static void Call(Control control, string method, EventArgs e)
+        {
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null)
+                .Invoke(control, new object[] { e });
+        }
+
+        private static Bitmap Paint(Control control)
+        {
+            Bitmap shot = new Bitmap(control.Width, control.Height);
+            using (Graphics g = Graphics.FromImage(shot))
+                Call(control, "OnPaint", new PaintEventArgs(g, control.ClientRectangle));
+            return shot;
+        }
+
+        [Fact]
+        public void FusionTypeListDrawsTheChosenRowInTheSunkenSkin()
+        {
+            KComboBox types = (KComboBox)form.Controls.Find("cbxFusionType", true).Single();
+            Rectangle row = new Rectangle(0, types.ItemHeight, types.DropDownWidth, types.ItemHeight);
+            using (Bitmap list = new Bitmap(types.DropDownWidth, 5 * types.ItemHeight))
+            using (Graphics g = Graphics.FromImage(list))
+            {
+                Call(types, "OnDrawItem", new DrawItemEventArgs(g, types.Font, row, 1, DrawItemState.Selected | DrawItemState.Focus));
+                // Right of the text, the row shows the sunken skin's fill.
+                Assert.Equal(ControlImages.GetImage("ComboBox", true, 2).GetPixel(8, 8), list.GetPixel(row.Right - 10, row.Y + row.Height / 2));
+            }
+        }
+
+        [Fact]
+        public void SliderWiderThanTwoHundredStepsAtItsRightArrowAndKeepsOneEditBox()
+        {
+            KSlider slider = new KSlider();
+            slider.Width = 268;
+            for (int i = 0; i < 3; i++)
+                Paint(slider).Dispose();
+            MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, slider.Width - 4, 6, 0);
+            Call(slider, "OnMouseDown", click);
+            Call(slider, "OnMouseUp", click);
+
+            Assert.Equal(0.41, slider.CurrentValue, 3);
+            Assert.Single(slider.Controls);
+        }
+
+        [Fact]
+        public void SliderControlDragsStepsAndShadesWithinItsRange()
+        {
+            SliderControl slider = new SliderControl();
+            slider.Width = 300;
+            slider.MinValue = 50;
+            slider.MaxValue = 150;
+            slider.SmallValue = 1;
+            slider.CurrentValue = 75;
+            slider.InitSlider();
+            // The cursor is drawn from x 69 (a quarter of the 282-pixel trail); it is dragged to the middle.
+            Call(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 75, 10, 0));
+            Call(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, 158, 10, 0));
+            Call(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 158, 10, 0));
+            Assert.Equal(100, slider.CurrentValue, 3);
+
+            // At half the range the cursor (grey 112 at its corner, now at x 140) is lightened by 50.
+            using (Bitmap shot = Paint(slider))
+                Assert.InRange(shot.GetPixel(140, slider.Height - 12).R, 159, 165);
+
+            MouseEventArgs rightArrow = new MouseEventArgs(MouseButtons.Left, 1, 295, 5, 0);
+            Call(slider, "OnMouseDown", rightArrow);
+            Call(slider, "OnMouseUp", rightArrow);
+            Assert.Equal(101, slider.CurrentValue, 3);
         }
 
         [Theory]

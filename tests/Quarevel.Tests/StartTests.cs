@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GarroLio;
 using Quarevel;
 using Xunit;
+using ZaltaNix;
 
 namespace Quarevel.Tests
 {
@@ -37,6 +40,40 @@ namespace Quarevel.Tests
                         .Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 40, 30, 0) });
 
                 Assert.Null(form.ShownPhoto);
+            }
+        }
+
+        [Fact]
+        public void PushButtonSetUnpushedStaysUnpushedAndLeavesTheOtherPushed()
+        {
+            using (Panel bar = new Panel())
+            {
+                KButton first = new KButton(), second = new KButton();
+                first.IsPushButton = second.IsPushButton = true;
+                bar.Controls.Add(first);
+                bar.Controls.Add(second);
+                int pushed = 0;
+                second.ButtonPushed += delegate { pushed++; };
+
+                first.IsSelectePushButton = true;
+                second.IsSelectePushButton = false;
+
+                Assert.True(first.IsSelectePushButton);
+                Assert.False(second.IsSelectePushButton);
+                Assert.Equal(0, pushed);
+            }
+        }
+
+        [Fact]
+        public void PanelSwitcherIsAsTallAsItsButtons()
+        {
+            using (PanelSwitcher switcher = new PanelSwitcher(false))
+            {
+                switcher.ButtonList = new List<string> { "Tone mapping", "Fusion" };
+                Rectangle[] labels = (Rectangle[])typeof(PanelSwitcher).GetField("txtRect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(switcher);
+
+                // Each button is its label with 8 pixels above and below.
+                Assert.Equal(labels.Sum(label => label.Height + 16), switcher.Height);
             }
         }
 
