@@ -317,9 +317,9 @@ namespace ZaltaNix.Win32.Dialogs
 				result = folder + "\0" + string.Join("\0", names.ToArray()) + "\0\0";
 			}
 
-			// the buffer holds nMaxFile bytes; a longer choice fails as FNERR_BUFFERTOOSMALL does
+			// the buffer holds nMaxFile characters; a longer choice fails as FNERR_BUFFERTOOSMALL does
 			byte[] bytes = Encoding.Unicode.GetBytes(result);
-			if (bytes.Length > ofn.nMaxFile)
+			if (result.Length > ofn.nMaxFile)
 			{
 				DialogResult = DialogResult.Abort;
 				return;

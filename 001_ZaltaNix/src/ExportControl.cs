@@ -525,10 +525,13 @@ namespace ZaltaNix
 				else if (cbxPrograms.SelectedIndex < NumberOfProg)
 					RegistryAccess.ExportProgramsIndex = cbxPrograms.SelectedIndex;
 
-				// The last item opens the file dialog to add a program.
+				// The last item opens the file dialog to add a program. When it is cancelled, the
+				// program chosen before is selected again, as at load.
 				if (cbxPrograms.SelectedIndex == cbxPrograms.Items.Count - 1)
 				{
 					AddProgram();
+					if (cbxPrograms.SelectedIndex == cbxPrograms.Items.Count - 1)
+						cbxPrograms.SelectedIndex = RegistryAccess.ExportProgramsIndex < NumberOfProg ? RegistryAccess.ExportProgramsIndex : 0;
 				}
 
 				cbxPrograms.SelectAll();

@@ -59,10 +59,11 @@ namespace ZaltaNix.Win32.Dialogs
             // full marshalled size is used.
             _ofn.lStructSize = isW98 ? OpenFileName.OPENFILENAME_SIZE_VERSION_400 : Marshal.SizeOf(_ofn);
 			_ofn.lpstrFile = _fileNameBuffer;
-			_ofn.nMaxFile = MAX_FILENAME_BUF;
-			_ofn.lpstrDefExt = Marshal.StringToCoTaskMemUni(defaultExtension);
+			// nMaxFile and nMaxFileTitle count characters, two bytes each in Unicode mode.
+			_ofn.nMaxFile = isW98 ? MAX_FILENAME_BUF : MAX_FILENAME_BUF / 2;
+			_ofn.lpstrDefExt = isW98 ? Marshal.StringToCoTaskMemAnsi(defaultExtension) : Marshal.StringToCoTaskMemUni(defaultExtension);
 			_ofn.lpstrFileTitle = _fileTitleBuffer;
-			_ofn.nMaxFileTitle = MAX_FILETITLE_BUF;
+			_ofn.nMaxFileTitle = isW98 ? MAX_FILETITLE_BUF : MAX_FILETITLE_BUF / 2;
             // The filter encoding must match the entry point chosen in GetOpenFileName: ANSI for
             // the A variant, Unicode otherwise.
             _ofn.lpstrFilter = isW98 ? Marshal.StringToCoTaskMemAnsi(filter) : Marshal.StringToCoTaskMemUni(filter);
@@ -188,7 +189,7 @@ namespace ZaltaNix.Win32.Dialogs
 
 
         /// <summary>
-        /// In ANSI mode the Unicode StringBuilder holds two packed ANSI bytes per char, low byte
+        /// A Unicode StringBuilder filled by an ANSI call holds two packed ANSI bytes per char, low byte
         /// first. For example, char 0x4241 yields "AB". The first zero byte ends the string.
         /// </summary>
         private String GetStringBuilderAsAnsi(StringBuilder sbu)
@@ -269,9 +270,9 @@ namespace ZaltaNix.Win32.Dialogs
                                 }
                                 else
                                 {
-                                    uint i = NativeMethods.SendMessage(hWParent, 0x0465 /*CDM_GETFILEPATH*/, MAX_PATH, file);
+                                    uint i = NativeMethods.SendMessageA(hWParent, 0x0465 /*CDM_GETFILEPATH*/, MAX_PATH, file);
                                 }
-                                string fs = isW98 ? GetStringBuilderAsAnsi(file) : file.ToString();
+                                string fs = file.ToString();
 
                                 // test for file name with spaces
                                 int icount = fs.IndexOf("\"");
@@ -318,7 +319,8 @@ namespace ZaltaNix.Win32.Dialogs
 			IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
 
 			RECT parentRect = new RECT();
-			NativeMethods.GetClientRect(hwnd9, ref parentRect);
+			// The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
+			NativeMethods.GetWindowRect(hwnd9, ref parentRect);
 			RECT rnLabel = new RECT();
 			NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
 
@@ -431,9 +433,9 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
 		public string InitialPath
 		{
-            get { return Marshal.PtrToStringUni(this._ofn.lpstrInitialDir); }
+            get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrInitialDir) : Marshal.PtrToStringUni(this._ofn.lpstrInitialDir); }
 			// Each set allocates a new native string and stores its pointer in _ofn.
-			set { this._ofn.lpstrInitialDir = Marshal.StringToCoTaskMemUni(value); }
+			set { this._ofn.lpstrInitialDir = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
 		} 
 
         /// <summary>
@@ -448,8 +450,8 @@ namespace ZaltaNix.Win32.Dialogs
         {
             // The filter contains embedded nulls, so this getter returns only the text before the
             // first null, which is the first description.
-            get { return Marshal.PtrToStringUni(this._ofn.lpstrFilter); }
-            set { this._ofn.lpstrFilter = Marshal.StringToCoTaskMemUni(value); }
+            get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrFilter) : Marshal.PtrToStringUni(this._ofn.lpstrFilter); }
+            set { this._ofn.lpstrFilter = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
         }
 
         /// <summary>
@@ -457,8 +459,8 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
         public string DefaultExtension
         {
-			get { return Marshal.PtrToStringUni(this._ofn.lpstrDefExt); }
-			set { this._ofn.lpstrDefExt = Marshal.StringToCoTaskMemUni(value); }
+			get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrDefExt) : Marshal.PtrToStringUni(this._ofn.lpstrDefExt); }
+			set { this._ofn.lpstrDefExt = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
 		}
 
         /// <summary>
@@ -475,7 +477,8 @@ namespace ZaltaNix.Win32.Dialogs
         /// <param name="disposing">true if this instance is being explicitly disposed, false if the GC mechanika is releasing us.</param>
         public void Dispose(bool disposing)
         {
-            // The native buffers and the user control are released on either path.
+            // The native buffers are released on either path, the user control only on an explicit
+            // Dispose: the finalizer thread must not destroy a window.
             if ( disposing )
             {
                 // if we are here, then someone called
@@ -486,10 +489,12 @@ namespace ZaltaNix.Win32.Dialogs
             Marshal.FreeCoTaskMem(this._fileNameBuffer);
             Marshal.FreeCoTaskMem(this._fileTitleBuffer);
             Marshal.FreeCoTaskMem(this._ipTemplate);           
+            // Cleared so that a second Dispose frees nothing twice.
+            this._fileNameBuffer = this._fileTitleBuffer = this._ipTemplate = IntPtr.Zero;
             
             // The user control is disposed along with the dialog, so the caller must not reuse it
             // afterwards.
-            if (this._userControl != null && !this._userControl.IsDisposed)
+            if (disposing && this._userControl != null && !this._userControl.IsDisposed)
             {
                 this._userControl.Dispose();
             }
@@ -501,7 +506,7 @@ namespace ZaltaNix.Win32.Dialogs
 
         private const int MAX_PATH = 256;
         /// <summary>
-        /// This value is a byte count for the allocation and is also handed to the API as nMaxFile.
+        /// This value is a byte count for the allocation; the API gets it as nMaxFile in characters.
         /// </summary>
         private const int MAX_FILENAME_BUF = 8448;
         private const int MAX_FILETITLE_BUF = 336;

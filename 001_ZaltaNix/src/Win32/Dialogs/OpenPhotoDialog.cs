@@ -149,9 +149,10 @@ namespace ZaltaNix.Win32.Dialogs
             // RAW Path
             if (fdt == EFileDialogType.Raw)
             {
-                // Raw starts in the batch source folder and keeps whatever filter the previous use
-                // left.
+                // Raw starts in the batch source folder with the image filter, which lists the raw
+                // formats.
                 Instance.InitialPath = Instance.SelectedPath = RegistryAccess.BatchSettings.SourcePath;
+                Instance.Filter = MiscUtils.GetImagesFiterString();
                 Instance.DefaultExtension = "jpg";
                 Instance._userControl.Visible = true;
             }
@@ -175,12 +176,12 @@ namespace ZaltaNix.Win32.Dialogs
                 if (fdt == EFileDialogType.OpenMenu)
                 {
                     // Only OpenMenu and Batch store the chosen folder back.
-                    RegistryAccess.LastOpenDirectory = FileUtils.GetFilePath(Instance.SelectedPath);
+                    RegistryAccess.LastOpenDirectory = FileUtils.GetFilePath(Instance.FileNames[0]);
                 }
 
                 if (fdt == EFileDialogType.Batch)
                 {
-                    RegistryAccess.BatchSettings.SourcePath = FileUtils.GetFilePath(Instance.SelectedPath);
+                    RegistryAccess.BatchSettings.SourcePath = FileUtils.GetFilePath(Instance.FileNames[0]);
                 }
 
                 return Instance.FileNames;

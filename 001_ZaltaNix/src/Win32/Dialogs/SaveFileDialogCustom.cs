@@ -54,10 +54,11 @@ namespace ZaltaNix.Win32.Dialogs
             // ANSI filter.
             _ofn.lStructSize = isW98 ? OpenFileName.OPENFILENAME_SIZE_VERSION_400 : Marshal.SizeOf(_ofn);
             _ofn.lpstrFile = _fileNameBuffer;
-            _ofn.nMaxFile = MAX_FILENAME_BUF;
-            _ofn.lpstrDefExt = Marshal.StringToCoTaskMemUni(defaultExtension);
+            // nMaxFile and nMaxFileTitle count characters, two bytes each in Unicode mode.
+            _ofn.nMaxFile = isW98 ? MAX_FILENAME_BUF : MAX_FILENAME_BUF / 2;
+            _ofn.lpstrDefExt = isW98 ? Marshal.StringToCoTaskMemAnsi(defaultExtension) : Marshal.StringToCoTaskMemUni(defaultExtension);
             _ofn.lpstrFileTitle = _fileTitleBuffer;
-            _ofn.nMaxFileTitle = MAX_FILETITLE_BUF;
+            _ofn.nMaxFileTitle = isW98 ? MAX_FILETITLE_BUF : MAX_FILETITLE_BUF / 2;
             _ofn.lpstrFilter = isW98 ? Marshal.StringToCoTaskMemAnsi(filter) : Marshal.StringToCoTaskMemUni(filter);
             _ofn.hInstance = _ipTemplate;
             // The hook delegate stays referenced through _ofn while the dialog runs.
@@ -299,7 +300,8 @@ namespace ZaltaNix.Win32.Dialogs
             IntPtr hwnd1184 = NativeMethods.GetDlgItem(hwnd9, CONTENT_FAVORITES);
 
             RECT parentRect = new RECT();
-            NativeMethods.GetClientRect(hwnd9, ref parentRect);
+            // The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
+            NativeMethods.GetWindowRect(hwnd9, ref parentRect);
             RECT rnLabel = new RECT();
             NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
             RECT rnfav = new RECT();
@@ -408,8 +410,8 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
         public string InitialPath
         {
-            get { return Marshal.PtrToStringUni(this._ofn.lpstrInitialDir); }
-            set { this._ofn.lpstrInitialDir = Marshal.StringToCoTaskMemUni(value); }
+            get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrInitialDir) : Marshal.PtrToStringUni(this._ofn.lpstrInitialDir); }
+            set { this._ofn.lpstrInitialDir = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
         }
 
         /// <summary>
@@ -422,9 +424,9 @@ namespace ZaltaNix.Win32.Dialogs
         /// </remarks>
         public string Filter
         {
-            get { return Marshal.PtrToStringUni(this._ofn.lpstrFilter); }
+            get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrFilter) : Marshal.PtrToStringUni(this._ofn.lpstrFilter); }
             // The getter stops at the first embedded null and returns only the first description.
-            set { this._ofn.lpstrFilter = Marshal.StringToCoTaskMemUni(value); }
+            set { this._ofn.lpstrFilter = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
         }
 
         /// <summary>
@@ -432,8 +434,8 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
         public string DefaultExtension
         {
-            get { return Marshal.PtrToStringUni(this._ofn.lpstrDefExt); }
-            set { this._ofn.lpstrDefExt = Marshal.StringToCoTaskMemUni(value); }
+            get { return isW98 ? Marshal.PtrToStringAnsi(this._ofn.lpstrDefExt) : Marshal.PtrToStringUni(this._ofn.lpstrDefExt); }
+            set { this._ofn.lpstrDefExt = isW98 ? Marshal.StringToCoTaskMemAnsi(value) : Marshal.StringToCoTaskMemUni(value); }
         }
 
         /// <summary>
@@ -460,9 +462,15 @@ namespace ZaltaNix.Win32.Dialogs
             Marshal.FreeCoTaskMem(this._fileNameBuffer);
             Marshal.FreeCoTaskMem(this._fileTitleBuffer);
             Marshal.FreeCoTaskMem(this._ipTemplate);
+            // Cleared so that a second Dispose frees nothing twice.
+            this._fileNameBuffer = this._fileTitleBuffer = this._ipTemplate = IntPtr.Zero;
 
-            // This disposes the caller's control, and it must not be null.
-            this._userControl.Dispose();
+            // This disposes the caller's control, and it must not be null. Only an explicit
+            // Dispose does it: the finalizer thread must not destroy a window.
+            if (disposing)
+            {
+                this._userControl.Dispose();
+            }
         }
 
         public int FilterIndex
