@@ -578,6 +578,8 @@ namespace Quarevel
                     ShowError(ex, fileName);
                 }
             }
+            else
+                dialog.Dispose();
         }
 
         /// <summary>

@@ -115,6 +115,7 @@ namespace ZaltaNix
             {
                 if (image == null || image.Width < Width || image.Height < Height)
                 {
+                    if (image != null) image.Dispose();
                     image = new Bitmap(Math.Max(maxWidth, Width), Math.Max(maxHeight, Height), PixelFormat.Format24bppRgb);
                     forceRefresh = true;
                 }

@@ -227,6 +227,7 @@ namespace ZaltaNix {
                     drawingMode = value;
                     // A mode switch rebuilds the drawing surface for that mode, the same way
                     // SetPhotoImage does.
+                    if (image != null) { image.Dispose(); }
                     if (drawingMode != EDrawingMode.Standard)
                     {
                         image = null;

@@ -30,7 +30,8 @@ namespace ZaltaNix.Win32.Dialogs
         [DllImport("User32.dll", EntryPoint = "SendMessage", CharSet = CharSet.Unicode)]
         internal static extern uint SendMessage(IntPtr hWnd, uint msg, uint wParam, StringBuilder buffer);
 
-        [DllImport("User32.dll", EntryPoint = "SendMessageA", CharSet = CharSet.Ansi)]
+        // The ANSI call fills the Unicode buffer with packed bytes; OpenFileDialog.GetStringBuilderAsAnsi reads them.
+        [DllImport("User32.dll", EntryPoint = "SendMessageA", CharSet = CharSet.Unicode)]
         internal static extern uint SendMessageA(IntPtr hWnd, uint msg, uint wParam, StringBuilder buffer);
 
         /// <summary>

@@ -189,7 +189,7 @@ namespace ZaltaNix.Win32.Dialogs
 
 
         /// <summary>
-        /// A Unicode StringBuilder filled by an ANSI call holds two packed ANSI bytes per char, low byte
+        /// In ANSI mode the Unicode StringBuilder holds two packed ANSI bytes per char, low byte
         /// first. For example, char 0x4241 yields "AB". The first zero byte ends the string.
         /// </summary>
         private String GetStringBuilderAsAnsi(StringBuilder sbu)
@@ -272,7 +272,7 @@ namespace ZaltaNix.Win32.Dialogs
                                 {
                                     uint i = NativeMethods.SendMessageA(hWParent, 0x0465 /*CDM_GETFILEPATH*/, MAX_PATH, file);
                                 }
-                                string fs = file.ToString();
+                                string fs = isW98 ? GetStringBuilderAsAnsi(file) : file.ToString();
 
                                 // test for file name with spaces
                                 int icount = fs.IndexOf("\"");
