@@ -165,7 +165,7 @@ namespace ZaltaNix
 
 		/// <summary>
 		/// Sizes the control from the tallest of the three images, 200 pixels wide; OnResize keeps
-		/// the right arrow and the trail width in step with later sizes.
+		/// the right arrow, the trail width and the cursor in step with later sizes.
 		/// </summary>
 		public SliderControl() : base()
 		{
@@ -217,6 +217,7 @@ namespace ZaltaNix
 			base.OnResize(e);
 			rectRight = new Rectangle(new Point(this.Size.Width - imageRight.Width, 0), imageRight.Size);
 			trailWidth = this.Size.Width - CursorWidth;
+			InitSlider();
 		}
 		#region Properties
 
@@ -230,8 +231,8 @@ namespace ZaltaNix
 		public void InitSlider()
 		{
 			//
-			// Precalculate the step count and the pixels per step, then
-			// place the cursor (at its fraction of the trail width)
+			// Precalculate these to avoid duplication and to speed up
+			// calculations when the slider cursor is moved
 			//
 			valueRange = (int)((maxValue - minValue) / smallValue);
 			// For example, with min 0, max 1 and small 0.01: valueRange = 100 and cursorPixInc =
@@ -245,9 +246,10 @@ namespace ZaltaNix
 		/// </summary>
 		private void CalcCursorRectangle()
 		{
-			// The value's fraction of the range times the trail width, less 1. For example, 0.4 *
-			// 182 = 72.8, which truncates to 72, giving 71.
-			cursorPosition = (int)((curValue - minValue) / (maxValue - minValue) * trailWidth) - 1;
+			// cursorPixInc * valueRange is about trailWidth, so this is roughly the value's fraction
+			// of the range times trailWidth, less 1. For example, 0.4 * 182 = 72.8, which truncates
+			// to 72, giving 71.
+			cursorPosition = (int)((curValue - minValue) / (maxValue - minValue) * cursorPixInc * valueRange) - 1;
 			rectCursor = new Rectangle(new Point(cursorPosition, this.Size.Height - imageCursor.Height), imageCursor.Size);
 		}
 		#endregion
