@@ -11,7 +11,7 @@ using ZaltaNix;
 
 namespace Quarevel.Tests
 {
-    /// <summary>Issue 6: exposure fusion of a bracketed set as the main window does, and the unregistered mark.</summary>
+    /// <summary>Exposure fusion of a bracketed set as the main window does, and the unregistered mark.</summary>
     [Collection("MainWindow")]
     public class FusionTests : IDisposable
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Quarevel.Tests
 {
-    /// <summary>Issue 4: generating an HDR image from a bracketed set as the main window does, and saving HDR images.</summary>
+    /// <summary>Generating an HDR image from a bracketed set as the main window does, and saving HDR images.</summary>
     public class HdrTests : IDisposable
     {
         private const int W = 45, H = 30;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Quarevel.Tests
 {
-    /// <summary>Issue 7: settings files, built-in presets, undo and redo, settings saved with the image.</summary>
+    /// <summary>Settings files, built-in presets, undo and redo, settings saved with the image.</summary>
     public class SettingsTests : IDisposable
     {
         private readonly TestImages data = new TestImages();

@@ -9,7 +9,7 @@ using ZaltaNix;
 
 namespace Quarevel.Tests
 {
-    /// <summary>Issue 5: tone mapping an HDR image as the main window does, saving the result, the unregistered mark.</summary>
+    /// <summary>Tone mapping an HDR image as the main window does, saving the result, the unregistered mark.</summary>
     [Collection("MainWindow")]
     public class ToneMappingTests : IDisposable
     {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Quarevel.Tests
 {
-    /// <summary>Issue 9: mirror-ball unwrap, watermark removal, RAW photos and the thumbnails of the open set.</summary>
+    /// <summary>Mirror-ball unwrap, watermark removal, RAW photos and the thumbnails of the open set.</summary>
     public class ToolsTests : IDisposable
     {
         private const int Side = 40, RawW = 32, RawH = 24;
