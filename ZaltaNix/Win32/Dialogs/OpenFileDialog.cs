@@ -314,15 +314,15 @@ namespace ZaltaNix.Win32.Dialogs
 			}
 
 			// locate the dialogs handles anew
-			IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
+			IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
 
-			IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
+			IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
 
 			RECT parentRect = new RECT();
 			// The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
-			NativeMethods.GetWindowRect(hwnd9, ref parentRect);
+			NativeMethods.GetWindowRect(hwndDialog, ref parentRect);
 			RECT rnLabel = new RECT();
-			NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+			NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
 
 			POINT point = new POINT();
 
@@ -330,15 +330,15 @@ namespace ZaltaNix.Win32.Dialogs
 			// The control goes ControlSpacing pixels below the "files of type" label. The point is
 			// converted to client coordinates because GetWindowRect gave screen ones.
 			point.Y = rnLabel.bottom + ControlSpacing;
-			NativeMethods.ScreenToClient(hwnd9, ref point);
+			NativeMethods.ScreenToClient(hwndDialog, ref point);
 
             // The control is detached from any Windows Forms parent first, so that it does not
             // stay tied to a managed container once Win32 reparents it.
             _userControl.Parent = null;
 
-            NativeMethods.SetParent(_userControl.Handle, hwnd9);
+            NativeMethods.SetParent(_userControl.Handle, hwndDialog);
 
-			NativeMethods.SetWindowPos(_userControl.Handle, hwnd9, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
+			NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
             int nCnt = RegistryAccess.IsVista ? 10 : 0;
@@ -346,7 +346,7 @@ namespace ZaltaNix.Win32.Dialogs
 
             // The dialog grows by the control height plus spacing. For example, a control 100 high
             // adds 108 pixels, and the width grows by 8.
-            NativeMethods.SetWindowPos(hwnd9, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + _userControl.Height + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetWindowPos(hwndDialog, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + _userControl.Height + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
 		}
 
 		/// <summary>

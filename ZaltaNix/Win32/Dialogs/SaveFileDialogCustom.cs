@@ -272,19 +272,19 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
         private void LayoutInnerControl(IntPtr hWnd)
         {
-            IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
-            IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
-            IntPtr hwnd1136 = NativeMethods.GetDlgItem(hwnd9, CONTENT_COMBO_FILESOFTYPE);
-            IntPtr hwnd1184 = NativeMethods.GetDlgItem(hwnd9, CONTENT_FAVORITES);
+            IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
+            IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
+            IntPtr hwndFileTypeCombo = NativeMethods.GetDlgItem(hwndDialog, CONTENT_COMBO_FILESOFTYPE);
+            IntPtr hwndFavorites = NativeMethods.GetDlgItem(hwndDialog, CONTENT_FAVORITES);
 
             RECT rnLabel = new RECT();
-            NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+            NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
 
             RECT rnfav = new RECT();
-            NativeMethods.GetWindowRect(hwnd1184, ref rnfav);
+            NativeMethods.GetWindowRect(hwndFavorites, ref rnfav);
 
             RECT rncombo = new RECT();
-            NativeMethods.GetWindowRect(hwnd1136, ref rncombo);
+            NativeMethods.GetWindowRect(hwndFileTypeCombo, ref rncombo);
 
             LayoutInnerControl(rnfav, rncombo);
         }
@@ -294,35 +294,35 @@ namespace ZaltaNix.Win32.Dialogs
         private void FindAndResizePanels(IntPtr hWnd)
         {
             // locate the dialogs handles anew
-            IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
-            IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
-            IntPtr hwnd1136 = NativeMethods.GetDlgItem(hwnd9, CONTENT_COMBO_FILESOFTYPE);
-            IntPtr hwnd1184 = NativeMethods.GetDlgItem(hwnd9, CONTENT_FAVORITES);
+            IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
+            IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
+            IntPtr hwndFileTypeCombo = NativeMethods.GetDlgItem(hwndDialog, CONTENT_COMBO_FILESOFTYPE);
+            IntPtr hwndFavorites = NativeMethods.GetDlgItem(hwndDialog, CONTENT_FAVORITES);
 
             RECT parentRect = new RECT();
             // The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
-            NativeMethods.GetWindowRect(hwnd9, ref parentRect);
+            NativeMethods.GetWindowRect(hwndDialog, ref parentRect);
             RECT rnLabel = new RECT();
-            NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+            NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
             RECT rnfav = new RECT();
-            NativeMethods.GetWindowRect(hwnd1184, ref rnfav);
+            NativeMethods.GetWindowRect(hwndFavorites, ref rnfav);
             RECT rncombo = new RECT();
-            NativeMethods.GetWindowRect(hwnd1136, ref rncombo);
+            NativeMethods.GetWindowRect(hwndFileTypeCombo, ref rncombo);
 
 
             POINT point = new POINT();
 
             point.X = rnLabel.left;
             point.Y = rnLabel.bottom + ControlSpacing;
-            NativeMethods.ScreenToClient(hwnd9, ref point);
+            NativeMethods.ScreenToClient(hwndDialog, ref point);
 
             // lay out the panel's elements against the file type label and combo
-            LayoutInnerControl(GetScreenToClient(hwnd9, rnLabel), GetScreenToClient(hwnd9, rncombo));
+            LayoutInnerControl(GetScreenToClient(hwndDialog, rnLabel), GetScreenToClient(hwndDialog, rncombo));
 
             // size our dialog control
             _userControl.Parent = null;
-            NativeMethods.SetParent(_userControl.Handle, hwnd9);
-            NativeMethods.SetWindowPos(_userControl.Handle, hwnd9, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetParent(_userControl.Handle, hwndDialog);
+            NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
             int nCnt = RegistryAccess.IsVista ? 10 : 0;
@@ -338,7 +338,7 @@ namespace ZaltaNix.Win32.Dialogs
             SAVE_PANELS = (int) (SAVE_PANELS * GraphicsUtils.DpiRatioY);
             
             // finally, resize the parent dialog...
-            NativeMethods.SetWindowPos(hwnd9, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + SAVE_PANELS + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetWindowPos(hwndDialog, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + SAVE_PANELS + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
         }
         #endregion INNER_AND_OUTER_CONTROL_LAYOUTS
         /// <summary>
