@@ -252,9 +252,9 @@ namespace ZaltaNix.Win32.Dialogs
 
                             // CDN_SELCHANGE is negative (-602). Only its low 16 bits, 0xFDA6, are
                             // compared.
-                            ushort onnot = (ushort) ofn.hdr.code;
+                            ushort notifyCode = (ushort) ofn.hdr.code;
 
-                            switch (onnot)
+                            switch (notifyCode)
 	                        {
                             case 0xFDA6 /*CDN_SELCHANGE*/:
 
@@ -275,16 +275,16 @@ namespace ZaltaNix.Win32.Dialogs
                                 string fs = isW98 ? GetStringBuilderAsAnsi(file) : file.ToString();
 
                                 // test for file name with spaces
-                                int icount = fs.IndexOf("\"");
+                                int quoteIndex = fs.IndexOf("\"");
                                 // When the path contains a quote, the text before the first quote
                                 // is joined with the text that follows it, up to and including the
                                 // next quote.
-                                if (icount > 0)
+                                if (quoteIndex > 0)
                                 {
                                     // multiple files with quotes can mess this requestor up.
-                                    string strhd = fs.Substring(0, icount); // start of the fs
-                                    int iEnd = fs.IndexOf("\"", icount + 1);
-                                    string strtl = fs.Substring(icount + 1, (iEnd - icount));
+                                    string strhd = fs.Substring(0, quoteIndex); // start of the fs
+                                    int iEnd = fs.IndexOf("\"", quoteIndex + 1);
+                                    string strtl = fs.Substring(quoteIndex + 1, (iEnd - quoteIndex));
                                     fs = strhd + strtl;
                                 }
                                 // Without subscribers the selection change is ignored.

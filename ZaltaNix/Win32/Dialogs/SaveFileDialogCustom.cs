@@ -206,7 +206,7 @@ namespace ZaltaNix.Win32.Dialogs
 
 
                         // The notification code is read but no notification is handled.
-                        ushort onnot = (ushort)ofn.hdr.code;
+                        ushort notifyCode = (ushort)ofn.hdr.code;
 
                         return IntPtr.Zero;
                     }
