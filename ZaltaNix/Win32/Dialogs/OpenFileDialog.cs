@@ -246,8 +246,7 @@ namespace ZaltaNix.Win32.Dialogs
 
                 case 0x004E /*WM_NOTIFY*/:
                      {
-	                        IntPtr f = lParam;
-                            OfNotify ofn = (OfNotify) Marshal.PtrToStructure(f, typeof(OfNotify));
+                            OfNotify ofn = (OfNotify) Marshal.PtrToStructure(lParam, typeof(OfNotify));
                       
 
                             // CDN_SELCHANGE is negative (-602). Only its low 16 bits, 0xFDA6, are
@@ -341,8 +340,7 @@ namespace ZaltaNix.Win32.Dialogs
 			NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
-            int nCnt = RegistryAccess.IsVista ? 10 : 0;
-            parentRect.right += nCnt;
+            parentRect.right += RegistryAccess.IsVista ? 10 : 0;
 
             // The dialog grows by the control height plus spacing. For example, a control 100 high
             // adds 108 pixels, and the width grows by 8.

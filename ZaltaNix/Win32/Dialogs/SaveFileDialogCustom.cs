@@ -201,8 +201,7 @@ namespace ZaltaNix.Win32.Dialogs
 
                 case 0x004E /*WM_NOTIFY*/:
                     {
-                        IntPtr f = lParam;
-                        OfNotify ofn = (OfNotify)Marshal.PtrToStructure(f, typeof(OfNotify));
+                        OfNotify ofn = (OfNotify)Marshal.PtrToStructure(lParam, typeof(OfNotify));
 
 
                         // The notification code is read but no notification is handled.
@@ -325,8 +324,7 @@ namespace ZaltaNix.Win32.Dialogs
             NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
-            int nCnt = RegistryAccess.IsVista ? 10 : 0;
-            parentRect.right += nCnt;
+            parentRect.right += RegistryAccess.IsVista ? 10 : 0;
 
             SavePanelControl spc = _userControl as SavePanelControl;
             int SAVE_PANELS = _userControl.Height * 2;
