@@ -35,7 +35,7 @@ namespace ZaltaNix.Win32.Dialogs
             // The hook and template-handle flags make the dialog create the hidden child template
             // and route its messages to MyHookProc. Explorer style is needed so CDN_*
             // notifications arrive as WM_NOTIFY.
-            flags = 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x200 /*OFN_ALLOWMULTISELECT*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
+            flags = 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | COMDLG.OFN_ALLOWMULTISELECT | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
 
             // Both buffers are freed only in Dispose.
             _fileNameBuffer = Marshal.AllocCoTaskMem(MAX_FILENAME_BUF);

@@ -33,7 +33,7 @@ namespace ZaltaNix.Win32.Dialogs
             isW98 = RegistryAccess.IsWindows98Like;
             // The save dialog asks before overwriting and allows only one file, because
             // OFN_ALLOWMULTISELECT is absent.
-            flags = 0x2 /*OFN_OVERWRITEPROMPT*/ | 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
+            flags = COMDLG.OFN_OVERWRITEPROMPT | 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
 
             _fileNameBuffer = Marshal.AllocCoTaskMem(MAX_FILENAME_BUF);
             _fileTitleBuffer = Marshal.AllocCoTaskMem(MAX_FILETITLE_BUF);
