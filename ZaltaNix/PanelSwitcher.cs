@@ -78,14 +78,14 @@ namespace ZaltaNix
             base.SetStyle(ControlStyles.UserPaint, true);
         }
 
-        private EventHandler u;
+        private EventHandler selectedIndexChanged;
         public event EventHandler SelectedIndexChanged
         {
             add
             {
-                u += value;
+                selectedIndexChanged += value;
             }
-            remove { u -= value; }
+            remove { selectedIndexChanged -= value; }
         }
         private System.Drawing.Rectangle[] txtRect;
 
@@ -107,8 +107,8 @@ namespace ZaltaNix
                 {
                     selectedIndex = i;
                     this.Refresh();
-                    if (u != null)
-                        u(this, null);
+                    if (selectedIndexChanged != null)
+                        selectedIndexChanged(this, null);
                 }
             }
         }
@@ -164,18 +164,18 @@ namespace ZaltaNix
                     for (int i = 0; i < btnList.Count; i++)
                     {
                         string s = btnList[i];
-                        Size hh = txtRect[i].Size;
+                        Size textSize = txtRect[i].Size;
                         string idImage = (selectedIndex == i ? "ButtonsWorkflow" : "ButtonsWorkflow");
                         // Frame 1 of the button image marks the selected button and frame 2 the
                         // others; only the frame differs. Each button starts spaceV above its label.
                         int nIndex = (selectedIndex == i ? 1 : 2);
-                        using (Bitmap btn = ControlImages.BuildJoinedControl(ControlImages.SliceImage(ControlImages.GetImage(idImage, true, nIndex)), new Size(this.Width - margin, hh.Height + spaceV * 2), false))
+                        using (Bitmap btn = ControlImages.BuildJoinedControl(ControlImages.SliceImage(ControlImages.GetImage(idImage, true, nIndex)), new Size(this.Width - margin, textSize.Height + spaceV * 2), false))
                         {
                             gb.DrawImage(btn, new Point(txtRect[i].X + 4, txtRect[i].Y - spaceV));
                         }
                         gb.DrawString(s, ft, Brushes.Black, new PointF(x + margin, y + margin), frm);
 
-                        y += hh.Height + spaceV * 2;
+                        y += textSize.Height + spaceV * 2;
                     }
                     if (isVertical)
                     {
