@@ -611,8 +611,8 @@ namespace ZaltaNix {
 
             if (this.InvokeRequired)
             {
-                SetZoomHandler eoi = new SetZoomHandler(this.SetZoom);
-                this.Invoke(eoi, new object[] { factor });
+                SetZoomHandler handler = new SetZoomHandler(this.SetZoom);
+                this.Invoke(handler, new object[] { factor });
                 return;
             }
 
