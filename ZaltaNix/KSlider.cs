@@ -1194,13 +1194,13 @@ namespace ZaltaNix
             r1.Inflate(1, 1);
   
             // Create gradient brush
-            const int x = (int)(.8 * 256);
+            const int lightGray = (int)(.8 * 256);
             const int darkGray = (int)(.4 * 256);
             LinearGradientBrush sliderBrush = 
                 new LinearGradientBrush( 
                 sliderRect, 
                 Color.FromArgb(darkGray, darkGray, darkGray),
-                Color.FromArgb(x, x, x),
+                Color.FromArgb(lightGray, lightGray, lightGray),
                 LinearGradientMode.Horizontal);
 
 			r1.Height = 8;
