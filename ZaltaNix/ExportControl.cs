@@ -295,9 +295,9 @@ namespace ZaltaNix
 		/// pattern at the same index; the two arrays must stay paired by index. Returns null when
 		/// the Adobe folder is missing, and skips an exe path that was already added.
 		/// </summary>
-		private ApplicationItem[] GetKnownApplicationsFromDisk(string exePath)
+		private ApplicationItem[] GetKnownApplicationsFromDisk(string programFilesPath)
 		{
-			string dirPath = Path.Combine(exePath, ParenAppPath);
+			string dirPath = Path.Combine(programFilesPath, ParenAppPath);
 		
 			if (!Directory.Exists(dirPath))
 				return null;
@@ -308,13 +308,13 @@ namespace ZaltaNix
 			{
 				string path = knownProgramsPaths[i];
 				string file = knownPrograms[i];
-				string [] files = Directory.GetDirectories(dirPath, path);
+				string [] folders = Directory.GetDirectories(dirPath, path);
 
-				if (files != null && files.Length > 0)
+				if (folders != null && folders.Length > 0)
 				{
-					foreach (string filePath in files)
+					foreach (string folderPath in folders)
 					{
-						DirectoryInfo dir = new DirectoryInfo(filePath);
+						DirectoryInfo dir = new DirectoryInfo(folderPath);
 
 						FileInfo[] f = dir.GetFiles(file);
 						if (f != null && f.Length > 0)
@@ -332,7 +332,7 @@ namespace ZaltaNix
 							}
 
 							if (add)
-								items.Add(new ApplicationItem(newPath, Path.GetFileName(filePath)));							
+								items.Add(new ApplicationItem(newPath, Path.GetFileName(folderPath)));							
 						}
 					}
 				}
