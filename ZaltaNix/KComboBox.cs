@@ -294,8 +294,7 @@ namespace ZaltaNix
             {
                 int height = Math.Min(MaxDropDownItems, Items.Count) * ItemHeight;
                 int width = DropDownWidth;
-                Rectangle list = new Rectangle(0, 0, width, height);
-                return list;
+                return new Rectangle(0, 0, width, height);
             }
         }
 

@@ -571,9 +571,7 @@ namespace ZaltaNix
             // overlap the cursor's hit rect; DetermineRegion tests trails first.
             Rectangle trailRect = 
                 new Rectangle(trailStart, trailSize);
-            bool contains = trailRect.Contains(x, y);
-
-            return contains;
+            return trailRect.Contains(x, y);
         }
 
         private bool IsRightTrail(int x, int y)
@@ -590,9 +588,7 @@ namespace ZaltaNix
 
             Rectangle trailRect = 
                 new Rectangle(trailStart, trailSize);
-            bool contains = trailRect.Contains(x, y);
-
-            return contains;
+            return trailRect.Contains(x, y);
         }
 
         private bool IsTextValue(int x, int y)
@@ -607,9 +603,7 @@ namespace ZaltaNix
             Size textSize = new Size(rectWidth, rectRight.Y);
             Rectangle textRect = 
                 new Rectangle(textStart, textSize);
-            bool contains = textRect.Contains(x, y);
-
-            return contains;
+            return textRect.Contains(x, y);
         }
 
         /// <summary>

@@ -385,8 +385,7 @@ namespace ZaltaNix
                     return 0;
                 // Same mapping as the horizontal getter, computed in double before truncating to
                 // int.
-                double x = ((float)scrollVertical.Value * (ImageHeight - ClientImageHeight) / (double)(scrollVertical.Maximum - scrollVertical.LargeChange));
-                return (int)x;
+                return (int)((float)scrollVertical.Value * (ImageHeight - ClientImageHeight) / (double)(scrollVertical.Maximum - scrollVertical.LargeChange));
             }
             set
             {

@@ -285,9 +285,7 @@ namespace ZaltaNix
 			
 			Rectangle r = new Rectangle(left, size);
 
-			bool result = r.Contains(x, y);
-
-			return result;
+			return r.Contains(x, y);
 		}
 
 		/// <summary>
@@ -302,9 +300,7 @@ namespace ZaltaNix
 			
 			Rectangle r = new Rectangle(left, size);
 
-			bool result = r.Contains(x, y);
-
-			return result;
+			return r.Contains(x, y);
 		}
 
 		/// <summary>

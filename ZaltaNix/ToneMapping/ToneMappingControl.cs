@@ -44,8 +44,7 @@ namespace ZaltaNix.ToneMapping {
 
         protected static float GetSliderValueForClip(float clippedValue) {
             // Inverse of GetClippedValue, using the reciprocal of the exponent.
-            float sliderValue = InteropPM.ParamToSlider(clippedValue / ClipMultiplier, (double)1 / ClipPowerOf2);
-            return sliderValue;
+            return InteropPM.ParamToSlider(clippedValue / ClipMultiplier, (double)1 / ClipPowerOf2);
         }
         protected static string GetFloatValue(float sliderValue) {
             return string.Format("{0:f1}", sliderValue);
