@@ -260,7 +260,7 @@ namespace ZaltaNix
 					0f, 
 					0f, 
 					(float)bitmap.Width,
-					(float)h, 
+					h, 
 					GraphicsUnit.Pixel);
 				bitmap.Dispose();
 

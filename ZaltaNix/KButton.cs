@@ -408,7 +408,7 @@ namespace ZaltaNix
                     // changes.
                     this.Size = new Size(newSize.Width + icon.Width, 
                         Math.Max(cHeight * 2 + icon.Height, 
-                        (int) newSize.Height));
+                        newSize.Height));
                 }
                 else
                     this.Size = newSize;

@@ -826,14 +826,14 @@ namespace ZaltaNix
                         // Integer arithmetic: e.X * valueRange / trailWidth truncates to a whole
                         // step before scaling. Example: x=94, 100 steps, width 188 gives 50 steps,
                         // value 0.5.
-                        curValue = (float)(e.X * valueRange / trailWidth * this.smallValue) + this.minValue;
+                        curValue = e.X * valueRange / trailWidth * this.smallValue + this.minValue;
                         Invalidate();
                         this.RaiseValueChanged();
                     }
 
                     if( this.clickRegion == EClickRegion.RightTrail)
                     {
-                        curValue = (float)(e.X * valueRange / trailWidth * this.smallValue) + this.minValue;
+                        curValue = e.X * valueRange / trailWidth * this.smallValue + this.minValue;
                         Invalidate();
                         this.RaiseValueChanged();
                     }
@@ -878,7 +878,7 @@ namespace ZaltaNix
                     newPos = this.trailWidth;
 
                 {
-                    this.curValue = (float)(newPos * valueRange / trailWidth * this.smallValue) + this.minValue;
+                    this.curValue = newPos * valueRange / trailWidth * this.smallValue + this.minValue;
                     Invalidate();
                     this.RaiseValueChanging();
                 }
@@ -1175,7 +1175,7 @@ namespace ZaltaNix
             this.InitSlider();
             
             // Draw the trail
-            float valRatio = (float)(curValue - this.minValue) / maxValue;
+            float valRatio = (curValue - this.minValue) / maxValue;
             int midY = this.SliderHeight / 2;
 
             Rectangle sliderRect = new Rectangle(

@@ -638,8 +638,8 @@ namespace ZaltaNix
 
                 // Offset in scaled pixels that keeps the old centre in the middle. Example: centre
                 // 500, width 200, factor 2: (500-100)*2 = 800.
-                image_x = (int)(((float) center.X - centerAbsolute.Width/2) * factor + 0.5);
-                image_y = (int)(((float) center.Y - centerAbsolute.Height/2) * factor + 0.5);
+                image_x = (int)((center.X - centerAbsolute.Width/2) * factor + 0.5);
+                image_y = (int)((center.Y - centerAbsolute.Height/2) * factor + 0.5);
 
                 // Pulls the view back so it does not run past the right or bottom edge of the
                 // photo.
@@ -677,7 +677,7 @@ namespace ZaltaNix
                 }
                 
                 SetZoomAndImagePosition(factor, image_x, image_y);
-                PanTo((int)image_x, (int)image_y);
+                PanTo(image_x, image_y);
                 this.Refresh();
             }
             else

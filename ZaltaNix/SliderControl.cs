@@ -590,7 +590,7 @@ namespace ZaltaNix
 
 			// This is the fraction used to shade the trail and cursor. For example, min 0, max 1
 			// and value 0.4 give 0.4.
-			float percent = (float)(this.curValue - this.minValue) / (this.maxValue - this.minValue);
+			float percent = (this.curValue - this.minValue) / (this.maxValue - this.minValue);
 			
 			//
 			// paint the trail
