@@ -281,13 +281,13 @@ namespace ZaltaNix
 							format.Alignment = StringAlignment.Far;
 							x -= 1;
 						}
-						g.DrawLine(Pens.Black, x, y, x, y+10);
+						g.DrawLine(Pens.Black, x, y, x, y+LineBitsLength);
 						g.DrawString(
 							string.Format("{0:F2}", ImageValues[i]), 
 							this.Font,
 							new SolidBrush(Color.Black),
 							x, 
-							y + 10,
+							y + LineBitsLength,
 							format
 							);
 						x += rw2;
