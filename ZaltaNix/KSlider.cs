@@ -571,9 +571,7 @@ namespace ZaltaNix
             // overlap the cursor's hit rect; DetermineRegion tests trails first.
             Rectangle trailRect = 
                 new Rectangle(trailStart, trailSize);
-            bool contains = trailRect.Contains(x, y);
-
-            return contains;
+            return trailRect.Contains(x, y);
         }
 
         private bool IsRightTrail(int x, int y)
@@ -590,9 +588,7 @@ namespace ZaltaNix
 
             Rectangle trailRect = 
                 new Rectangle(trailStart, trailSize);
-            bool contains = trailRect.Contains(x, y);
-
-            return contains;
+            return trailRect.Contains(x, y);
         }
 
         private bool IsTextValue(int x, int y)
@@ -607,9 +603,7 @@ namespace ZaltaNix
             Size textSize = new Size(rectWidth, rectRight.Y);
             Rectangle textRect = 
                 new Rectangle(textStart, textSize);
-            bool contains = textRect.Contains(x, y);
-
-            return contains;
+            return textRect.Contains(x, y);
         }
 
         /// <summary>
@@ -832,14 +826,14 @@ namespace ZaltaNix
                         // Integer arithmetic: e.X * valueRange / trailWidth truncates to a whole
                         // step before scaling. Example: x=94, 100 steps, width 188 gives 50 steps,
                         // value 0.5.
-                        curValue = (float)(e.X * valueRange / trailWidth * this.smallValue) + this.minValue;
+                        curValue = e.X * valueRange / trailWidth * this.smallValue + this.minValue;
                         Invalidate();
                         this.RaiseValueChanged();
                     }
 
                     if( this.clickRegion == EClickRegion.RightTrail)
                     {
-                        curValue = (float)(e.X * valueRange / trailWidth * this.smallValue) + this.minValue;
+                        curValue = e.X * valueRange / trailWidth * this.smallValue + this.minValue;
                         Invalidate();
                         this.RaiseValueChanged();
                     }
@@ -884,7 +878,7 @@ namespace ZaltaNix
                     newPos = this.trailWidth;
 
                 {
-                    this.curValue = (float)(newPos * valueRange / trailWidth * this.smallValue) + this.minValue;
+                    this.curValue = newPos * valueRange / trailWidth * this.smallValue + this.minValue;
                     Invalidate();
                     this.RaiseValueChanging();
                 }
@@ -1181,7 +1175,7 @@ namespace ZaltaNix
             this.InitSlider();
             
             // Draw the trail
-            float valRatio = (float)(curValue - this.minValue) / maxValue;
+            float valRatio = (curValue - this.minValue) / maxValue;
             int midY = this.SliderHeight / 2;
 
             Rectangle sliderRect = new Rectangle(
@@ -1194,13 +1188,13 @@ namespace ZaltaNix
             r1.Inflate(1, 1);
   
             // Create gradient brush
-            const int x = (int)(.8 * 256);
+            const int lightGray = (int)(.8 * 256);
             const int darkGray = (int)(.4 * 256);
             LinearGradientBrush sliderBrush = 
                 new LinearGradientBrush( 
                 sliderRect, 
                 Color.FromArgb(darkGray, darkGray, darkGray),
-                Color.FromArgb(x, x, x),
+                Color.FromArgb(lightGray, lightGray, lightGray),
                 LinearGradientMode.Horizontal);
 
 			r1.Height = 8;

@@ -35,7 +35,7 @@ namespace ZaltaNix.Win32.Dialogs
             // The hook and template-handle flags make the dialog create the hidden child template
             // and route its messages to MyHookProc. Explorer style is needed so CDN_*
             // notifications arrive as WM_NOTIFY.
-            flags = 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x200 /*OFN_ALLOWMULTISELECT*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
+            flags = 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | COMDLG.OFN_ALLOWMULTISELECT | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
 
             // Both buffers are freed only in Dispose.
             _fileNameBuffer = Marshal.AllocCoTaskMem(MAX_FILENAME_BUF);
@@ -246,15 +246,14 @@ namespace ZaltaNix.Win32.Dialogs
 
                 case 0x004E /*WM_NOTIFY*/:
                      {
-	                        IntPtr f = lParam;
-                            OfNotify ofn = (OfNotify) Marshal.PtrToStructure(f, typeof(OfNotify));
+                            OfNotify ofn = (OfNotify) Marshal.PtrToStructure(lParam, typeof(OfNotify));
                       
 
                             // CDN_SELCHANGE is negative (-602). Only its low 16 bits, 0xFDA6, are
                             // compared.
-                            ushort onnot = (ushort) ofn.hdr.code;
+                            ushort notifyCode = (ushort) ofn.hdr.code;
 
-                            switch (onnot)
+                            switch (notifyCode)
 	                        {
                             case 0xFDA6 /*CDN_SELCHANGE*/:
 
@@ -275,16 +274,16 @@ namespace ZaltaNix.Win32.Dialogs
                                 string fs = isW98 ? GetStringBuilderAsAnsi(file) : file.ToString();
 
                                 // test for file name with spaces
-                                int icount = fs.IndexOf("\"");
+                                int quoteIndex = fs.IndexOf("\"");
                                 // When the path contains a quote, the text before the first quote
                                 // is joined with the text that follows it, up to and including the
                                 // next quote.
-                                if (icount > 0)
+                                if (quoteIndex > 0)
                                 {
                                     // multiple files with quotes can mess this requestor up.
-                                    string strhd = fs.Substring(0, icount); // start of the fs
-                                    int iEnd = fs.IndexOf("\"", icount + 1);
-                                    string strtl = fs.Substring(icount + 1, (iEnd - icount));
+                                    string strhd = fs.Substring(0, quoteIndex); // start of the fs
+                                    int iEnd = fs.IndexOf("\"", quoteIndex + 1);
+                                    string strtl = fs.Substring(quoteIndex + 1, (iEnd - quoteIndex));
                                     fs = strhd + strtl;
                                 }
                                 // Without subscribers the selection change is ignored.
@@ -314,15 +313,15 @@ namespace ZaltaNix.Win32.Dialogs
 			}
 
 			// locate the dialogs handles anew
-			IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
+			IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
 
-			IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
+			IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
 
 			RECT parentRect = new RECT();
 			// The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
-			NativeMethods.GetWindowRect(hwnd9, ref parentRect);
+			NativeMethods.GetWindowRect(hwndDialog, ref parentRect);
 			RECT rnLabel = new RECT();
-			NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+			NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
 
 			POINT point = new POINT();
 
@@ -330,23 +329,22 @@ namespace ZaltaNix.Win32.Dialogs
 			// The control goes ControlSpacing pixels below the "files of type" label. The point is
 			// converted to client coordinates because GetWindowRect gave screen ones.
 			point.Y = rnLabel.bottom + ControlSpacing;
-			NativeMethods.ScreenToClient(hwnd9, ref point);
+			NativeMethods.ScreenToClient(hwndDialog, ref point);
 
             // The control is detached from any Windows Forms parent first, so that it does not
             // stay tied to a managed container once Win32 reparents it.
             _userControl.Parent = null;
 
-            NativeMethods.SetParent(_userControl.Handle, hwnd9);
+            NativeMethods.SetParent(_userControl.Handle, hwndDialog);
 
-			NativeMethods.SetWindowPos(_userControl.Handle, hwnd9, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
+			NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
-            int nCnt = RegistryAccess.IsVista ? 10 : 0;
-            parentRect.right += nCnt;
+            parentRect.right += RegistryAccess.IsVista ? 10 : 0;
 
             // The dialog grows by the control height plus spacing. For example, a control 100 high
             // adds 108 pixels, and the width grows by 8.
-            NativeMethods.SetWindowPos(hwnd9, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + _userControl.Height + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetWindowPos(hwndDialog, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + _userControl.Height + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
 		}
 
 		/// <summary>

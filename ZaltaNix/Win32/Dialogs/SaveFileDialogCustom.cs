@@ -33,7 +33,7 @@ namespace ZaltaNix.Win32.Dialogs
             isW98 = RegistryAccess.IsWindows98Like;
             // The save dialog asks before overwriting and allows only one file, because
             // OFN_ALLOWMULTISELECT is absent.
-            flags = 0x2 /*OFN_OVERWRITEPROMPT*/ | 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
+            flags = COMDLG.OFN_OVERWRITEPROMPT | 0x4 /*OFN_HIDEREADONLY*/ | 0x20 /*OFN_ENABLEHOOK*/ | 0x80 /*OFN_ENABLETEMPLATEHANDLE*/ | 0x80000 /*OFN_EXPLORER*/ | 0x800000 /*OFN_ENABLESIZING*/;
 
             _fileNameBuffer = Marshal.AllocCoTaskMem(MAX_FILENAME_BUF);
             _fileTitleBuffer = Marshal.AllocCoTaskMem(MAX_FILETITLE_BUF);
@@ -201,12 +201,11 @@ namespace ZaltaNix.Win32.Dialogs
 
                 case 0x004E /*WM_NOTIFY*/:
                     {
-                        IntPtr f = lParam;
-                        OfNotify ofn = (OfNotify)Marshal.PtrToStructure(f, typeof(OfNotify));
+                        OfNotify ofn = (OfNotify)Marshal.PtrToStructure(lParam, typeof(OfNotify));
 
 
                         // The notification code is read but no notification is handled.
-                        ushort onnot = (ushort)ofn.hdr.code;
+                        ushort notifyCode = (ushort)ofn.hdr.code;
 
                         return IntPtr.Zero;
                     }
@@ -272,19 +271,19 @@ namespace ZaltaNix.Win32.Dialogs
         /// </summary>
         private void LayoutInnerControl(IntPtr hWnd)
         {
-            IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
-            IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
-            IntPtr hwnd1136 = NativeMethods.GetDlgItem(hwnd9, CONTENT_COMBO_FILESOFTYPE);
-            IntPtr hwnd1184 = NativeMethods.GetDlgItem(hwnd9, CONTENT_FAVORITES);
+            IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
+            IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
+            IntPtr hwndFileTypeCombo = NativeMethods.GetDlgItem(hwndDialog, CONTENT_COMBO_FILESOFTYPE);
+            IntPtr hwndFavorites = NativeMethods.GetDlgItem(hwndDialog, CONTENT_FAVORITES);
 
             RECT rnLabel = new RECT();
-            NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+            NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
 
             RECT rnfav = new RECT();
-            NativeMethods.GetWindowRect(hwnd1184, ref rnfav);
+            NativeMethods.GetWindowRect(hwndFavorites, ref rnfav);
 
             RECT rncombo = new RECT();
-            NativeMethods.GetWindowRect(hwnd1136, ref rncombo);
+            NativeMethods.GetWindowRect(hwndFileTypeCombo, ref rncombo);
 
             LayoutInnerControl(rnfav, rncombo);
         }
@@ -294,39 +293,38 @@ namespace ZaltaNix.Win32.Dialogs
         private void FindAndResizePanels(IntPtr hWnd)
         {
             // locate the dialogs handles anew
-            IntPtr hwnd9 = NativeMethods.GetParent(hWnd);
-            IntPtr hwnd1089 = NativeMethods.GetDlgItem(hwnd9, CONTENT_LABEL_FILESOFTYPE);
-            IntPtr hwnd1136 = NativeMethods.GetDlgItem(hwnd9, CONTENT_COMBO_FILESOFTYPE);
-            IntPtr hwnd1184 = NativeMethods.GetDlgItem(hwnd9, CONTENT_FAVORITES);
+            IntPtr hwndDialog = NativeMethods.GetParent(hWnd);
+            IntPtr hwndFileTypeLabel = NativeMethods.GetDlgItem(hwndDialog, CONTENT_LABEL_FILESOFTYPE);
+            IntPtr hwndFileTypeCombo = NativeMethods.GetDlgItem(hwndDialog, CONTENT_COMBO_FILESOFTYPE);
+            IntPtr hwndFavorites = NativeMethods.GetDlgItem(hwndDialog, CONTENT_FAVORITES);
 
             RECT parentRect = new RECT();
             // The window rectangle: SetWindowPos takes the dialog's screen position and outer size.
-            NativeMethods.GetWindowRect(hwnd9, ref parentRect);
+            NativeMethods.GetWindowRect(hwndDialog, ref parentRect);
             RECT rnLabel = new RECT();
-            NativeMethods.GetWindowRect(hwnd1089, ref rnLabel);
+            NativeMethods.GetWindowRect(hwndFileTypeLabel, ref rnLabel);
             RECT rnfav = new RECT();
-            NativeMethods.GetWindowRect(hwnd1184, ref rnfav);
+            NativeMethods.GetWindowRect(hwndFavorites, ref rnfav);
             RECT rncombo = new RECT();
-            NativeMethods.GetWindowRect(hwnd1136, ref rncombo);
+            NativeMethods.GetWindowRect(hwndFileTypeCombo, ref rncombo);
 
 
             POINT point = new POINT();
 
             point.X = rnLabel.left;
             point.Y = rnLabel.bottom + ControlSpacing;
-            NativeMethods.ScreenToClient(hwnd9, ref point);
+            NativeMethods.ScreenToClient(hwndDialog, ref point);
 
             // lay out the panel's elements against the file type label and combo
-            LayoutInnerControl(GetScreenToClient(hwnd9, rnLabel), GetScreenToClient(hwnd9, rncombo));
+            LayoutInnerControl(GetScreenToClient(hwndDialog, rnLabel), GetScreenToClient(hwndDialog, rncombo));
 
             // size our dialog control
             _userControl.Parent = null;
-            NativeMethods.SetParent(_userControl.Handle, hwnd9);
-            NativeMethods.SetWindowPos(_userControl.Handle, hwnd9, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetParent(_userControl.Handle, hwndDialog);
+            NativeMethods.SetWindowPos(_userControl.Handle, hwndDialog, point.X, point.Y, _userControl.Width, _userControl.Height, 0x0004 /*SWP_NOZORDER*/);
 
             // a hack to stretch the dialog when Vista is being used.
-            int nCnt = RegistryAccess.IsVista ? 10 : 0;
-            parentRect.right += nCnt;
+            parentRect.right += RegistryAccess.IsVista ? 10 : 0;
 
             SavePanelControl spc = _userControl as SavePanelControl;
             int SAVE_PANELS = _userControl.Height * 2;
@@ -338,7 +336,7 @@ namespace ZaltaNix.Win32.Dialogs
             SAVE_PANELS = (int) (SAVE_PANELS * GraphicsUtils.DpiRatioY);
             
             // finally, resize the parent dialog...
-            NativeMethods.SetWindowPos(hwnd9, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + SAVE_PANELS + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
+            NativeMethods.SetWindowPos(hwndDialog, IntPtr.Zero, parentRect.left, parentRect.top, parentRect.right - parentRect.left + ControlSpacing, parentRect.bottom - parentRect.top + SAVE_PANELS + ControlSpacing, 0x0004 /*SWP_NOZORDER*/);
         }
         #endregion INNER_AND_OUTER_CONTROL_LAYOUTS
         /// <summary>
