@@ -90,7 +90,7 @@ namespace Quarevel.Utils
                 case PAGE_READONLY:
                     str = "r--" + str;
                     break;
-                case 4:
+                case PAGE_READWRITE:
                     str = "rw-" + str;
                     break;
                 case PAGE_WRITECOPY:
