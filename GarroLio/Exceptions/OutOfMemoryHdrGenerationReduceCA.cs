@@ -12,7 +12,7 @@ namespace GarroLio.Exceptions
         /// wording.
         /// </summary>
         public OutOfMemoryHdrGenerationReduceCA()
-            : base(-4)
+            : base((int)EReturnCode.OutOfMemory)
         {
         }
 

@@ -11,7 +11,7 @@ namespace GarroLio.Exceptions
         /// Same -4 code as the chromatic aberrations case; only the message text tells them apart.
         /// </summary>
         public OutOfMemoryHdrGenerationReduceNoise()
-            : base(-4)
+            : base((int)EReturnCode.OutOfMemory)
         {
         }
 
