@@ -259,8 +259,8 @@ namespace Quarevel.Utils
 
                 // Only folders with the export prefix and a 35-character name are removed, along
                 // with everything inside them; other folders are left alone.
-                if (lastFolder.StartsWith("temp_lrexport2quarevel_") &&
-                    lastFolder.Length == 25 + 5 + 5 && // 25 for the prefix, 5 for the process id and 5 for Application.StartupPath.GetHashCode()
+                if (lastFolder.StartsWith(QuarevelConstants.ImportTempFolderPrefix) &&
+                    lastFolder.Length == QuarevelConstants.ImportTempFolderLength && // 25 for the prefix, 5 for the process id and 5 for Application.StartupPath.GetHashCode()
                     Directory.Exists(tmpFolder))
 				{
 					Directory.Delete(tmpFolder, true);
