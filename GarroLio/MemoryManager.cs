@@ -110,8 +110,7 @@ namespace GarroLio
 
             MiscUtils.TraceMsg("Start Allocate: {0}", DateTime.Now);
             // toAlloc counts elements, so the buffer length is in bytes: 1000 ints become 4000.
-            long allocate = toAlloc * Marshal.SizeOf(type);
-            PBuffer a = new PBuffer(type, allocate, shareable, GetNextBlockName());
+            PBuffer a = new PBuffer(type, toAlloc * Marshal.SizeOf(type), shareable, GetNextBlockName());
             lock (allocateds)
             {
                 allocateds.Add(a);
@@ -263,10 +262,8 @@ namespace GarroLio
                 else
                     throw new NotImplementedException("Only server-side allocations are implemented");
             }
-            IntPtr addr;
             long toAllocBytes = Marshal.SizeOf(type) * toAlloc;
-            addr = Marshal.AllocHGlobal(new IntPtr(toAllocBytes));
-            return new PBuffer(type, addr, toAllocBytes);
+            return new PBuffer(type, Marshal.AllocHGlobal(new IntPtr(toAllocBytes)), toAllocBytes);
         }
         public static PBuffer AllocMem(Type type, long toAlloc)
         {

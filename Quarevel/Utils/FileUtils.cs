@@ -137,9 +137,7 @@ namespace Quarevel.Utils
             
             string file = keepPath ? filePath : GetFileOnly( filePath );
             // A leading dot does not count, so ".hidden" stays whole; "a.b.c" becomes "a.b".
-            string ret = (( file.LastIndexOf( "." ) > 0 ) ? file.Substring( 0, file.LastIndexOf( "." ) ) : file );
-            
-            return ret;
+            return (( file.LastIndexOf( "." ) > 0 ) ? file.Substring( 0, file.LastIndexOf( "." ) ) : file );
         }
 
         /// <summary>
