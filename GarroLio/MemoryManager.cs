@@ -110,15 +110,15 @@ namespace GarroLio
 
             MiscUtils.TraceMsg("Start Allocate: {0}", DateTime.Now);
             // toAlloc counts elements, so the buffer length is in bytes: 1000 ints become 4000.
-            PBuffer a = new PBuffer(type, toAlloc * Marshal.SizeOf(type), shareable, GetNextBlockName());
+            PBuffer buffer = new PBuffer(type, toAlloc * Marshal.SizeOf(type), shareable, GetNextBlockName());
             lock (allocateds)
             {
-                allocateds.Add(a);
+                allocateds.Add(buffer);
             }
 
-            MiscUtils.TraceMsg("*** ALLOCATED block of {0:#,0} {1}({2})", toAlloc, a.ElementType.ToString(), a.FullLength);
+            MiscUtils.TraceMsg("*** ALLOCATED block of {0:#,0} {1}({2})", toAlloc, buffer.ElementType.ToString(), buffer.FullLength);
             MiscUtils.TraceMsg("End Allocate: {0}", DateTime.Now);
-            return a;
+            return buffer;
         }
         public PBuffer Allocate(long toAlloc)
         {
