@@ -132,12 +132,12 @@ namespace Quarevel.Utils
 
             string filter = MiscUtils.GetFilterString(exts, labels);
             // This finds the "<" of the first entry, which is the all-images one.
-            int i1 = filter.IndexOf("<");
+            int extListStart = filter.IndexOf("<");
 
             // Drops " <...extension list...>" from the first entry only, because that list would
             // be very long. The cut starts one character before "<" to remove the space, and the
             // result keeps the first "\0" and everything after it.
-            return filter.Substring(0, (i1 - 1)) + filter.Substring(filter.IndexOf("\0"));
+            return filter.Substring(0, (extListStart - 1)) + filter.Substring(filter.IndexOf("\0"));
         }
 
 
