@@ -28,7 +28,7 @@ namespace AldeFen
 {
 	public static unsafe partial class InteropPM
 	{
-		#region E - HDR generation support
+		#region HDR generation support
 
 		public static int LoadImagesBufferFlat(int imageIndex, int imagesSize, byte* pSourceImage, byte* pImagesBuffer)
 		{
@@ -234,7 +234,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region F - Tone mapping
+		#region Tone mapping
 
 		public static void GetExpLut(float* pExplut)
 		{
@@ -466,7 +466,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region G - Fusion
+		#region Fusion
 
 		public static int Average(int nbImages, int w, int h, int outRowStride, int rgb2bgr, int spp, int bps, byte* pIn, byte* pOut)
 		{
@@ -537,7 +537,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region H - Mirror ball
+		#region Mirror ball
 
 		/// <summary>RGBE w x h into RGBE 2w x h.</summary>
 		public static int remap_hdr(int interpMethod, int width, int height, byte* pSource, byte* pTarget)

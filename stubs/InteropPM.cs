@@ -89,7 +89,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region A - Image file info and pixel reading
+		#region Image file info and pixel reading
 
 		/// <summary>Width, height, 3 samples, DPI, ICC length and orientation from the JPEG markers; returns 8 bits.</summary>
 		public static int GetJpegInfo(string fileName, int* infoPtr)
@@ -361,7 +361,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region A2 - HDR statistics and previews
+		#region HDR statistics and previews
 
 		/// <summary>pixDim = {min of the non-black pixels, max, average} of the luminance.</summary>
 		public static int GetHdrMinMax(int w, int h, byte* pRGBE, float* pPixDim)
@@ -477,7 +477,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region B - Writers
+		#region Writers
 
 		/// <summary>JPEG of RGB rows (8 or 16-bit), with its quality, DPI, EXIF, ICC, IPTC and the settings as XMP.</summary>
 		public static int WriteJpeg(string fileName, int quality, int[] infos, int rowStride, byte[] profileBuf, int[] exifBuffer, int[] gpsBuffer, int iptcLen, byte[] iptcBuf, int method, float[] tmParam, byte[] imageBuffer)
@@ -664,7 +664,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region C - Metadata and settings XMP
+		#region Metadata and settings XMP
 
 		/// <summary>EXIF of a TIFF (kind 0) or JPEG (kind 1) into the exif slots that ExifInfo reads; PSD (2) has none here.</summary>
 		public static int GetExifData(string fileName, int nImage, int* exifPtr, int* gpsPtr)
@@ -865,7 +865,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region H - Geometry
+		#region Geometry
 
 		/// <summary>Rotates by 90 (clockwise), 180 or 270 degrees; rows of rowStride and rowStrideOut samples.</summary>
 		public static int RotateLdr(int angle, int bitsPerSample, int width, int height, int rowStride, int samplesPerPixel, int rowStrideOut, byte* pIn, byte* pOut)
@@ -956,7 +956,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region J - Memory
+		#region Memory
 
 		public static void CopyMem(PBuffer buf, int p1, int bsize, PBuffer globalBuffer, long offset)
 		{
