@@ -139,7 +139,7 @@ namespace AldeFen
 
                     // With a contrast of 1 this gives 0.99, and fMax becomes 0.99 / e^0.5, about
                     // 0.60.
-                    float fContrast = ((100.0f - (float)ftemp_contrast) / 100.0f);
+                    float fContrast = ((100.0f - ftemp_contrast) / 100.0f);
                     fMax = fContrast / (float)Math.Exp((double)fLuminanceSaturation);
 
                     int iSrcOffset = 0;
@@ -157,7 +157,7 @@ namespace AldeFen
                             }
                             else
                             {
-                                float fLuminanceFirstOperator = (float)exp_lut[iExpLutIndex] * fMax;
+                                float fLuminanceFirstOperator = exp_lut[iExpLutIndex] * fMax;
 
                                 // R channel
                                 float fChannelGammaValue =

@@ -889,7 +889,7 @@ namespace AldeFen
 			{
 				iccProfile = profBuffer;
 				profileLen = profBuffer.Length;
-				MiscUtils.TraceMsg("*PFN* Loaded Profile:\n{0}", MiscUtils.DumpArray((Array) iccProfile));
+				MiscUtils.TraceMsg("*PFN* Loaded Profile:\n{0}", MiscUtils.DumpArray(iccProfile));
 			}	
 				
 			MiscUtils.TraceMsg("*PFN* Out of SetDefaultColorProfile");
@@ -1071,9 +1071,9 @@ namespace AldeFen
 
 			float[] tmparams = GetToneMappingSettings();
 			
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmparams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmparams));
 
-			MiscUtils.TraceMsg("*PFN* About to write Jpeg Profile is:\n{0}", MiscUtils.DumpArray((Array) IccProfile));
+			MiscUtils.TraceMsg("*PFN* About to write Jpeg Profile is:\n{0}", MiscUtils.DumpArray(IccProfile));
 
 			bool res = InteropWrapper.WriteJpeg(
 				photoFileName,
@@ -1107,13 +1107,13 @@ namespace AldeFen
 
 			int[]   saveInfo = GetSaveInfoBuffer();
 			
-			MiscUtils.TraceMsg("save info buf={0}", MiscUtils.DumpArray((Array) saveInfo));
+			MiscUtils.TraceMsg("save info buf={0}", MiscUtils.DumpArray(saveInfo));
 
 			float[] tmParams = GetToneMappingSettings();
 
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmParams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmParams));
 
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmParams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmParams));
 
 			bool res = InteropWrapper.Buf2Tif(
 				ImageBuffer, saveInfo,

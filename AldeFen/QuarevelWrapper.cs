@@ -66,7 +66,7 @@ namespace AldeFen {
 
 		#region Method of calculation standard buffer sizes
 		public static int CalcRowStride(int w, int spp) {	// bytes count in a row, aligned to 4
-			return (int)Math.Ceiling((float)(w * spp / 4f)) * 4;
+			return (int)Math.Ceiling(w * spp / 4f) * 4;
 		}
 		#endregion
 
@@ -440,17 +440,17 @@ namespace AldeFen {
 					if (format == EImageFormatType.CrwOrOrf) {
 						int[] tmpInfo = info.InfoBuffer;
 						exif[ 0] = tmpInfo[ 7];
-						exif[ 1] = (int)100000;
+						exif[ 1] = 100000;
 						exif[ 2] = tmpInfo[ 8];
-						exif[ 3] = (int)100000;
+						exif[ 3] = 100000;
 						exif[ 5] = tmpInfo[ 9];
 						exif[ 6] = 0;
 						exif[ 4] = 0;
 						exif[10] = tmpInfo[11];
-						exif[11] = (int)100000;
+						exif[11] = 100000;
 						exif[12] = tmpInfo[12];
 						exif[13] = tmpInfo[13];
-						exif[14] = (int)100000;
+						exif[14] = 100000;
 						exif[15] = tmpInfo[14];
 						exif[16] = tmpInfo[16];
 						exif[17] = tmpInfo[17];

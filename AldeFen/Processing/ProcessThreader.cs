@@ -246,7 +246,7 @@ namespace AldeFen.Processing
             // Check for exceptions
             for (int k = 0; k < this.nbProc; k++)
             {
-                storedException = (Exception) this.processExceptions[k];
+                storedException = this.processExceptions[k];
                 if (storedException != null)
                 {
                     MiscUtils.TraceMsg("Thread #{0} for TM simple got following exception:\n{1}", k, this.processExceptions[k]);

@@ -253,17 +253,17 @@ namespace AldeFen.Processing.Settings
             switch (this.BlendingType)
             {
                 case EBlendingType.FUSION_ADJUST:
-                    _floatTmParam[0] = (float)this.AdjustAccentuation;
-                    _floatTmParam[1] = (float)this.AdjustBlendingPoint;
-                    _floatTmParam[2] = (float)this.AdjustShadows;
-                    _floatTmParam[3] = (float)this.AdjustColorSaturation;
-                    _floatTmParam[4] = (float)this.AdjustWhiteClip;
-                    _floatTmParam[5] = (float)this.AdjustBlackClip;
-                    _floatTmParam[6] = (float)this.AdjustMidtone;
+                    _floatTmParam[0] = this.AdjustAccentuation;
+                    _floatTmParam[1] = this.AdjustBlendingPoint;
+                    _floatTmParam[2] = this.AdjustShadows;
+                    _floatTmParam[3] = this.AdjustColorSaturation;
+                    _floatTmParam[4] = this.AdjustWhiteClip;
+                    _floatTmParam[5] = this.AdjustBlackClip;
+                    _floatTmParam[6] = this.AdjustMidtone;
                     break;
                 case EBlendingType.FUSION_INTENSIVE:
-                    _floatTmParam[0] = (float)this.IntensiveStrength;
-                    _floatTmParam[1] = (float)this.IntensiveColorSaturation;
+                    _floatTmParam[0] = this.IntensiveStrength;
+                    _floatTmParam[1] = this.IntensiveColorSaturation;
                     _floatTmParam[2] = (float)this.IntensiveRadius;
                     break;
                 case EBlendingType.FUSION_TWO_IMGS:

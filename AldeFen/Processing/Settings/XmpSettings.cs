@@ -138,7 +138,7 @@ namespace AldeFen.Processing.Settings
         /// </summary>
         public virtual int MethodNumber
         {
-            get { return (int)0; }
+            get { return 0; }
             set { }
         }
 
