@@ -135,9 +135,7 @@ namespace AldeFen
                 int nullTerm = Array.IndexOf(bytes, (byte)'\0');
                 if (nullTerm == -1) nullTerm = bytes.Length;
 
-                string s = Encoding.ASCII.GetString(bytes, 0, nullTerm);
-
-                return s;
+                return Encoding.ASCII.GetString(bytes, 0, nullTerm);
             }
         }
 

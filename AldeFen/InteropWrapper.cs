@@ -429,8 +429,7 @@ namespace AldeFen
 
 		public static int ExtractColorProfile(int iOutColorSpace, byte[] profileBuf)
 		{
-			EColorProfile outColorSpace = (EColorProfile)iOutColorSpace;
-			return ExtractColorProfile(outColorSpace, profileBuf);
+			return ExtractColorProfile((EColorProfile)iOutColorSpace, profileBuf);
 		}
 
 		public static int[] AlignImagesTranslation(int noCrop, int nbImages, int width, int height, int spp, int bps, PBuffer imagesBuffer)

@@ -1030,9 +1030,7 @@ namespace AldeFen
 			if (ToneMappingSettings != null)
 				return ToneMappingSettings;
 
-			float[] tempParams = new float[19];
-
-			return tempParams;
+			return new float[19];
 		}
 		// Nor Private Methods
 

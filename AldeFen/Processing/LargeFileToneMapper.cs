@@ -69,10 +69,9 @@ namespace AldeFen.Processing
 					ProcessException err			= e as ProcessException;
 					if (err.ReturnCode == EReturnCode.ENOMEM)
 					{
-						OutOfMemoryException e2		= new OutOfMemoryException (
+						throw new OutOfMemoryException (
 							LocalText.TextMsgOutOfMemCombine,
 							err);
-						throw e2;
 					}
 				}
 				throw;

@@ -73,14 +73,12 @@ namespace AldeFen.Utils
 
 		public float[] GetExponentsOfTwo()
 		{
-			float [] copy = (float[]) ExponentsOfTwo.Clone();
-			return copy;
+			return (float[]) ExponentsOfTwo.Clone();
 		}
 
 		public float[] GetExpLut()
 		{
-			float [] copy = (float[]) ExpLut.Clone();
-			return copy;
+			return (float[]) ExpLut.Clone();
 		}
 	}
 }

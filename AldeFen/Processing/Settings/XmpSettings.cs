@@ -348,8 +348,7 @@ namespace AldeFen.Processing.Settings
             // Any failure of the native parse is reported as method 0.
             try
             {
-                int res = InteropPM.ParseXmp(xmpFileName, -1, IntPtr.Zero);
-                return res;
+                return InteropPM.ParseXmp(xmpFileName, -1, IntPtr.Zero);
             }
             catch (Exception)
             {
