@@ -921,7 +921,7 @@ namespace AldeFen
 			int rowStrideOut = QuarevelLib.CalcRowStride(newWidth, srcImage.SamplesPerPixel);
 			
 			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, newWidth, newHeight,
-				rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+				rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			// The factor is computed but not passed on. pm_downsample works from the in and out
 			// dimensions.
@@ -943,7 +943,7 @@ namespace AldeFen
 			int height = srcImage.Width;
 			int rowStrideOut = QuarevelLib.CalcRowStride(width, srcImage.SamplesPerPixel);
 
-			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = rotatedImage)
 			{
@@ -985,7 +985,7 @@ namespace AldeFen
 			int height = srcImage.Width;
 			int rowStrideOut = QuarevelLib.CalcRowStride(width, srcImage.SamplesPerPixel);
 
-			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = rotatedImage)
 			{
@@ -1017,7 +1017,7 @@ namespace AldeFen
 		public static unsafe byte[] GetCroppedImage(PhotoImage srcImage, Rectangle cropRect)
 		{
 			int rowStrideOut = QuarevelLib.CalcRowStride(cropRect.Width, srcImage.SamplesPerPixel);
-			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, cropRect.Width, cropRect.Height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, cropRect.Width, cropRect.Height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = resizedImage)
 			{

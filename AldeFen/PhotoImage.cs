@@ -134,7 +134,7 @@ namespace AldeFen
 
 		public int ImageStride
 		{
-			get { return Width * Height * SamplesPerPixel * BytesPerPixel;  }
+			get { return Width * Height * SamplesPerPixel * BytesPerSample;  }
 		}
 
 		public int Width
@@ -215,14 +215,14 @@ namespace AldeFen
 
 		#region File properties
 
-		public int BytesPerPixel
+		public int BytesPerSample
 		{
 			get { return bps/8; }
 		}
 
 		public int BytesPerRow
 		{
-			get { return RowStride * BytesPerPixel;  }
+			get { return RowStride * BytesPerSample;  }
 		}
 
 		public EPhotoImageType PhotoType
@@ -672,7 +672,7 @@ namespace AldeFen
 
 		public int GetImageBufferSize(bool isBatch)
 		{
-			return QuarevelLib.GetImageBufferSize(isBatch, Width, h, RowStride, SamplesPerPixel, BytesPerPixel);
+			return QuarevelLib.GetImageBufferSize(isBatch, Width, h, RowStride, SamplesPerPixel, BytesPerSample);
 		}
 
 		public int GetImageBufferSize()
@@ -682,7 +682,7 @@ namespace AldeFen
 
 		public int GetBoundedImageBufferSize(bool isBatch)
 		{
-			return QuarevelLib.GetImageBufferSize(isBatch, boundedSize != Size.Empty ? boundedSize.Width : Width, boundedSize != Size.Empty ? boundedSize.Height : Height, RowStride, SamplesPerPixel, BytesPerPixel);
+			return QuarevelLib.GetImageBufferSize(isBatch, boundedSize != Size.Empty ? boundedSize.Width : Width, boundedSize != Size.Empty ? boundedSize.Height : Height, RowStride, SamplesPerPixel, BytesPerSample);
 		}
 
 		public int GetBoundedImageBufferSize()
@@ -713,11 +713,11 @@ namespace AldeFen
 				if (Load16As8)
 					offset /= 2;
 
-				InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerPixel, globalBuffer, offset);
+				InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerSample, globalBuffer, offset);
 			}
 			else
 			{
-				bufImage = InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerPixel);
+				bufImage = InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerSample);
 			}
 			if (Load16As8)
 			{
@@ -2068,7 +2068,7 @@ namespace AldeFen
 		public void ReduceCA(int realBps)
 		{
 
-			int rowStride = (RowStride * BytesPerPixel);
+			int rowStride = (RowStride * BytesPerSample);
 			if (realBps == 32)
 				rowStride = (Width * 4);
 

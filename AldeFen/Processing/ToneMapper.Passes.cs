@@ -99,7 +99,7 @@ namespace AldeFen.Processing
 		private unsafe byte[] GetRgbeBuffer ()
 		{
 			float[] camCurve			= InteropWrapper.GetCamCurve (false, DocumentType);
-			int bytes					= InputPhoto.BytesPerPixel;
+			int bytes					= InputPhoto.BytesPerSample;
 			int rowStride				= InputPhoto.RowStride;
 			byte[] rgbe					= new byte [(long) w * h * 4];
 			float[] c					= new float [3];
