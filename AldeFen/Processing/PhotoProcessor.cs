@@ -793,16 +793,16 @@ namespace AldeFen.Processing
 		// must be done backward to be able to let the space to expand
 		private void ReStackBigBuffer (int oldSize)
 		{
-			int NEW_ROW_STRIDE = this.size;
+			int newSize = this.size;
 
 			int oldRw = oldSize;
-			int newRW = NEW_ROW_STRIDE;
+			int newRW = newSize;
 
 			for (int idx = 1; idx < NbImages; ++idx)
 			{
-				InteropPM.MoveMem (this.imagesBuffer, oldRw, NEW_ROW_STRIDE, this.imagesBuffer, newRW);
+				InteropPM.MoveMem (this.imagesBuffer, oldRw, newSize, this.imagesBuffer, newRW);
 				oldRw += oldSize;
-				newRW += NEW_ROW_STRIDE;
+				newRW += newSize;
 			}
 		}
 
@@ -816,7 +816,7 @@ namespace AldeFen.Processing
 			int NEW_BPS = fromLowRes ? 8 : bpsIn;
 			int NEW_WIDTH = previewSize.Width;
 			int NEW_HEIGHT = previewSize.Height;
-			int NEW_ROW_STRIDE = inputWidth * NEW_SPP * inputHeight * (NEW_BPS >> 3);
+			int INPUT_IMG_SIZE = inputWidth * NEW_SPP * inputHeight * (NEW_BPS >> 3);
 			int NEW_IMG_SIZE = NEW_WIDTH * NEW_SPP * NEW_HEIGHT;
 			int idx = 0,
 				oldRw = 0,
@@ -827,7 +827,7 @@ namespace AldeFen.Processing
 
 			for (idx = 0; idx < NEW_NBI; ++idx)
 			{
-				oldRw = idx * NEW_ROW_STRIDE;
+				oldRw = idx * INPUT_IMG_SIZE;
 				newRw = idx * NEW_IMG_SIZE;
 
 				resSize = InteropPM.ExtractBasePreview (
@@ -986,7 +986,7 @@ namespace AldeFen.Processing
 		#region NOISE
 		protected unsafe void DoNoiseReduction ()
 		{
-			ENoiseReductionType philter = this.ReduceNoise;
+			ENoiseReductionType filter = this.ReduceNoise;
 
 			int w = this.w;
 			int h = this.h;
@@ -1065,16 +1065,16 @@ namespace AldeFen.Processing
 		public void SetImagesAlignment ()
 		{
 			MiscUtils.TraceMsg ("In SetImagesAlignment");
-			int align360 = 0;
+			int noCrop = 0;
 			if (!AlignmentCrop)
-				align360 = 1;
+				noCrop = 1;
 
 			if (AlignmentType == EAlignmentType.Translation)
 			{
 				MiscUtils.TraceMsg ("({0}) Aligning images tr", Name);
 
 				int[] dimRes = InteropWrapper.AlignImagesTranslation (
-					align360,
+					noCrop,
 					this.NbImages, this.w, this.h, this.spp, this.bpsIn,
 					this.imagesBuffer);
 
@@ -1102,7 +1102,7 @@ namespace AldeFen.Processing
 				int initProgress = this.progress;
 				dimRes = InteropWrapper.AlignImagesRotation (
 					RegistryAccess.NumberOfProcessorsToUse,
-					align360,
+					noCrop,
 					hwRot, hhRot,
 					this.NbImages, this.w, this.h, this.spp, this.bpsIn,
 					this.imagesBuffer,
