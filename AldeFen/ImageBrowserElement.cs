@@ -218,8 +218,8 @@ namespace AldeFen
                 byte[] tmpBuffer = new byte[newSize.Width * newSize.Height * 4];
 
                 int res;
-                fixed (byte* pSrcImage1 = srcImage.ImageBuffer,
-                             pDestImage1 = tmpBuffer
+                fixed (byte* pSrcImage = srcImage.ImageBuffer,
+                             pDestImage = tmpBuffer
                     )
                 {
                     res = InteropPM.Extract_Preview((int)srcImage.DocumentType,  srcImage.Width, srcImage.Height,
@@ -227,7 +227,7 @@ namespace AldeFen
                         srcImage.RowStride,
                         QuarevelLib.CalcRowStride(newSize.Width, srcImage.SamplesPerPixel),
                         newSize.Width, newSize.Height,
-                        pSrcImage1, pDestImage1);
+                        pSrcImage, pDestImage);
                 }
 
                 calcBrowsePhoto.Size = newSize;

@@ -692,9 +692,9 @@ namespace AldeFen.Processing.Batch
                 inputHdrImage.Dispose();
                 // The generation is read before the reference is dropped. The forced collections
                 // release the large buffers before the next image loads.
-                int testFix = System.GC.GetGeneration(inputHdrImage);
+                int gen = System.GC.GetGeneration(inputHdrImage);
                 inputHdrImage = null;
-                System.GC.Collect(testFix);
+                System.GC.Collect(gen);
                 System.GC.WaitForPendingFinalizers();
                 System.GC.Collect();
             }

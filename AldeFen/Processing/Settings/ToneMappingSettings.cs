@@ -703,7 +703,7 @@ namespace AldeFen.Processing.Settings
 		#region ICloneable Members
 		public override object Clone()
 		{
-			Hashtable blah = (Hashtable)base.Clone();
+			Hashtable baseClone = (Hashtable)base.Clone();
 			return new ToneMappingSettings(this);
 		}
 		#endregion
