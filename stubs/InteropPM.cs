@@ -442,28 +442,28 @@ namespace AldeFen
 		}
 
 		/// <summary>Reduced copy: RGBE to RGBE for a floating-point document (docType 0), else 8/16-bit rows.</summary>
-		public static int Extract_Preview(int docType, int width, int height, int samplesPerPixel, int rowStride, int outRowStride, int newWidth, int newHeight, byte* pSrcImage1, byte* pDestImage1)
+		public static int Extract_Preview(int docType, int width, int height, int samplesPerPixel, int rowStride, int outRowStride, int newWidth, int newHeight, byte* pSrcImage, byte* pDestImage)
 		{
 			if (docType == (int)EHdrDocumentType.FLOAT_HDR)
-				Io.HdrBox(pSrcImage1, width, height, pDestImage1, newWidth, newHeight);
+				Io.HdrBox(pSrcImage, width, height, pDestImage, newWidth, newHeight);
 			else
 			{
 				int bytes = docType == (int)EHdrDocumentType.INTEGER_HDR ? 2 : 1;
-				Io.Box(pSrcImage1, width, height, (long)rowStride * bytes, samplesPerPixel, bytes, pDestImage1, newWidth, newHeight, (long)outRowStride * bytes, samplesPerPixel, bytes, false);
+				Io.Box(pSrcImage, width, height, (long)rowStride * bytes, samplesPerPixel, bytes, pDestImage, newWidth, newHeight, (long)outRowStride * bytes, samplesPerPixel, bytes, false);
 			}
 			return 1;
 		}
 
-		/// <summary>An HDR file (Radiance, OpenEXR or float TIFF) as RGBE, fitted to width x height.</summary>
-		public static void Read_Preview_RGBE(int Width, int Height, int width, int height, string photoFileName, byte* pres)
+		/// <summary>An HDR file (Radiance, OpenEXR or float TIFF) as RGBE, fitted to outWidth x outHeight.</summary>
+		public static void Read_Preview_RGBE(int inWidth, int inHeight, int outWidth, int outHeight, string photoFileName, byte* pres)
 		{
 			int w, h;
 			byte[] img = Io.ReadHdrFile(photoFileName, out w, out h);
 			if (img == null) return;
 			fixed (byte* p = img)
 			{
-				if (w == width && h == height) Buffer.MemoryCopy(p, pres, img.Length, img.Length);
-				else Io.HdrBox(p, w, h, pres, width, height);
+				if (w == outWidth && h == outHeight) Buffer.MemoryCopy(p, pres, img.Length, img.Length);
+				else Io.HdrBox(p, w, h, pres, outWidth, outHeight);
 			}
 		}
 
@@ -895,9 +895,9 @@ namespace AldeFen
 			return 1;
 		}
 
-		public static int pm_rotate(int flipAngle, int Width, int Height, int SamplesPerPixel, int bps, PBuffer globalBuffer, long offset, PBuffer buf, int p8)
+		public static int pm_rotate(int flipAngle, int Width, int Height, int SamplesPerPixel, int bps, PBuffer globalBuffer, long offset, PBuffer buf, int bufOffset)
 		{
-			return pm_rotate(flipAngle, Width, Height, SamplesPerPixel, bps, (byte*)globalBuffer.Address + offset, (byte*)buf.Address + p8);
+			return pm_rotate(flipAngle, Width, Height, SamplesPerPixel, bps, (byte*)globalBuffer.Address + offset, (byte*)buf.Address + bufOffset);
 		}
 
 		public static void CropLdr(int bitsPerSample, int rowStride, int width, int height, int rowStrideOut, int samplesPerPixel, int x, int y, byte* pIn, byte* pOut)
@@ -941,32 +941,32 @@ namespace AldeFen
 		}
 
 		/// <summary>Box-filtered resize into a 24-bit bitmap's pixels (gray is spread over the three channels).</summary>
-		public static void ZoomImage(float ratio, int Width, int Height, int RowStride, int width, int height, int stride, int spp, int bps, byte* pRes, IntPtr scan0)
+		public static void ZoomImage(float ratio, int inWidth, int inHeight, int inRowStride, int outWidth, int outHeight, int outStride, int spp, int bps, byte* pIn, IntPtr scan0)
 		{
-			Io.Box(pRes, Width, Height, (long)RowStride * (bps / 8), spp, bps / 8, (byte*)scan0, width, height, stride, 3, 1, false);
+			Io.Box(pIn, inWidth, inHeight, (long)inRowStride * (bps / 8), spp, bps / 8, (byte*)scan0, outWidth, outHeight, outStride, 3, 1, false);
 		}
 
 		/// <summary>Box-filtered resize keeping the bits per sample; rows of rowStride and rowStrideOut samples.</summary>
-		public static void pm_downsample(int width, int height, int rowStride, int newWidth, int newHeight, int rowStrideOut, int samplesPerPixel, int bitsPerSample, byte[] imageBuffer, long p9, byte[] resizedImage, long p11)
+		public static void pm_downsample(int width, int height, int rowStride, int newWidth, int newHeight, int rowStrideOut, int samplesPerPixel, int bitsPerSample, byte[] imageBuffer, long inOffset, byte[] resizedImage, long outOffset)
 		{
 			int bytes = bitsPerSample / 8;
 			fixed (byte* pIn = imageBuffer, pOut = resizedImage)
-				Io.Box(pIn + p9, width, height, (long)rowStride * bytes, samplesPerPixel, bytes, pOut + p11, newWidth, newHeight, (long)rowStrideOut * bytes, samplesPerPixel, bytes, false);
+				Io.Box(pIn + inOffset, width, height, (long)rowStride * bytes, samplesPerPixel, bytes, pOut + outOffset, newWidth, newHeight, (long)rowStrideOut * bytes, samplesPerPixel, bytes, false);
 		}
 
 		#endregion
 
 		#region Memory
 
-		public static void CopyMem(PBuffer buf, int p1, int bsize, PBuffer globalBuffer, long offset)
+		public static void CopyMem(PBuffer buf, int srcOffset, int bsize, PBuffer globalBuffer, long offset)
 		{
-			Buffer.MemoryCopy((byte*)buf.Address + p1, (byte*)globalBuffer.Address + offset, bsize, bsize);
+			Buffer.MemoryCopy((byte*)buf.Address + srcOffset, (byte*)globalBuffer.Address + offset, bsize, bsize);
 		}
 
-		public static int CopyMem(IntPtr memptr, int p1, byte* pBuffOut)
+		public static int CopyMem(IntPtr memptr, int length, byte* pBuffOut)
 		{
-			Buffer.MemoryCopy((byte*)memptr, pBuffOut, p1, p1);
-			return p1;
+			Buffer.MemoryCopy((byte*)memptr, pBuffOut, length, length);
+			return length;
 		}
 
 		/// <summary>Overlap-safe copy (source and target are often the same buffer).</summary>
@@ -980,10 +980,10 @@ namespace AldeFen
 		}
 
 		/// <summary>Copies byteLen bytes between int buffers, the offsets counted in bytes.</summary>
-		public static int MemCopyInt(int* exifPtr, int p1, int* infBufPtr, int p3, int p4)
+		public static int MemCopyInt(int* exifPtr, int dstOffset, int* infBufPtr, int srcOffset, int byteLen)
 		{
-			Buffer.MemoryCopy((byte*)infBufPtr + p3, (byte*)exifPtr + p1, p4, p4);
-			return p4;
+			Buffer.MemoryCopy((byte*)infBufPtr + srcOffset, (byte*)exifPtr + dstOffset, byteLen, byteLen);
+			return byteLen;
 		}
 
 		/// <summary>Reads up to length bytes of a file into the buffer; returns the count read.</summary>
