@@ -139,7 +139,7 @@ namespace AldeFen
 
                     // With a contrast of 1 this gives 0.99, and fMax becomes 0.99 / e^0.5, about
                     // 0.60.
-                    float fContrast = ((100.0f - (float)ftemp_contrast) / 100.0f);
+                    float fContrast = ((100.0f - ftemp_contrast) / 100.0f);
                     fMax = fContrast / (float)Math.Exp((double)fLuminanceSaturation);
 
                     int iSrcOffset = 0;
@@ -157,7 +157,7 @@ namespace AldeFen
                             }
                             else
                             {
-                                float fLuminanceFirstOperator = (float)exp_lut[iExpLutIndex] * fMax;
+                                float fLuminanceFirstOperator = exp_lut[iExpLutIndex] * fMax;
 
                                 // R channel
                                 float fChannelGammaValue =
@@ -218,8 +218,8 @@ namespace AldeFen
                 byte[] tmpBuffer = new byte[newSize.Width * newSize.Height * 4];
 
                 int res;
-                fixed (byte* pSrcImage1 = srcImage.ImageBuffer,
-                             pDestImage1 = tmpBuffer
+                fixed (byte* pSrcImage = srcImage.ImageBuffer,
+                             pDestImage = tmpBuffer
                     )
                 {
                     res = InteropPM.Extract_Preview((int)srcImage.DocumentType,  srcImage.Width, srcImage.Height,
@@ -227,7 +227,7 @@ namespace AldeFen
                         srcImage.RowStride,
                         QuarevelLib.CalcRowStride(newSize.Width, srcImage.SamplesPerPixel),
                         newSize.Width, newSize.Height,
-                        pSrcImage1, pDestImage1);
+                        pSrcImage, pDestImage);
                 }
 
                 calcBrowsePhoto.Size = newSize;

@@ -429,8 +429,7 @@ namespace AldeFen
 
 		public static int ExtractColorProfile(int iOutColorSpace, byte[] profileBuf)
 		{
-			EColorProfile outColorSpace = (EColorProfile)iOutColorSpace;
-			return ExtractColorProfile(outColorSpace, profileBuf);
+			return ExtractColorProfile((EColorProfile)iOutColorSpace, profileBuf);
 		}
 
 		public static int[] AlignImagesTranslation(int noCrop, int nbImages, int width, int height, int spp, int bps, PBuffer imagesBuffer)
@@ -922,7 +921,7 @@ namespace AldeFen
 			int rowStrideOut = QuarevelLib.CalcRowStride(newWidth, srcImage.SamplesPerPixel);
 			
 			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, newWidth, newHeight,
-				rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+				rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			// The factor is computed but not passed on. pm_downsample works from the in and out
 			// dimensions.
@@ -944,7 +943,7 @@ namespace AldeFen
 			int height = srcImage.Width;
 			int rowStrideOut = QuarevelLib.CalcRowStride(width, srcImage.SamplesPerPixel);
 
-			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = rotatedImage)
 			{
@@ -986,7 +985,7 @@ namespace AldeFen
 			int height = srcImage.Width;
 			int rowStrideOut = QuarevelLib.CalcRowStride(width, srcImage.SamplesPerPixel);
 
-			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] rotatedImage = InteropWrapper.AllocateImageBuffer(false, width, height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = rotatedImage)
 			{
@@ -1018,7 +1017,7 @@ namespace AldeFen
 		public static unsafe byte[] GetCroppedImage(PhotoImage srcImage, Rectangle cropRect)
 		{
 			int rowStrideOut = QuarevelLib.CalcRowStride(cropRect.Width, srcImage.SamplesPerPixel);
-			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, cropRect.Width, cropRect.Height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+			byte[] resizedImage = InteropWrapper.AllocateImageBuffer(false, cropRect.Width, cropRect.Height, rowStrideOut, srcImage.SamplesPerPixel, srcImage.BytesPerSample);
 
 			fixed (byte* pIn = srcImage.ImageBuffer, pOut = resizedImage)
 			{

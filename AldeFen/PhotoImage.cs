@@ -134,7 +134,7 @@ namespace AldeFen
 
 		public int ImageStride
 		{
-			get { return Width * Height * SamplesPerPixel * BytesPerPixel;  }
+			get { return Width * Height * SamplesPerPixel * BytesPerSample;  }
 		}
 
 		public int Width
@@ -215,14 +215,14 @@ namespace AldeFen
 
 		#region File properties
 
-		public int BytesPerPixel
+		public int BytesPerSample
 		{
 			get { return bps/8; }
 		}
 
 		public int BytesPerRow
 		{
-			get { return RowStride * BytesPerPixel;  }
+			get { return RowStride * BytesPerSample;  }
 		}
 
 		public EPhotoImageType PhotoType
@@ -672,7 +672,7 @@ namespace AldeFen
 
 		public int GetImageBufferSize(bool isBatch)
 		{
-			return QuarevelLib.GetImageBufferSize(isBatch, Width, h, RowStride, SamplesPerPixel, BytesPerPixel);
+			return QuarevelLib.GetImageBufferSize(isBatch, Width, h, RowStride, SamplesPerPixel, BytesPerSample);
 		}
 
 		public int GetImageBufferSize()
@@ -682,7 +682,7 @@ namespace AldeFen
 
 		public int GetBoundedImageBufferSize(bool isBatch)
 		{
-			return QuarevelLib.GetImageBufferSize(isBatch, boundedSize != Size.Empty ? boundedSize.Width : Width, boundedSize != Size.Empty ? boundedSize.Height : Height, RowStride, SamplesPerPixel, BytesPerPixel);
+			return QuarevelLib.GetImageBufferSize(isBatch, boundedSize != Size.Empty ? boundedSize.Width : Width, boundedSize != Size.Empty ? boundedSize.Height : Height, RowStride, SamplesPerPixel, BytesPerSample);
 		}
 
 		public int GetBoundedImageBufferSize()
@@ -713,11 +713,11 @@ namespace AldeFen
 				if (Load16As8)
 					offset /= 2;
 
-				InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerPixel, globalBuffer, offset);
+				InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerSample, globalBuffer, offset);
 			}
 			else
 			{
-				bufImage = InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerPixel);
+				bufImage = InteropWrapper.ReadTiffFile(isBatch, FileName, w, h, RowStride, spp, BytesPerSample);
 			}
 			if (Load16As8)
 			{
@@ -889,7 +889,7 @@ namespace AldeFen
 			{
 				iccProfile = profBuffer;
 				profileLen = profBuffer.Length;
-				MiscUtils.TraceMsg("*PFN* Loaded Profile:\n{0}", MiscUtils.DumpArray((Array) iccProfile));
+				MiscUtils.TraceMsg("*PFN* Loaded Profile:\n{0}", MiscUtils.DumpArray(iccProfile));
 			}	
 				
 			MiscUtils.TraceMsg("*PFN* Out of SetDefaultColorProfile");
@@ -1030,9 +1030,7 @@ namespace AldeFen
 			if (ToneMappingSettings != null)
 				return ToneMappingSettings;
 
-			float[] tempParams = new float[19];
-
-			return tempParams;
+			return new float[19];
 		}
 		// Nor Private Methods
 
@@ -1071,9 +1069,9 @@ namespace AldeFen
 
 			float[] tmparams = GetToneMappingSettings();
 			
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmparams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmparams));
 
-			MiscUtils.TraceMsg("*PFN* About to write Jpeg Profile is:\n{0}", MiscUtils.DumpArray((Array) IccProfile));
+			MiscUtils.TraceMsg("*PFN* About to write Jpeg Profile is:\n{0}", MiscUtils.DumpArray(IccProfile));
 
 			bool res = InteropWrapper.WriteJpeg(
 				photoFileName,
@@ -1107,13 +1105,13 @@ namespace AldeFen
 
 			int[]   saveInfo = GetSaveInfoBuffer();
 			
-			MiscUtils.TraceMsg("save info buf={0}", MiscUtils.DumpArray((Array) saveInfo));
+			MiscUtils.TraceMsg("save info buf={0}", MiscUtils.DumpArray(saveInfo));
 
 			float[] tmParams = GetToneMappingSettings();
 
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmParams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmParams));
 
-			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray((Array) tmParams));
+			MiscUtils.TraceMsg("tmparams={0}", MiscUtils.DumpArray(tmParams));
 
 			bool res = InteropWrapper.Buf2Tif(
 				ImageBuffer, saveInfo,
@@ -2070,7 +2068,7 @@ namespace AldeFen
 		public void ReduceCA(int realBps)
 		{
 
-			int rowStride = (RowStride * BytesPerPixel);
+			int rowStride = (RowStride * BytesPerSample);
 			if (realBps == 32)
 				rowStride = (Width * 4);
 
